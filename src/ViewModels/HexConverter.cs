@@ -1,0 +1,119 @@
+using Avalonia.Data.Converters;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace Ava6627DFU.ViewModels
+{
+    public class HexConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (value is byte[] dat)
+            {
+                return BitConverter.ToString(dat).Replace("-", "");
+            }
+            return string.Empty;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (value is string hex)
+                return HexStrToBytes(hex);
+            return Array.Empty<byte>();
+        }
+
+        public static byte[] HexStrToBytes(string hex)
+        {
+            if (string.IsNullOrEmpty(hex))
+            {
+                return null;
+            }
+            hex = hex.Replace(" ", "");
+            hex = hex.Replace("-", "");
+            hex = hex.Replace(":", "");
+            hex = hex.Replace("\n", "");
+            hex = hex.Replace("\r", "");
+            int len = hex.Length / 2;
+            byte[] buffer = new byte[len];
+            for (int i = 0; i < len; i++)
+            {
+                string tmp = hex.Substring(i * 2, 2);
+                try
+                {
+                    buffer[i] = System.Convert.ToByte(tmp, 16);
+                }
+                catch
+                {
+                    buffer[i] = 0;
+                }
+            }
+            return buffer;
+        }
+
+        public static string BytesToHexStr(byte[] dat, string spc = " ", int colsize = 16)
+        {
+            if (dat == null || dat.Length == 0)
+            {
+                return null;
+            }
+            else
+            {
+                if (colsize <= 0)
+                    colsize = 1;
+                List<string> list = new List<string>();
+                for (int j = 0; j < dat.Length; j += colsize)
+                {
+                    int size = colsize;
+                    if (dat.Length - j < colsize)
+                        size = dat.Length - j;
+                    byte[] buffer = new byte[size];
+                    Array.Copy(dat, j, buffer, 0, size);
+                    string str = System.BitConverter.ToString(buffer);
+                    str = str.Replace("-", spc);
+                    list.Add(str);
+                }
+                return string.Join("\r\n", list);
+            }
+        }
+
+        public static ulong ToValue(byte[] addr)
+        {
+            if (addr == null) return 0;
+            List<byte> data = new List<byte>();
+            if (addr.Length == 6)
+            {
+                data.AddRange(addr.Reverse());
+                data.Add(0);
+                data.Add(0);
+                return BitConverter.ToUInt64(data.ToArray());
+            }
+            else if (addr.Length == 8)
+            {
+                data.AddRange(addr.Reverse());
+                return BitConverter.ToUInt64(data.ToArray());
+            }
+            return 0;
+        }
+
+        public static ulong ToValueEx(byte[] addr)
+        {
+            if (addr == null) return 0;
+            if (!(addr.Length == 6))
+                return 0;
+            List<byte> data = new List<byte>();
+            data.AddRange(addr.Reverse());
+            data.Add(0);
+            data.Add(0);
+            return BitConverter.ToUInt64(data.ToArray());
+        }
+
+        public static byte[] To6Bytes(ulong value)
+        {
+            var tmp = BitConverter.GetBytes(value);
+            tmp.Reverse();
+            return tmp.Take(6).ToArray();
+        }
+    }
+}
