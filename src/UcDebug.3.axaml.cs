@@ -16,8 +16,6 @@ namespace Ava6627DFU;
 
 public partial class UcDebug : UserControl
 {
-    public UcDebugViewModel ViewModel { get; set; }
-    public  WorkOnBoards Board;
     bool ReadConfig(out byte[] data)
     {
         bool ok = false;
@@ -371,7 +369,7 @@ public partial class UcDebug : UserControl
                         });
                         if (!ok)
                         {
-                            Board_OnFlashProc(ok ? OPSTA.Success : OPSTA.Failed, msg, 1.0, 1.0);
+                            Board_OnFlashProc(ok ? OPSTA.OK : OPSTA.FAIL, msg, 1.0, 1.0);
                             // When the unlock is declined, the lock box is reset to match the
                             // chip.
                             ViewModel.IsChipLock = efuse.IsChipLock;
@@ -419,7 +417,7 @@ public partial class UcDebug : UserControl
             ok = CheckEFUSE(efuse, out msg, out data);
             if (!ok)
             {
-                Board_OnFlashProc(ok ? OPSTA.Success : OPSTA.Failed, msg, 1.0, 1.0);
+                Board_OnFlashProc(ok ? OPSTA.OK : OPSTA.FAIL, msg, 1.0, 1.0);
                 Log(msg);
                 return false;
             }

@@ -8,7 +8,6 @@ using Ava6627DFU.Models;
 using Ava6627DFU.ViewModels;
 using HidSharp.Reports;
 using MsBox.Avalonia;
-using static Ava6627DFU.Elvenex6627Board;
 
 namespace Ava6627DFU;
 
@@ -101,7 +100,7 @@ public partial class UcDebug : UserControl
                                     return;
                                 }
                             }
-                            else if(this.ViewModel.DownloadFiles[n].Type == FileDetailType.NOR_FLASH_6627
+                            else if(this.ViewModel.DownloadFiles[n].Type == FileDetailType.NOR
                                 || this.ViewModel.DownloadFiles[n].Type == FileDetailType.APP
                                 || this.ViewModel.DownloadFiles[n].Type == FileDetailType.USER)
                             {

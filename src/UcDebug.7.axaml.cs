@@ -10,14 +10,10 @@ using Avalonia.Threading;
 using System;
 using System.Collections.Immutable;
 using Ava6627DFU.Models;
-using Ava6627DFU.Utilities;
 using CommunityToolkit.Mvvm.Messaging;
 using Tmds.DBus.Protocol;
-using static Ava6627DFU.Utilities.LogHelper;
 using MsBox.Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
-using Ava6627DFU.Esptool;
-using Ava6627DFU.DFU;
 using Avalonia.Controls.Primitives;
 
 namespace Ava6627DFU;

@@ -30,8 +30,6 @@ public partial class UcMultiDFU : UserControl
     /// </summary>
     public static UcMultiViewModel ViewModel { get; set; } = new();
 
-    public ObservableCollection<UcDUT> UcDUTs { get; set; } = [];
-
 
     /// <summary>
     /// Checks the download settings and returns every problem found, one per line. An empty string

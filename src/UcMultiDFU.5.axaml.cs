@@ -16,7 +16,7 @@ namespace Ava6627DFU
             public static Control BuildSelectCheckBox()
             {
                 CheckBox checkBox = new CheckBox();
-                checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(USBinList.Select)));
+                checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(ViewModels.DownloadFile.IsSelected)));
                 // The check mark only displays Select. It ignores pointer input, so clicks in this
                 // cell never toggle it directly.
                 checkBox.IsHitTestVisible = false;
@@ -39,7 +39,7 @@ namespace Ava6627DFU
                 button.Click += owner.ButtonSelect_Click;
                 // Every row's button shares one Click handler, so the button carries its row's Tag
                 // for the handler to read from the sender.
-                button.Bind(Control.TagProperty, new Binding(nameof(USBinList.Tag)));
+                button.Bind(Control.TagProperty, new Binding(nameof(ViewModels.DownloadFile.Name)));
                 return panel;
             }
 
@@ -65,7 +65,7 @@ namespace Ava6627DFU
 
             public static Control BuildSnCell()
             {
-                return CreateBoundTextBlock(nameof(USBinList.SN));
+                return CreateBoundTextBlock("SN");
             }
 
             public static Control BuildMidCell()
@@ -85,7 +85,7 @@ namespace Ava6627DFU
 
             public static Control BuildBidCell()
             {
-                return CreateBoundTextBlock(nameof(USBinList.BID));
+                return CreateBoundTextBlock("BID");
             }
 
             private static TextBlock CreateBoundTextBlock(string path)

@@ -116,10 +116,10 @@ public partial class UcMultiDFU : UserControl
                     var key = AppSettings.Read<byte[]>(path, true);
                     if (key != null && key.Length == 32)
                     {
-                        this.ViewModel.BPrivateKey = key;
+                        ViewModel.BPrivateKey = key;
                         // Stored relative to the application folder by removing that prefix, after
                         // backslashes became forward slashes.
-                        this.ViewModel.PrivateKeyPath = path.Replace(App.BaseDirectory, "");
+                        ViewModel.PrivateKeyPath = path.Replace(App.BaseDirectory, "");
 
                         Uc_OnShowLog(UcDUT.isChinese ? "密钥文件加载成功！" : "Key file loaded successfully!");
                         return;
@@ -128,8 +128,8 @@ public partial class UcMultiDFU : UserControl
             }
         }
 
-        this.ViewModel.BPrivateKey = null;
-        this.ViewModel.PrivateKeyPath = null;
+        ViewModel.BPrivateKey = null;
+        ViewModel.PrivateKeyPath = null;
         Uc_OnShowLog(UcDUT.isChinese ? "密钥文件加载失败！" : "Key file loading failed!");
     }
 

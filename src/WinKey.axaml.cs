@@ -13,7 +13,6 @@ using Avalonia.Threading;
 using Ava6627DFU.Models;
 using Ava6627DFU.ViewModels;
 using MsBox.Avalonia;
-using static Ava6627DFU.Models.NvPrivateModel;
 
 namespace Ava6627DFU
 {

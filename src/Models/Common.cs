@@ -47,3 +47,12 @@ public enum ERROR
     FAIL,
     HARDWARE,
 }
+
+/// <summary>
+/// The chip's status codes that the connect sequence branches on.
+/// </summary>
+public enum DfuErrs
+{
+    PERMISSION_DENIED = ERROR.STATUS,
+    SIG_CHECK_FAIL = ERROR.VERIFY,
+}

@@ -15,6 +15,22 @@ public class CtrlBoard : ViewModeBase
         DOWNLOADINFO = 0x82
     }
 
+    /// <summary>
+    /// Type byte of the 0xEE reply that answers a START with its download result.
+    /// </summary>
+    public enum FRAME_RETURN_MASK : byte
+    {
+        DATA = FRAME_TYPE.START,
+    }
+
+    /// <summary>
+    /// Type byte of the 0xFF report of a channel's download status.
+    /// </summary>
+    public enum FRAME_REPORT_STA : byte
+    {
+        DOWNLOAD = FRAME_TYPE.DOWNLOADINFO,
+    }
+
     public enum FRAME_STATUS: byte
     {
         SUCCESS = 0x00,

@@ -12,4 +12,5 @@ public enum FileDetailType
     USER,
     EFUSE,
     RAM,
+    NA,
 }

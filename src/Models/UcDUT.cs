@@ -68,6 +68,11 @@ namespace Ava6627DFU.Models
             ViewModel.PrgMinimum = 0;
             ViewModel.PrgMaximum = (int)max;
         }
+
+        /// <summary>
+        /// Reports a result without moving the bar.
+        /// </summary>
+        public void Board_OnFlashProc(OPSTA sta, string info) => Board_OnFlashProc(sta, info, ViewModel.PrgValue, ViewModel.PrgMaximum);
         private void Log(string info)
         {
             OnShowLog?.Invoke(info);

@@ -821,7 +821,7 @@ namespace Ava6627DFU.Models
             return false;
         }
 
-        public bool Reboot(uint address)
+        public bool Reboot(uint address = 0x00)
         {
             errCode = 0;
             if (SPort_TxRx(chip.Reboot(address), out byte[] buf, 8, 1000))
@@ -1096,6 +1096,11 @@ namespace Ava6627DFU.Models
 
             return true;
         }
+
+        /// <summary>
+        /// Closes SWD for this session only, off the calling thread.
+        /// </summary>
+        public Task<bool> SwdClose() => Task.Run(() => SWDCtrl(false, true));
 
         private bool EfuseSecureCtrl(byte[] hashKey)
         {
