@@ -146,12 +146,6 @@ namespace Ava6627DFU.Views
 
             // 根据设置的语言初始化界面
             SwitchLanguage(ViewModel.IsChinese);
-
-            // 获取当前程序集的版本信息
-            string? version = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "Unknown";
-
-            // 设置窗口标题
-            Title = ViewModel.IsChinese ? "6627烧录工具 V" + version + "_Beta" : "6627DownloadTool V" + version + "_Beta";
         }
 
         /// <summary>
@@ -392,6 +386,12 @@ namespace Ava6627DFU.Views
 
             // 更新语言资源字典
             Avalonia.Application.Current.Resources.MergedDictionaries[0] = resourceInclude;
+
+            // 获取当前程序集的版本信息
+            string? version = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "Unknown";
+
+            // 设置窗口标题
+            Title = ViewModel.IsChinese ? "6627烧录工具 V" + version + "_Beta" : "6627DownloadTool V" + version + "_Beta";
         }
 
         /// <summary>
