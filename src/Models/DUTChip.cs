@@ -1,31 +1,161 @@
+using System;
+using System.Collections.Generic;
+
 namespace Ava6627DFU.Models;
 
-// Placeholder signatures so the build proceeds; the real frame logic replaces this file.
+/// <summary>
+/// Builds the command frames for the chip and checks its replies. One format both ways:
+///   0x10 0x02 | cmd (FRAME_CMD) | status (ERROR, 0 in a command) | payload length (2 bytes)
+///   | CRC16_CCITT (2 bytes) | payload
+/// Numbers are little-endian. The CRC covers the whole frame with its own two bytes taken as 0.
+/// The leading 0x10 marks a frame's start; every later 0x10 byte is sent twice (CheckRevData
+/// counts such a pair once). A reply carries its payload only with status OK.
+/// Command payloads: SET_BAUDRATE rate(4); INIT flag (0 internal, 1 external flash) and its
+/// settings; ERASE type(1) address(4) size(4); READ address(4) length(4); WRITE address(4)
+/// length(4) data; VERIFY type(1) address(4) length(4); REBOOT address(4); AUTH_RESPONSE
+/// signature(64) public key(64); LOCK 1 or 0; the rest none.
+/// Reply payloads: GET_INFO the DeviceInfo fields in order (4 bytes, then 3 words); INIT the
+/// flash ID; READ the data; WRITE the block status (3: the block is in flash); VERIFY the CRC32
+/// or SHA-256 of the range; AUTH_CHALLENGE 32 random bytes; the rest none.
+/// errCode is the reply's status, or UNSPECIFIC when the reply itself does not check out.
+/// </summary>
 public class DUTChip
 {
     public int errCode;
-    public byte[] cfg_data_buff = new byte[12 * 1024];
-    public byte[] ReadID() => throw new System.NotImplementedException();
-    public bool ReadID_Check(byte[] buf, out DeviceInfo info) => throw new System.NotImplementedException();
-    public byte[] Baudrate(int baudrate) => throw new System.NotImplementedException();
-    public bool Baudrate_Check(byte[] buf) => throw new System.NotImplementedException();
-    public byte[] Init(bool isInitExflash) => throw new System.NotImplementedException();
-    public byte[] Init(byte[] data) => throw new System.NotImplementedException();
-    public bool Init_Check(byte[] buf, out uint flashID) => throw new System.NotImplementedException();
-    public byte[] EraseFlash(ERASE_TYPE type, uint addr, uint size) => throw new System.NotImplementedException();
-    public bool EraseFlash_Check(byte[] buf) => throw new System.NotImplementedException();
-    public byte[] Read(uint addr, int len) => throw new System.NotImplementedException();
-    public bool Read_Check(byte[] buf, out byte[] data) => throw new System.NotImplementedException();
-    public byte[] Write(uint addr, int len, byte[] data) => throw new System.NotImplementedException();
-    public bool Write_Check(byte[] buf, out int blockStatus) => throw new System.NotImplementedException();
-    public byte[] Verify(VERIFY_TYPE type, uint addr, int len) => throw new System.NotImplementedException();
-    public bool Verify_Check(byte[] buf, out byte[] digest) => throw new System.NotImplementedException();
-    public byte[] Reboot(uint addr) => throw new System.NotImplementedException();
-    public bool Reboot_Check(byte[] buf) => throw new System.NotImplementedException();
-    public byte[] AuthChallenge() => throw new System.NotImplementedException();
-    public bool AuthChallenge_Check(byte[] buf, out byte[] data) => throw new System.NotImplementedException();
-    public byte[] AuthResponse(byte[] signature, byte[] publickey) => throw new System.NotImplementedException();
-    public bool AuthResponse_Check(byte[] buf) => throw new System.NotImplementedException();
-    public byte[] Lock(bool isLock) => throw new System.NotImplementedException();
-    public bool Lock_Check(byte[] buf) => throw new System.NotImplementedException();
+
+    /// <summary>
+    /// The default CFG image: the whole 12 KiB CFG region blank.
+    /// </summary>
+    public byte[] cfg_data_buff = CreateBlank(12 * 1024);
+
+    private static byte[] CreateBlank(int len)
+    {
+        byte[] buff = new byte[len];
+        Array.Fill(buff, (byte)0xFF);
+        return buff;
+    }
+
+    private static byte[] Frame(FRAME_CMD cmd, byte status, params byte[][] parts)
+    {
+        List<byte> f = new List<byte> { 0x10, 0x02, (byte)cmd, status, 0, 0, 0, 0 };
+        foreach (var p in parts) f.AddRange(p);
+        byte[] frame = f.ToArray();
+        BitConverter.TryWriteBytes(frame.AsSpan(4), (ushort)(frame.Length - 8));
+        BitConverter.TryWriteBytes(frame.AsSpan(6), WorkOnBoards.CRC16_CCITT(frame));
+
+        List<byte> tx = new List<byte> { frame[0] };
+        for (int i = 1; i < frame.Length; i++)
+        {
+            tx.Add(frame[i]);
+            if (frame[i] == 0x10) tx.Add(0x10);
+        }
+        return tx.ToArray();
+    }
+
+    /// <summary>
+    /// Collapses the doubled 0x10 bytes as CheckRevData counts them, then checks start, command,
+    /// length and CRC. Returns the payload only when the status is OK and, for len 0 or more, the
+    /// payload has that length.
+    /// </summary>
+    private bool Check(byte[] buf, FRAME_CMD cmd, int len, out byte[] payload)
+    {
+        payload = null;
+        errCode = (int)ERROR.UNSPECIFIC;
+        if (buf == null) return false;
+
+        List<byte> ls = new List<byte>();
+        bool isCheck = false;
+        foreach (var bt in buf)
+        {
+            if (bt == 0x10 && isCheck) { isCheck = false; continue; }
+            isCheck = bt == 0x10;
+            ls.Add(bt);
+        }
+        byte[] f = ls.ToArray();
+
+        if (f.Length < 8 || f[0] != 0x10 || f[1] != 0x02 || f[2] != (byte)cmd) return false;
+        if (BitConverter.ToUInt16(f, 4) != f.Length - 8) return false;
+        ushort crc = BitConverter.ToUInt16(f, 6);
+        f[6] = f[7] = 0;
+        if (WorkOnBoards.CRC16_CCITT(f) != crc) return false;
+
+        errCode = f[3];
+        if (errCode != (int)ERROR.OK) return false;
+        if (len >= 0 && f.Length - 8 != len)
+        {
+            errCode = (int)ERROR.UNSPECIFIC;
+            return false;
+        }
+        payload = f[8..];
+        return true;
+    }
+
+    private static byte[] U32(uint v) => BitConverter.GetBytes(v);
+
+    public byte[] ReadID() => Frame(FRAME_CMD.GET_INFO, 0);
+
+    /// <summary>
+    /// info is an empty DeviceInfo when the reply fails.
+    /// </summary>
+    public bool ReadID_Check(byte[] buf, out DeviceInfo info)
+    {
+        info = new DeviceInfo();
+        if (!Check(buf, FRAME_CMD.GET_INFO, 16, out byte[] p)) return false;
+        info.InfoVer = p[0];
+        info.RomVer = p[1];
+        info.RootStatus = p[2];
+        info.SwdStatus = p[3];
+        info.DevVer = BitConverter.ToUInt32(p, 4);
+        info.FlashID = BitConverter.ToUInt32(p, 8);
+        info.Feature = BitConverter.ToUInt32(p, 12);
+        return true;
+    }
+
+    public byte[] Baudrate(int baudrate) => Frame(FRAME_CMD.SET_BAUDRATE, 0, U32((uint)baudrate));
+    public bool Baudrate_Check(byte[] buf) => Check(buf, FRAME_CMD.SET_BAUDRATE, 0, out _);
+
+    public byte[] Init(bool isInitExflash) => Frame(FRAME_CMD.INIT, 0, new byte[] { (byte)(isInitExflash ? 1 : 0) });
+    public byte[] Init(byte[] data) => Frame(FRAME_CMD.INIT, 0, data);
+
+    public bool Init_Check(byte[] buf, out uint flashID)
+    {
+        flashID = 0;
+        if (!Check(buf, FRAME_CMD.INIT, 4, out byte[] p)) return false;
+        flashID = BitConverter.ToUInt32(p, 0);
+        return true;
+    }
+
+    public byte[] EraseFlash(ERASE_TYPE type, uint addr, uint size) => Frame(FRAME_CMD.ERASE, 0, new byte[] { (byte)type }, U32(addr), U32(size));
+    public bool EraseFlash_Check(byte[] buf) => Check(buf, FRAME_CMD.ERASE, 0, out _);
+
+    public byte[] Read(uint addr, int len) => Frame(FRAME_CMD.READ, 0, U32(addr), U32((uint)len));
+    public bool Read_Check(byte[] buf, out byte[] data) => Check(buf, FRAME_CMD.READ, -1, out data);
+
+    /// <summary>
+    /// data may be null for the empty write that asks for the block status.
+    /// </summary>
+    public byte[] Write(uint addr, int len, byte[] data) => Frame(FRAME_CMD.WRITE, 0, U32(addr), U32((uint)len), data ?? new byte[0]);
+
+    public bool Write_Check(byte[] buf, out int blockStatus)
+    {
+        blockStatus = 0;
+        if (!Check(buf, FRAME_CMD.WRITE, 4, out byte[] p)) return false;
+        blockStatus = BitConverter.ToInt32(p, 0);
+        return true;
+    }
+
+    public byte[] Verify(VERIFY_TYPE type, uint addr, int len) => Frame(FRAME_CMD.VERIFY, 0, new byte[] { (byte)type }, U32(addr), U32((uint)len));
+    public bool Verify_Check(byte[] buf, out byte[] digest) => Check(buf, FRAME_CMD.VERIFY, -1, out digest);
+
+    public byte[] Reboot(uint addr) => Frame(FRAME_CMD.REBOOT, 0, U32(addr));
+    public bool Reboot_Check(byte[] buf) => Check(buf, FRAME_CMD.REBOOT, 0, out _);
+
+    public byte[] AuthChallenge() => Frame(FRAME_CMD.AUTH_CHALLENGE, 0);
+    public bool AuthChallenge_Check(byte[] buf, out byte[] data) => Check(buf, FRAME_CMD.AUTH_CHALLENGE, 32, out data);
+
+    public byte[] AuthResponse(byte[] signature, byte[] publickey) => Frame(FRAME_CMD.AUTH_RESPONSE, 0, signature, publickey);
+    public bool AuthResponse_Check(byte[] buf) => Check(buf, FRAME_CMD.AUTH_RESPONSE, 0, out _);
+
+    public byte[] Lock(bool isLock) => Frame(FRAME_CMD.LOCK, 0, new byte[] { (byte)(isLock ? 1 : 0) });
+    public bool Lock_Check(byte[] buf) => Check(buf, FRAME_CMD.LOCK, 0, out _);
 }

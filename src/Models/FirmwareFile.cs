@@ -58,6 +58,7 @@ namespace Ava6627DFU.Models
                 {
                     string[] strs = File.ReadAllLines(file);
                     List<byte> result = new List<byte>();
+                    int start = -1;
                     foreach (string item in strs)
                     {
                         // Reading stops at the first line that is not a record, fails to decode or
@@ -89,10 +90,12 @@ namespace Ava6627DFU.Models
                         }
                         else if (buff[3] == 0x00)// 数据类型
                         {
-                            // Gaps are padded with 0xFF from the start of the buffer: with 0x10
-                            // bytes held, a record at 0x20 adds 16 pad bytes. A record below the
-                            // current length is appended, not written at its address.
-                            int n = addr - result.Count;
+                            // The image starts at the first data record, and baseaddr moves
+                            // there at the end. Gaps after it are padded with 0xFF: with 0x10
+                            // bytes held from 0x4000, a record at 0x4020 adds 16 pad bytes. A
+                            // record below the current end is appended, not written at its address.
+                            if (start < 0) start = addr;
+                            int n = addr - start - result.Count;
                             if (n > 0)
                             {
                                 for (int i = 0; i < n; i++)
@@ -102,6 +105,7 @@ namespace Ava6627DFU.Models
                                 result.Add(buff[4 + i]);
                         }
                     }
+                    if (start > 0) baseaddr += (uint)start;
                     return result.ToArray();
                 }
                 catch (Exception ex)

@@ -903,7 +903,7 @@ namespace Ava6627DFU.Models
         /// Polynomial 0x1021, initial value 0, no reflection and no final XOR. The ASCII string
         /// "123456789" gives 0x31C3. Null or empty input returns 0.
         /// </summary>
-        public ushort CRC16_CCITT(byte[] buff)  // CRC-16/CCITT  X16+X12+X5+1
+        public static ushort CRC16_CCITT(byte[] buff)  // CRC-16/CCITT  X16+X12+X5+1
         {
             ushort poly = 0x1021;
             ushort Crc = 0x0000;
