@@ -2,6 +2,8 @@
 // Usage: dotnet run --project stubs/ChipStub -- [--locked] [--need-root] LINK [LINK ...]
 // Runs one stand-in chip per LINK (a pseudo-terminal whose slave is linked at LINK, e.g.
 // /dev/ttyUSB90), prints "ready LINK" for each and runs until killed.
+using System.Runtime.InteropServices;
+
 namespace ChipStub;
 
 public static class Program
@@ -19,8 +21,9 @@ public static class Program
 
         var chips = new List<Chip>();
         void StopAll() { lock (chips) { chips.ForEach(c => c.Dispose()); chips.Clear(); } }
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => StopAll();
-        Console.CancelKeyPress += (_, e) => { StopAll(); };
+        // Killed or stopped with Ctrl+C: the links are removed before the process ends.
+        using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, _ => StopAll());
+        using var intr = PosixSignalRegistration.Create(PosixSignal.SIGINT, _ => StopAll());
 
         foreach (var link in links)
         {

@@ -91,7 +91,9 @@ public class ChipTests
             bin[5] = bin[6] = 0x10;
             string binPath = Path.GetTempFileName() + ".bin";
             File.WriteAllBytes(binPath, bin);
+            chip.Poke(0x00412FF0, new byte[16]);
             Assert.True(board.WriteFile(binPath, 0x00410000u, out string msg), msg);
+            Assert.All(chip.Peek(0x00412FF0, 16), b => Assert.Equal(0xFF, b));
             Assert.True(board.Read(0x00410000, bin.Length, out byte[] back));
             Assert.Equal(bin, back);
 
