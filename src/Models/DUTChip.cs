@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Ava6627DFU.Models;
 
@@ -26,18 +27,11 @@ public class DUTChip
     /// <summary>
     /// The default CFG image: the whole 12 KiB CFG region blank.
     /// </summary>
-    public byte[] cfg_data_buff = CreateBlank(12 * 1024);
+    public byte[] cfg_data_buff = Enumerable.Repeat((byte)0xFF, 12 * 1024).ToArray();
 
-    private static byte[] CreateBlank(int len)
+    private static byte[] Frame(FRAME_CMD cmd, params byte[][] parts)
     {
-        byte[] buff = new byte[len];
-        Array.Fill(buff, (byte)0xFF);
-        return buff;
-    }
-
-    private static byte[] Frame(FRAME_CMD cmd, byte status, params byte[][] parts)
-    {
-        List<byte> f = new List<byte> { 0x10, 0x02, (byte)cmd, status, 0, 0, 0, 0 };
+        List<byte> f = new List<byte> { 0x10, 0x02, (byte)cmd, 0, 0, 0, 0, 0 };
         foreach (var p in parts) f.AddRange(p);
         byte[] frame = f.ToArray();
         BitConverter.TryWriteBytes(frame.AsSpan(4), (ushort)(frame.Length - 8));
@@ -92,7 +86,7 @@ public class DUTChip
 
     private static byte[] U32(uint v) => BitConverter.GetBytes(v);
 
-    public byte[] ReadID() => Frame(FRAME_CMD.GET_INFO, 0);
+    public byte[] ReadID() => Frame(FRAME_CMD.GET_INFO);
 
     /// <summary>
     /// info is an empty DeviceInfo when the reply fails.
@@ -111,11 +105,11 @@ public class DUTChip
         return true;
     }
 
-    public byte[] Baudrate(int baudrate) => Frame(FRAME_CMD.SET_BAUDRATE, 0, U32((uint)baudrate));
+    public byte[] Baudrate(int baudrate) => Frame(FRAME_CMD.SET_BAUDRATE, U32((uint)baudrate));
     public bool Baudrate_Check(byte[] buf) => Check(buf, FRAME_CMD.SET_BAUDRATE, 0, out _);
 
-    public byte[] Init(bool isInitExflash) => Frame(FRAME_CMD.INIT, 0, new byte[] { (byte)(isInitExflash ? 1 : 0) });
-    public byte[] Init(byte[] data) => Frame(FRAME_CMD.INIT, 0, data);
+    public byte[] Init(bool isInitExflash) => Frame(FRAME_CMD.INIT, new byte[] { (byte)(isInitExflash ? 1 : 0) });
+    public byte[] Init(byte[] data) => Frame(FRAME_CMD.INIT, data);
 
     public bool Init_Check(byte[] buf, out uint flashID)
     {
@@ -125,16 +119,16 @@ public class DUTChip
         return true;
     }
 
-    public byte[] EraseFlash(ERASE_TYPE type, uint addr, uint size) => Frame(FRAME_CMD.ERASE, 0, new byte[] { (byte)type }, U32(addr), U32(size));
+    public byte[] EraseFlash(ERASE_TYPE type, uint addr, uint size) => Frame(FRAME_CMD.ERASE, new byte[] { (byte)type }, U32(addr), U32(size));
     public bool EraseFlash_Check(byte[] buf) => Check(buf, FRAME_CMD.ERASE, 0, out _);
 
-    public byte[] Read(uint addr, int len) => Frame(FRAME_CMD.READ, 0, U32(addr), U32((uint)len));
+    public byte[] Read(uint addr, int len) => Frame(FRAME_CMD.READ, U32(addr), U32((uint)len));
     public bool Read_Check(byte[] buf, out byte[] data) => Check(buf, FRAME_CMD.READ, -1, out data);
 
     /// <summary>
     /// data may be null for the empty write that asks for the block status.
     /// </summary>
-    public byte[] Write(uint addr, int len, byte[] data) => Frame(FRAME_CMD.WRITE, 0, U32(addr), U32((uint)len), data ?? new byte[0]);
+    public byte[] Write(uint addr, int len, byte[] data) => Frame(FRAME_CMD.WRITE, U32(addr), U32((uint)len), data ?? new byte[0]);
 
     public bool Write_Check(byte[] buf, out int blockStatus)
     {
@@ -144,18 +138,18 @@ public class DUTChip
         return true;
     }
 
-    public byte[] Verify(VERIFY_TYPE type, uint addr, int len) => Frame(FRAME_CMD.VERIFY, 0, new byte[] { (byte)type }, U32(addr), U32((uint)len));
+    public byte[] Verify(VERIFY_TYPE type, uint addr, int len) => Frame(FRAME_CMD.VERIFY, new byte[] { (byte)type }, U32(addr), U32((uint)len));
     public bool Verify_Check(byte[] buf, out byte[] digest) => Check(buf, FRAME_CMD.VERIFY, -1, out digest);
 
-    public byte[] Reboot(uint addr) => Frame(FRAME_CMD.REBOOT, 0, U32(addr));
+    public byte[] Reboot(uint addr) => Frame(FRAME_CMD.REBOOT, U32(addr));
     public bool Reboot_Check(byte[] buf) => Check(buf, FRAME_CMD.REBOOT, 0, out _);
 
-    public byte[] AuthChallenge() => Frame(FRAME_CMD.AUTH_CHALLENGE, 0);
+    public byte[] AuthChallenge() => Frame(FRAME_CMD.AUTH_CHALLENGE);
     public bool AuthChallenge_Check(byte[] buf, out byte[] data) => Check(buf, FRAME_CMD.AUTH_CHALLENGE, 32, out data);
 
-    public byte[] AuthResponse(byte[] signature, byte[] publickey) => Frame(FRAME_CMD.AUTH_RESPONSE, 0, signature, publickey);
+    public byte[] AuthResponse(byte[] signature, byte[] publickey) => Frame(FRAME_CMD.AUTH_RESPONSE, signature, publickey);
     public bool AuthResponse_Check(byte[] buf) => Check(buf, FRAME_CMD.AUTH_RESPONSE, 0, out _);
 
-    public byte[] Lock(bool isLock) => Frame(FRAME_CMD.LOCK, 0, new byte[] { (byte)(isLock ? 1 : 0) });
+    public byte[] Lock(bool isLock) => Frame(FRAME_CMD.LOCK, new byte[] { (byte)(isLock ? 1 : 0) });
     public bool Lock_Check(byte[] buf) => Check(buf, FRAME_CMD.LOCK, 0, out _);
 }
