@@ -584,6 +584,7 @@ namespace Ava6627DFU.Models
                 if (SPort_TxRx(chip.Read(readaddr, rlen), out buf, 8 + rlen, 1000))
                 {
                     bool sta = chip.Read_Check(buf, out byte[] data);
+                    errCode = chip.errCode;
                     if (sta && data != null && data.Length == rlen)
                     {
                         Log($"{i} 读取成功! Addr:0x{readaddr:X8}, Size:0x{rlen:X8}");

@@ -104,7 +104,7 @@ public class ChipTests
             Assert.Equal(app, back);
 
             Assert.False(board.Read(0x00480000 - 16, 32, out _));
-            Assert.Equal((int)ERROR.OUT_OF_RANGE, board.chip.errCode);
+            Assert.Equal((int)ERROR.OUT_OF_RANGE, board.errCode);
 
             byte[] frame = board.chip.Write(0x00410000, 4, new byte[] { 1, 2, 3, 4 });
             frame[^1] ^= 0xFF;
