@@ -120,11 +120,13 @@ public partial class UcMultiDFU : UserControl
             message += $"{(UcDUT.isChinese ? "UserData无效！" : "Invalid UserData!")}";
         }
 
-        // The key is re-read on every check. A missing file, or contents that are not exactly 32
-        // bytes, leaves BPrivateKey null.
-        if (File.Exists(ViewModel.PrivateKeyPath))
+        // The key is re-read on every check, a relative path from the application folder. A
+        // missing file, or contents that are not exactly 32 bytes, leaves BPrivateKey null.
+        string keyPath = ViewModel.PrivateKeyPath;
+        if (!string.IsNullOrEmpty(keyPath) && string.IsNullOrEmpty(Path.GetPathRoot(keyPath))) keyPath = App.BaseDirectory + keyPath;
+        if (File.Exists(keyPath))
         {
-            byte[]? privateKey = AppSettings.Read<byte[]>(ViewModel.PrivateKeyPath, true);
+            byte[]? privateKey = AppSettings.Read<byte[]>(keyPath, true);
             if (privateKey != null && privateKey.Length == 32)
             {
                 ViewModel.BPrivateKey = privateKey;

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -58,6 +59,8 @@ public partial class UcMultiDFU : UserControl
     public UcMultiDFU()
     {
         InitializeComponent();
+        ((DataGridTemplateColumn)GridFiles.Columns[0]).CellTemplate = new FuncDataTemplate<ViewModels.DownloadFile>((_, _) => RowCellTemplates.BuildSelectCheckBox());
+        ((DataGridTemplateColumn)GridFiles.Columns[4]).CellTemplate = new FuncDataTemplate<ViewModels.DownloadFile>((_, _) => RowCellTemplates.BuildSelectButtonPanel(this));
 
         brushRed ??= Application.Current?.Resources["ProgBarRed"] as LinearGradientBrush;
         brushGreen ??= Application.Current?.Resources["ProgBarGreen"] as LinearGradientBrush;
@@ -219,6 +222,12 @@ public partial class UcMultiDFU : UserControl
         }
     }
 
+    private void CheckBox_IsCheckedChanged(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as CheckBox)?.IsChecked == true) CheckBox_Checked(sender, e);
+        else CheckBox_Unchecked(sender, e);
+    }
+
     private void CheckBox_Checked(object? sender, RoutedEventArgs e)
     {
         if (sender is not CheckBox checkBox) return;
@@ -362,8 +371,8 @@ public partial class UcMultiDFU : UserControl
             ulong start = HexConverter.ToValue(HexConverter.HexStrToBytes(ViewModel.BluetoothAddressStart));
             ulong end = HexConverter.ToValue(HexConverter.HexStrToBytes(ViewModel.BluetoothAddressEnd));
             ulong current = HexConverter.ToValue(HexConverter.HexStrToBytes(ViewModel.BluetoothAddressCurrent));
-            // The range must be non-empty, start must be non-zero and end must not be 0xFFFFFF.
-            if (start >= end || start == 0 || end == 0xFFFFFF) isValid = false;
+            // The range must be non-empty, start must be non-zero and end must not be FF:FF:FF:FF:FF:FF.
+            if (start >= end || start == 0 || end == 0xFFFFFFFFFFFF) isValid = false;
             bool isReset_0 = false;
             bool isReset_1 = false;
             
@@ -465,6 +474,7 @@ public partial class UcMultiDFU : UserControl
                     UcDUTs[Num - 1].Board_OnFlashProc(OPSTA.FAIL,
                         UcDUT.isChinese ? "保存maC地址失败!" : "Failed to save MAC address!");
                     info.Status = 3;
+                    info.PrgText = null;
                 }
             }
         }

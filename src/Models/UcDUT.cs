@@ -442,7 +442,7 @@ namespace Ava6627DFU.Models
                     // requested one.
                     if (efuse.IsEncryptFlash != UcMultiDFU.ViewModel.IsEncryptFlash)
                     {
-                        ret = Board.FlashEncrypt(UcMultiDFU.ViewModel.IsEncryptFlash);
+                        ret = Board.FlashEncrypt(UcMultiDFU.ViewModel.IsEncryptFlash, false);
                         if (!ret)
                         {
                             Msg = WorkOnBoards.isChinese ? (UcMultiDFU.ViewModel.IsEncryptFlash ? "加密" : "解密") + "Flash失败！" : (UcMultiDFU.ViewModel.IsEncryptFlash ? "Encryption" : "Decryption") + " of Flash failed!";
