@@ -1,0 +1,278 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Ava6627DFU.Models;
+using Ava6627DFU.ViewModels;
+using Ava6627DFU.Views;
+using HidSharp;
+using Xunit;
+
+namespace Ava6627DFU.Tests;
+
+public class MultiViewTests
+{
+    static UcMultiViewModel VM => UcMultiDFU.ViewModel;
+
+    /// <summary>The batch view in a window, joined as MainWindow joins it, from clean settings, in English.</summary>
+    internal static UcMultiDFU Open()
+    {
+        File.Delete(App.BaseDirectory + "SysParam.cfg");
+        // the program's message boxes need the desktop lifetime it runs in (the headless session has none);
+        // they open and are left unclicked
+        if (Application.Current!.ApplicationLifetime == null)
+            typeof(Application).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .First(f => f.FieldType == typeof(Avalonia.Controls.ApplicationLifetimes.IApplicationLifetime))
+                .SetValue(Application.Current, new Avalonia.Controls.ApplicationLifetimes.ClassicDesktopStyleApplicationLifetime());
+        MainWindow.ViewModel = new MainWindowViewModel();
+        var v = new UcMultiDFU { DataContext = MainWindow.ViewModel.MultiDFU };
+        new Window { Content = v, Width = 1400, Height = 900 }.Show();
+        UcMultiDFU.ViewModel = MainWindow.ViewModel.MultiDFU;
+        v.InitDUT();
+        Language("en-US");
+        Pump();
+        return v;
+    }
+
+    /// <summary>What MainWindow.SwitchLanguage does.</summary>
+    internal static void Language(string lang)
+    {
+        UcDUT.isChinese = WorkOnBoards.isChinese = lang == "zh-CN";
+        var uri = new Uri($"avares://Ava6627DFU/Assets/Languages/{lang}.axaml");
+        Application.Current!.Resources.MergedDictionaries[0] = new Avalonia.Markup.Xaml.Styling.ResourceInclude(uri) { Source = uri };
+        Pump();
+    }
+
+    internal static void Pump() { Dispatcher.UIThread.RunJobs(); }
+
+    internal static void Until(Func<bool> done, int ms = 60000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(sw.ElapsedMilliseconds < ms, "timed out");
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(5);
+        }
+    }
+
+    internal static void Click(Button b) { b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); Pump(); }
+
+    /// <summary>Channel count and ports as a user gives them: the count box, then Set.</summary>
+    internal static void Set(UcMultiDFU v, int n, params string[] ports)
+    {
+        v.GetVisualDescendants().OfType<NumericUpDown>().First().Value = n;
+        v.ports = ports;
+        Click(v.FindControl<Button>("BtnSet")!);
+    }
+
+    /// <summary>What ButtonSelect_Click does after its file picker; the file is ticked as in the grid.</summary>
+    internal static byte[] Pick(int row, int size, int seed)
+    {
+        var data = new byte[size];
+        new Random(seed).NextBytes(data);
+        var path = Path.Combine(Path.GetTempPath(), $"multi-{seed}.bin");
+        File.WriteAllBytes(path, data);
+        var f = VM.DownloadFiles[row];
+        (f.Path, f.Length, f.Size, f.IsSelected) = (path, size, CFunction.FormatFileSize(size), true);
+        return data;
+    }
+
+    internal static void Type(TextBox t, string text) { t.Text = text; Pump(); }
+
+    static bool IsRed(IBrush b) => b is SolidColorBrush s && s.Color == Colors.Red;
+
+    [AvaloniaFact]
+    public void Set_GivesOneRowPerChannel_PortPickedOnRow1_LeavesRow2List()
+    {
+        var v = Open();
+        Set(v, 2, "/dev/ttyUSB71", "/dev/ttyUSB72", "");
+        var grid = v.FindControl<DataGrid>("GridChannels")!;
+        Pump();
+        Assert.Equal(2, VM.DownLoadModels.Count);
+        Assert.All(VM.DownLoadModels, m => Assert.Contains("/dev/ttyUSB72", m.Ports));
+        Assert.All(VM.DownLoadModels, m => Assert.Contains("/dev/ttyUSB71", m.Ports));
+        // row 1's port list, opened from its button as a user does
+        var split = grid.GetVisualDescendants().OfType<SplitButton>().First(b => b.DataContext == VM.DownLoadModels[0]);
+        ((Flyout)split.Flyout!).ShowAt(split);
+        Pump();
+        var list = (ListBox)((Flyout)split.Flyout).Content!;
+        Assert.Equal(1, list.Tag);
+        list.SelectedItem = "/dev/ttyUSB71";
+        Pump();
+        Assert.Equal("/dev/ttyUSB71", VM.DownLoadModels[0].CurrPort);
+        Assert.Equal("/dev/ttyUSB71", split.Content);
+        Assert.DoesNotContain("/dev/ttyUSB71", VM.DownLoadModels[1].Ports);
+    }
+
+    static string LastLogs(int n = 8) => string.Join("\n", VM.Logs.TakeLast(n));
+
+    [AvaloniaFact]
+    public void MacRange_ColoursAndRefusals_EndChecksAll48Bits()
+    {
+        var v = Open();
+        Pick(0, 4096, 1);
+        v.FindControl<CheckBox>("CkMacAddr")!.IsChecked = true;
+        Pump();
+        Assert.True(VM.IsMacAddr);
+        Assert.Equal(0, v.FindControl<TabControl>("TabMACPrivateKey")!.SelectedIndex);
+        var start = v.FindControl<MaskedTextBox>("MtbMacStart")!;
+        var end = v.FindControl<MaskedTextBox>("MtbMacEnd")!;
+        Type(start, "11:22:33:44:55:00");
+        Type(end, "11:22:33:44:55:0F");
+        Pump();
+        Assert.False(IsRed(VM.BluetoothAddressStartColor) || IsRed(VM.BluetoothAddressEndColor));
+        Assert.Equal("11:22:33:44:55:00", VM.BluetoothAddressCurrent);
+        Assert.Equal(0x11223344550FUL, VM.UBluetoothAddressEnd);
+        // the end check covers all 48 bits
+        Type(end, "FF:FF:FF:FF:FF:FF");
+        Assert.True(IsRed(VM.BluetoothAddressEndColor));
+        // reversed, then malformed: red, and Download refuses with the code's message
+        Type(end, "11:22:33:44:54:00");
+        Assert.True(IsRed(VM.BluetoothAddressStartColor) && IsRed(VM.BluetoothAddressEndColor));
+        Click(v.FindControl<Button>("BtnDownloadAll")!);
+        Assert.Contains("Bluetooth address error!", LastLogs());
+        Type(end, "11:22:33:44:55:0F");
+        Assert.False(IsRed(VM.BluetoothAddressEndColor));
+        Type(start, "11:22:33:44:55:0G");
+        Assert.True(IsRed(VM.BluetoothAddressStartColor));
+        VM.Logs.Clear();
+        Click(v.FindControl<Button>("BtnDownloadAll")!);
+        Assert.Contains("Bluetooth address error!", LastLogs());
+    }
+
+    [AvaloniaFact]
+    public void UserDataAndSecurityOptions_RuleTheirFields_KeyInProgramFolderIsKept()
+    {
+        var v = Open();
+        Pick(0, 4096, 1);
+        var user = v.FindControl<TextBox>("TxbUserData")!;
+        Type(user, "00 11 22 33 44 55 66 77");
+        Assert.Equal(new byte[] { 0, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77 }, VM.BUserData);
+        Assert.Equal(Colors.Green, ((SolidColorBrush)VM.UserDataColor).Color);
+        Type(user, "0011");
+        Assert.Empty(VM.BUserData);
+        Assert.True(IsRed(VM.UserDataColor));
+        Click(v.FindControl<Button>("BtnDownloadAll")!);
+        Assert.Contains("Invalid UserData!", LastLogs());
+        Type(user, "");
+        Assert.Null(VM.BUserData);
+
+        // security on without a key: tab 1, chip lock cleared, Download refused
+        VM.IsChipLock = true;
+        v.FindControl<CheckBox>("CkEnableSafe")!.IsChecked = true;
+        Pump();
+        Assert.Equal(1, v.FindControl<TabControl>("TabMACPrivateKey")!.SelectedIndex);
+        Assert.False(VM.IsChipLock);
+        VM.Logs.Clear();
+        Click(v.FindControl<Button>("BtnDownloadAll")!);
+        Assert.Contains("encrypted files cannot be empty", LastLogs());
+
+        // a key picked in the program's folder is kept relative to it and still loads at Download
+        var key = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
+        AppSettings.Save(App.BaseDirectory + "multi-test.key", key, true);
+        VM.PrivateKeyPath = "multi-test.key";
+        VM.Logs.Clear();
+        var cwd = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(Path.GetTempPath()); // started from elsewhere, as `dotnet run` does
+        try { Click(v.FindControl<Button>("BtnDownloadAll")!); }
+        finally { Directory.SetCurrentDirectory(cwd); }
+        Assert.DoesNotContain("encrypted files cannot be empty", LastLogs());
+        Assert.Equal(key, VM.BPrivateKey);
+
+        // security off drops the key and the options that need it
+        VM.IsCloseSWD = VM.IsOpenSecureboot = true;
+        v.FindControl<CheckBox>("CkEnableSafe")!.IsChecked = false;
+        Pump();
+        Assert.Equal(0, v.FindControl<TabControl>("TabMACPrivateKey")!.SelectedIndex);
+        Assert.Null(VM.BPrivateKey);
+        Assert.False(VM.IsCloseSWD || VM.IsOpenSecureboot);
+    }
+
+    [AvaloniaFact]
+    public void FilesGrid_CheckCellToggles_SelectButtonNamesItsRow_MissingFileRefused()
+    {
+        var v = Open();
+        var grid = v.FindControl<DataGrid>("GridFiles")!;
+        var window = (Window)TopLevel.GetTopLevel(v)!;
+        Assert.Equal(7, grid.GetVisualDescendants().OfType<DataGridRow>().Count());
+        var cell = grid.GetVisualDescendants().OfType<DataGridCell>().First(c => c.Content is CheckBox && c.DataContext == VM.DownloadFiles[1]);
+        var at = cell.TranslatePoint(new Point(cell.Bounds.Width / 2, cell.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, Avalonia.Input.MouseButton.Left);
+        window.MouseUp(at, Avalonia.Input.MouseButton.Left);
+        Pump();
+        Assert.True(VM.DownloadFiles[1].IsSelected);
+        var select = grid.GetVisualDescendants().OfType<Button>().First(b => b is not CheckBox && b.DataContext == VM.DownloadFiles[1]);
+        Assert.Equal("APP", select.Tag);
+        Assert.Equal("Select", select.Content);
+        Language("zh-CN");
+        Assert.Equal("选择", select.Content);
+        Language("en-US");
+
+        // a selected file that is gone is dropped, leaving nothing to download
+        VM.DownloadFiles[1].Path = "/nonexistent/app.bin";
+        Click(v.FindControl<Button>("BtnDownloadAll")!);
+        Assert.Contains("Please select files to be downloaded!", LastLogs());
+        Assert.False(VM.DownloadFiles[1].IsSelected);
+    }
+
+    [AvaloniaFact]
+    public void Captions_FollowTheLanguage()
+    {
+        var v = Open();
+        var set = v.FindControl<Button>("BtnSet")!;
+        var header = v.FindControl<DataGrid>("GridChannels")!.Columns[1];
+        Assert.Equal("Set", set.Content);
+        Assert.Equal("Port", header.Header);
+        Language("zh-CN");
+        Assert.Equal("设置", set.Content);
+        Assert.Equal("串口", header.Header);
+        Language("en-US");
+    }
+
+    [AvaloniaFact]
+    public void LogList_AndDayFile_ShowRuns_ClearEmptiesList()
+    {
+        var v = Open();
+        var day = App.BaseDirectory + "/Log/NoMacAddr/" + DateTime.Now.ToString("yyyyMMdd") + ".txt";
+        if (File.Exists(day)) File.Delete(day);
+        Set(v, 1, "");
+        Click(v.FindControl<Button>("BtnDownloadAll")!);
+        Assert.Contains("Please select files to be downloaded!", LastLogs());
+        Assert.Contains("Please select files to be downloaded!", File.ReadAllText(day));
+        Assert.Equal(VM.Logs.Count - 1, VM.LogLast);
+        Click(v.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "Clear log")));
+        Assert.Empty(VM.Logs);
+    }
+}
+
+/// <summary>The control board's end of the HID link: 65-byte reports, what the program writes is kept.</summary>
+class BoardLink : HidDevice
+{
+    public readonly List<byte[]> Written = new();
+    public override string DevicePath => "board";
+    public override int ProductID => 0x5750;
+    public override int VendorID => 0x0483;
+    public override int ReleaseNumberBcd => 0;
+    public override int GetMaxInputReportLength() => 65;
+    public override int GetMaxOutputReportLength() => 65;
+    public override int GetMaxFeatureReportLength() => 0;
+    public override string GetFileSystemName() => "";
+    public override bool HasImplementationDetail(Guid detail) => false;
+    protected override DeviceStream OpenDeviceDirectly(OpenConfiguration c) => throw new NotSupportedException();
+}
+
+class BoardStream(BoardLink board) : HidStream(board)
+{
+    public override void Write(byte[] buffer, int offset, int count) { lock (board.Written) board.Written.Add(buffer[offset..(offset + count)]); }
+    public override int Read(byte[] buffer, int offset, int count) => 0;
+    public override void GetFeature(byte[] buffer, int offset, int count) { }
+    public override void SetFeature(byte[] buffer, int offset, int count) { }
+    public override int ReadTimeout { get; set; }
+    public override int WriteTimeout { get; set; }
+}
