@@ -249,6 +249,51 @@ public class MultiViewTests
         Click(v.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "Clear log")));
         Assert.Empty(VM.Logs);
     }
+
+    /// <summary>The board as MainWindow connects it; its reports go through USBHID's receive queue.</summary>
+    internal static BoardLink Attach(UcMultiDFU v)
+    {
+        var board = new BoardLink();
+        v.UsbHID.hidStream = new BoardStream(board);
+        v.UsbHID.hidDevice = board;
+        v.UsbHID.hidRecv = new HidSharp.Reports.Input.HidDeviceInputReceiver(new HidSharp.Reports.ReportDescriptor(
+            [0x06, 0x00, 0xFF, 0x09, 0x01, 0xA1, 0x01, 0x15, 0x00, 0x26, 0xFF, 0x00, 0x75, 0x08, 0x95, 0x40,
+             0x09, 0x01, 0x81, 0x02, 0x09, 0x01, 0x91, 0x02, 0xC0]));
+        v.Uc_OnConnectChanged(true);
+        return board;
+    }
+
+    /// <summary>A board command frame (0xFF, type, length 1, channel, sum) as a 65-byte report.</summary>
+    internal static void BoardSends(UcMultiDFU v, byte type, byte channel)
+    {
+        var report = new byte[65];
+        byte[] frame = [0xFF, type, 0x01, 0x00, channel];
+        frame.CopyTo(report, 1);
+        report[6] = (byte)frame.Sum(b => b);
+        lock (v.UsbHID.queueRecv) v.UsbHID.queueRecv.Enqueue(report);
+    }
+
+    /// <summary>Frames the program wrote to the board, without the report id and padding.</summary>
+    internal static List<string> Frames(BoardLink b)
+    {
+        lock (b.Written) return b.Written.Select(r => Convert.ToHexString(r, 1, 7)).ToList();
+    }
+
+    [AvaloniaFact]
+    public void ControlBoard_StartForAMissingOrEmptyChannel_IsAnsweredFail()
+    {
+        var v = Open();
+        Set(v, 2, "");
+        var board = Attach(v);
+        Assert.True(VM.IsConnectUSB);
+        BoardSends(v, 0x80, 5);
+        // START reply: 0xEE, START, FAIL, length 1, channel 5, sum
+        Until(() => Frames(board).Contains("EE800101000575"));
+        Assert.Contains("CtrlBoard Channel", LastLogs());
+        BoardSends(v, 0x80, 0);
+        Until(() => Frames(board).Contains("EE800101000070"));
+        Assert.Contains("Port is empty", VM.DownLoadModels[0].PrgShowText);
+    }
 }
 
 /// <summary>The control board's end of the HID link: 65-byte reports, what the program writes is kept.</summary>
