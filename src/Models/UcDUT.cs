@@ -70,9 +70,9 @@ namespace Ava6627DFU.Models
         }
 
         /// <summary>
-        /// Reports a result without moving the bar.
+        /// Reports a run's result on a full bar, as the other end-of-run reports do.
         /// </summary>
-        public void Board_OnFlashProc(OPSTA sta, string info) => Board_OnFlashProc(sta, info, ViewModel.PrgValue, ViewModel.PrgMaximum);
+        public void Board_OnFlashProc(OPSTA sta, string info) => Board_OnFlashProc(sta, info, 100, 100);
         private void Log(string info)
         {
             OnShowLog?.Invoke(info);
@@ -113,6 +113,8 @@ namespace Ava6627DFU.Models
                     Board_OnFlashProc(OPSTA.FAIL, Msg, 100, 100);
                     downLoadSta = OPSTA.FAIL;
                     ViewModel.LockUI = false;
+                    // Ended like a failed run, so it is counted and reported to the control board.
+                    OnDownLoadEnd?.Invoke(ViewModel.Id, new ViewModels.DownLoadViewModel { ArrBlueTooth = bluetoothAddress, Status = (int)downLoadSta, PrgText = Msg });
                     return;
                 }
             }

@@ -10,13 +10,19 @@ using Avalonia.VisualTree;
 using Ava6627DFU.Models;
 using Ava6627DFU.ViewModels;
 using Ava6627DFU.Views;
+using ChipStub;
 using HidSharp;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace Ava6627DFU.Tests;
 
 public class MultiViewTests
 {
+    // downloads block their threads while the ports' DataReceived runs on the pool
+    static MultiViewTests() => ThreadPool.SetMinThreads(16, 16);
+
+    static string Link(int n) => $"/tmp/ttyUSB-multi{n}-{Environment.ProcessId}";
     static UcMultiViewModel VM => UcMultiDFU.ViewModel;
 
     /// <summary>The batch view in a window, joined as MainWindow joins it, from clean settings, in English.</summary>
@@ -293,6 +299,136 @@ public class MultiViewTests
         BoardSends(v, 0x80, 0);
         Until(() => Frames(board).Contains("EE800101000070"));
         Assert.Contains("Port is empty", VM.DownLoadModels[0].PrgShowText);
+    }
+
+    /// <summary>A row's port picked from its port list, as a user does.</summary>
+    internal static void PickPort(UcMultiDFU v, int row, string port)
+    {
+        var split = v.FindControl<DataGrid>("GridChannels")!.GetVisualDescendants().OfType<SplitButton>().First(b => b.DataContext == VM.DownLoadModels[row]);
+        ((Flyout)split.Flyout!).ShowAt(split);
+        Pump();
+        ((ListBox)((Flyout)split.Flyout).Content!).SelectedItem = port;
+        split.Flyout.Hide();
+        Pump();
+    }
+
+    internal static Button RowButton(UcMultiDFU v, int row) =>
+        v.FindControl<DataGrid>("GridChannels")!.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Tag, row + 1));
+
+    static void AllDone() => Until(() => !VM.LockUI && VM.DownLoadModels.All(m => !m.LockUI));
+
+    static (long Succeed, long Failed) Qty(string name)
+    {
+        using var db = new SqliteConnection($"Data Source={App.BaseDirectory}Data/6627.db");
+        db.Open();
+        var cmd = db.CreateCommand();
+        cmd.CommandText = "select Succeed, Failed from StatisticQtyTable where Name = $n";
+        cmd.Parameters.AddWithValue("$n", name);
+        using var r = cmd.ExecuteReader();
+        return r.Read() ? (r.GetInt64(0), r.GetInt64(1)) : (0, 0);
+    }
+
+    [AvaloniaFact]
+    public void Download_Row1FlashesOnlyChip1_AllFlashesBoth_BarsEndGreen()
+    {
+        using var c1 = Chip.Start(Link(1));
+        using var c2 = Chip.Start(Link(2));
+        var v = Open();
+        Set(v, 2, c1.Link, c2.Link, "");
+        PickPort(v, 0, c1.Link);
+        PickPort(v, 1, c2.Link);
+        var mbr = Pick(0, 4096, 11);
+        var app = Pick(1, 10000, 12);
+        var steps = new List<int>();
+        VM.DownLoadModels[0].PropertyChanged += (_, e) => { if (e.PropertyName == "PrgValue") lock (steps) steps.Add(VM.DownLoadModels[0].PrgValue); };
+
+        Click(RowButton(v, 0));
+        Assert.True(VM.DownLoadModels[0].LockUI);
+        AllDone();
+        Assert.Equal(2, VM.DownLoadModels[0].Status);
+        Assert.Same(UcDUT.brushGreen, VM.DownLoadModels[0].PrgColor);
+        Assert.StartsWith("Download successfully!", VM.DownLoadModels[0].PrgShowText);
+        Assert.Equal(VM.DownLoadModels[0].PrgMaximum, VM.DownLoadModels[0].PrgValue);
+        lock (steps) Assert.True(steps.Distinct().Count() > 5, string.Join(",", steps));
+        Assert.Equal(mbr, c1.Peek(0x402000, mbr.Length));
+        Assert.Equal(app, c1.Peek(0x404000, app.Length));
+        Assert.All(c2.Peek(0x402000, 0x4000), b => Assert.Equal(0xFF, b));
+        Assert.NotEqual(2, VM.DownLoadModels[1].Status);
+
+        Click(v.FindControl<Button>("BtnDownloadAll")!);
+        Assert.True(VM.DownLoadModels.All(m => m.LockUI));
+        AllDone();
+        Assert.All(VM.DownLoadModels, m => Assert.Same(UcDUT.brushGreen, m.PrgColor));
+        Assert.Equal(mbr, c2.Peek(0x402000, mbr.Length));
+        Assert.Equal(app, c2.Peek(0x404000, app.Length));
+    }
+
+    [AvaloniaFact]
+    public void ContinuousDownload_RunsASecondRound_StatisticsCountSuccessesAndAGonePort()
+    {
+        using var c1 = Chip.Start(Link(3));
+        using var c2 = Chip.Start(Link(4));
+        var c3 = Chip.Start(Link(5));
+        var v = Open();
+        Set(v, 3, c1.Link, c2.Link, c3.Link, "");
+        PickPort(v, 0, c1.Link);
+        PickPort(v, 1, c2.Link);
+        PickPort(v, 2, c3.Link);
+        Pick(0, 4096, 21);
+        c3.Dispose(); // the third channel's chip is unplugged
+        var before = Qty("NoMac");
+
+        v.FindControl<CheckBox>("CkContinueDownload")!.IsChecked = true;
+        Click(v.FindControl<Button>("BtnDownloadAll")!);
+        Until(() => VM.DownloadCount == 1);
+        v.FindControl<CheckBox>("CkContinueDownload")!.IsChecked = false;
+        AllDone();
+        Assert.Equal(1, VM.DownloadCount);
+        var after = Qty("NoMac");
+        Assert.Equal((before.Succeed + 4, before.Failed + 2), after);
+        Assert.Equal(3, VM.DownLoadModels[2].Status);
+        Assert.Contains("Serial port opening failed!", VM.DownLoadModels[2].PrgShowText);
+    }
+
+    [AvaloniaFact]
+    public void MacRange_GivesEachChipItsOwnAddress_InTableAndConfig_NextRunTakesTheNext()
+    {
+        using var c1 = Chip.Start(Link(6));
+        using var c2 = Chip.Start(Link(7));
+        var v = Open();
+        Set(v, 2, c1.Link, c2.Link, "");
+        PickPort(v, 0, c1.Link);
+        PickPort(v, 1, c2.Link);
+        Pick(0, 4096, 31);
+        using (var db = new SqliteConnection($"Data Source={App.BaseDirectory}Data/6627.db"))
+        {
+            db.Open();
+            var cmd = db.CreateCommand();
+            cmd.CommandText = "CREATE TABLE IF NOT EXISTS MacAddrTable (Addr INTEGER PRIMARY KEY NOT NULL, Time String); delete from MacAddrTable where Addr between $a and $b;";
+            cmd.Parameters.AddWithValue("$a", 0x112233445500L);
+            cmd.Parameters.AddWithValue("$b", 0x11223344550FL);
+            cmd.ExecuteNonQuery();
+        }
+        v.FindControl<CheckBox>("CkMacAddr")!.IsChecked = true;
+        Type(v.FindControl<MaskedTextBox>("MtbMacStart")!, "11:22:33:44:55:00");
+        Type(v.FindControl<MaskedTextBox>("MtbMacEnd")!, "11:22:33:44:55:0F");
+
+        foreach (var round in new[] { 0, 2 })
+        {
+            Click(v.FindControl<Button>("BtnDownloadAll")!);
+            AllDone();
+            var chips = new[] { c1, c2 };
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal(2, VM.DownLoadModels[i].Status);
+                byte[] mac = [0x11, 0x22, 0x33, 0x44, 0x55, (byte)(round + i)];
+                Assert.Equal(mac, VM.DownLoadModels[i].ArrBlueTooth);
+                uint cfg = (uint)(0x400000 + v.UcDUTs[i].Board.FlashSize - 0x4000) + 8451;
+                Assert.Equal(mac.Reverse(), chips[i].Peek(cfg, 6));
+                var error = "";
+                Assert.True(v.IsMacInDB(HexConverter.ToValue(mac), out error));
+            }
+        }
     }
 }
 
