@@ -286,19 +286,41 @@ public class MultiViewTests
     }
 
     [AvaloniaFact]
-    public void ControlBoard_StartForAMissingOrEmptyChannel_IsAnsweredFail()
+    public void ControlBoard_StartFrames_StartDownloads_AndAreAnswered()
     {
+        using var c1 = Chip.Start(Link(8));
         var v = Open();
-        Set(v, 2, "");
+        Set(v, 2, c1.Link, "");
+        PickPort(v, 0, c1.Link);
+        var mbr = Pick(0, 4096, 41);
         var board = Attach(v);
         Assert.True(VM.IsConnectUSB);
+        // START replies are 0xEE, START, status (0 success, 1 fail), length 1, channel, sum
         BoardSends(v, 0x80, 5);
-        // START reply: 0xEE, START, FAIL, length 1, channel 5, sum
         Until(() => Frames(board).Contains("EE800101000575"));
         Assert.Contains("CtrlBoard Channel", LastLogs());
+        BoardSends(v, 0x80, 1);
+        Until(() => Frames(board).Contains("EE800101000171"));
+        Assert.Contains("Port is empty", VM.DownLoadModels[1].PrgShowText);
         BoardSends(v, 0x80, 0);
-        Until(() => Frames(board).Contains("EE800101000070"));
-        Assert.Contains("Port is empty", VM.DownLoadModels[0].PrgShowText);
+        Until(() => Frames(board).Contains("EE80000100006F"));
+        // then the result: 0xFF, DOWNLOADINFO, length 2, channel 0, SUCCESS, sum
+        Until(() => Frames(board).Contains("FF820200000184"));
+        Assert.Equal(mbr, c1.Peek(0x402000, mbr.Length));
+        Assert.Contains("[CtrlBoard]", LastLogs());
+        // a manual Download all reports BUSY per channel with a port
+        Click(v.FindControl<Button>("BtnDownloadAll")!);
+        AllDone();
+        Assert.Contains("FF820200000386", Frames(board));
+        // the board's answer to a status report sets its status and starts nothing
+        var report = new byte[65];
+        byte[] answer = [0xEE, 0x82, 0x01, 0x01, 0x00, 0x00];
+        answer.CopyTo(report, 1);
+        report[7] = (byte)answer.Sum(x => x);
+        lock (v.UsbHID.queueRecv) v.UsbHID.queueRecv.Enqueue(report);
+        Until(() => v.UsbHID.currStatus == CtrlBoard.FRAME_STATUS.FAIL);
+        Pump();
+        Assert.False(VM.DownLoadModels[0].LockUI);
     }
 
     /// <summary>A row's port picked from its port list, as a user does.</summary>
@@ -429,6 +451,42 @@ public class MultiViewTests
                 Assert.True(v.IsMacInDB(HexConverter.ToValue(mac), out error));
             }
         }
+    }
+
+    [AvaloniaFact]
+    public void Download_EncryptionReachesTheOptionBytes_AFailedMacSaveShowsAsFailure()
+    {
+        using var c1 = Chip.Start(Link(9));
+        var v = Open();
+        Set(v, 1, c1.Link, "");
+        PickPort(v, 0, c1.Link);
+        Pick(0, 4096, 51);
+        c1.Poke(0x40002008, [1, 2, 3, 4, 5, 6]); // the chip's UID, which encryption needs
+        v.FindControl<CheckBox>("CkEncryptFlash")!.IsChecked = true;
+        Click(RowButton(v, 0));
+        AllDone();
+        Assert.Equal(2, VM.DownLoadModels[0].Status);
+        Assert.Equal(0x00, c1.Peek(0x401001, 1)[0]);
+
+        v.FindControl<CheckBox>("CkEncryptFlash")!.IsChecked = false;
+        v.FindControl<CheckBox>("CkMacAddr")!.IsChecked = true;
+        Type(v.FindControl<MaskedTextBox>("MtbMacStart")!, "11:22:33:44:56:00");
+        Type(v.FindControl<MaskedTextBox>("MtbMacEnd")!, "11:22:33:44:56:0F");
+        using var db = new SqliteConnection($"Data Source={App.BaseDirectory}Data/6627.db");
+        db.Open();
+        var cmd = db.CreateCommand();
+        cmd.CommandText = "CREATE TABLE IF NOT EXISTS MacAddrTable (Addr INTEGER PRIMARY KEY NOT NULL, Time String); delete from MacAddrTable where Addr between $a and $b;";
+        cmd.Parameters.AddWithValue("$a", 0x112233445600L);
+        cmd.Parameters.AddWithValue("$b", 0x11223344560FL);
+        cmd.ExecuteNonQuery();
+        Click(RowButton(v, 0));
+        // another station stores the same address while this one downloads
+        cmd.CommandText = "insert into MacAddrTable(Addr, Time) values($a, '')";
+        cmd.ExecuteNonQuery();
+        AllDone();
+        Assert.Equal(3, VM.DownLoadModels[0].Status);
+        Assert.Same(UcDUT.brushRed, VM.DownLoadModels[0].PrgColor);
+        Assert.Equal("Failed to save MAC address!", VM.DownLoadModels[0].PrgShowText);
     }
 }
 
