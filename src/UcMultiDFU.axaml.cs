@@ -458,6 +458,9 @@ public partial class UcMultiDFU : UserControl
     /// </summary>
     private void Uc_OnDownLoadEnd(int Num, DownLoadViewModel info)
     {
+        // Download threads hand their results to the UI thread, so channels that end together
+        // do not use the database at once.
+        if (!Dispatcher.UIThread.CheckAccess()) { Dispatcher.UIThread.Invoke(() => Uc_OnDownLoadEnd(Num, info)); return; }
         bool isSuc = false;
 
         if (Num > UcDUTs.Count) return;

@@ -380,7 +380,7 @@ public class MultiViewTests
         Click(v.FindControl<Button>("BtnDownloadAll")!);
         Assert.True(VM.DownLoadModels.All(m => m.LockUI));
         AllDone();
-        Assert.All(VM.DownLoadModels, m => Assert.Same(UcDUT.brushGreen, m.PrgColor));
+        Assert.All(VM.DownLoadModels, m => Assert.True(m.PrgColor == UcDUT.brushGreen, m.PrgShowText));
         Assert.Equal(mbr, c2.Peek(0x402000, mbr.Length));
         Assert.Equal(app, c2.Peek(0x404000, app.Length));
     }
