@@ -94,26 +94,18 @@ public class MultiViewTests
     static bool IsRed(IBrush b) => b is SolidColorBrush s && s.Color == Colors.Red;
 
     [AvaloniaFact]
-    public void Set_GivesOneRowPerChannel_PortPickedOnRow1_LeavesRow2List()
+    public void Set_GivesOneRowPerChannelWithBothPorts_APortPickedOnRow1LeavesRow2List()
     {
+        using var c1 = Chip.Start(Link(10));
+        using var c2 = Chip.Start(Link(11));
         var v = Open();
-        Set(v, 2, "/dev/ttyUSB71", "/dev/ttyUSB72", "");
-        var grid = v.FindControl<DataGrid>("GridChannels")!;
-        Pump();
+        Set(v, 2, c1.Link, c2.Link, "");
         Assert.Equal(2, VM.DownLoadModels.Count);
-        Assert.All(VM.DownLoadModels, m => Assert.Contains("/dev/ttyUSB72", m.Ports));
-        Assert.All(VM.DownLoadModels, m => Assert.Contains("/dev/ttyUSB71", m.Ports));
-        // row 1's port list, opened from its button as a user does
-        var split = grid.GetVisualDescendants().OfType<SplitButton>().First(b => b.DataContext == VM.DownLoadModels[0]);
-        ((Flyout)split.Flyout!).ShowAt(split);
-        Pump();
-        var list = (ListBox)((Flyout)split.Flyout).Content!;
-        Assert.Equal(1, list.Tag);
-        list.SelectedItem = "/dev/ttyUSB71";
-        Pump();
-        Assert.Equal("/dev/ttyUSB71", VM.DownLoadModels[0].CurrPort);
-        Assert.Equal("/dev/ttyUSB71", split.Content);
-        Assert.DoesNotContain("/dev/ttyUSB71", VM.DownLoadModels[1].Ports);
+        Assert.All(VM.DownLoadModels, m => Assert.Equal([c1.Link, c2.Link, ""], m.Ports));
+        PickPort(v, 0, c1.Link);
+        Assert.Equal(c1.Link, VM.DownLoadModels[0].CurrPort);
+        Assert.Equal(c1.Link, v.GetVisualDescendants().OfType<SplitButton>().First(b => b.DataContext == VM.DownLoadModels[0]).Content);
+        Assert.Equal([c2.Link, ""], VM.DownLoadModels[1].Ports);
     }
 
     static string LastLogs(int n = 8) => string.Join("\n", VM.Logs.TakeLast(n));
@@ -377,10 +369,13 @@ public class MultiViewTests
         Assert.All(c2.Peek(0x402000, 0x4000), b => Assert.Equal(0xFF, b));
         Assert.NotEqual(2, VM.DownLoadModels[1].Status);
 
+        v.GetVisualDescendants().OfType<ComboBox>().First(c => c.ItemsSource == VM.Baudrates).SelectedItem = 921600;
         Click(v.FindControl<Button>("BtnDownloadAll")!);
+        Assert.Equal(921600, VM.Baudrate);
         Assert.True(VM.DownLoadModels.All(m => m.LockUI));
         AllDone();
         Assert.All(VM.DownLoadModels, m => Assert.True(m.PrgColor == UcDUT.brushGreen, m.PrgShowText));
+        Assert.Contains(VM.Logs, l => l.Contains("2#: Successfully set baud rate!"));
         Assert.Equal(mbr, c2.Peek(0x402000, mbr.Length));
         Assert.Equal(app, c2.Peek(0x404000, app.Length));
     }
