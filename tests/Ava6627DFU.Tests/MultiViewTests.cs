@@ -234,16 +234,20 @@ public class MultiViewTests
     }
 
     [AvaloniaFact]
-    public void LogList_AndDayFile_ShowRuns_ClearEmptiesList()
+    public void LogList_AndDayFile_ShowARun_ClearEmptiesTheList()
     {
+        using var c1 = Chip.Start(Link(12));
         var v = Open();
-        var day = App.BaseDirectory + "/Log/NoMacAddr/" + DateTime.Now.ToString("yyyyMMdd") + ".txt";
-        if (File.Exists(day)) File.Delete(day);
-        Set(v, 1, "");
-        Click(v.FindControl<Button>("BtnDownloadAll")!);
-        Assert.Contains("Please select files to be downloaded!", LastLogs());
-        Assert.Contains("Please select files to be downloaded!", File.ReadAllText(day));
-        Assert.Equal(VM.Logs.Count - 1, VM.LogLast);
+        Set(v, 1, c1.Link, "");
+        PickPort(v, 0, c1.Link);
+        Pick(0, 4096, 61);
+        Click(RowButton(v, 0));
+        AllDone();
+        var line = $"1#:{c1.Link} Download successfully!";
+        Assert.Contains(VM.Logs, l => l.Contains(line));
+        Assert.Contains(line, File.ReadAllText(App.BaseDirectory + "/Log/NoMacAddr/" + DateTime.Now.ToString("yyyyMMdd") + ".txt"));
+        var list = v.GetVisualDescendants().OfType<ListBox>().First(l => l.ItemsSource == VM.Logs);
+        Assert.Equal(VM.Logs.Count - 1, list.SelectedIndex);
         Click(v.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "Clear log")));
         Assert.Empty(VM.Logs);
     }
