@@ -88,7 +88,7 @@ public class MainWindowTests
         File.Delete(file);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void SettingsComeBackFromTheSettingsFile()
     {
         var vm = new MainWindowViewModel { IsChinese = false, TabIndex = 1 };

@@ -2,6 +2,9 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(Ava6627DFU.Tests.TestApp))]
+// The program keeps its view models and views in static members (MainWindow.ViewModel, UcMultiDFU.ViewModel),
+// so test classes that open views take turns.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Ava6627DFU.Tests;
 
