@@ -116,6 +116,15 @@ public partial class UcDebug : UserControl
 		}
 	}
 
+	/// <summary>
+	/// Avalonia 12's CheckBox raises only IsCheckedChanged; it is passed on to the two handlers.
+	/// </summary>
+	private void CheckBox_IsCheckedChanged(object? sender, RoutedEventArgs e)
+	{
+		if (sender is CheckBox { IsChecked: true }) CheckBox_Checked(sender, e);
+		else CheckBox_Unchecked(sender, e);
+	}
+
 	private async void CheckBox_Unchecked(object? sender, RoutedEventArgs e)
 	{
 		if (sender is not CheckBox checkBox)
@@ -387,9 +396,7 @@ public partial class UcDebug : UserControl
 				}
 				break;
 			case "MenuExportLog":
-				await Task.Run(() =>
-				{
-				});
+				await ExportLog();
 				break;
 			case "MenuLockChip":
 				ok = Board.Lock(true);
@@ -464,7 +471,7 @@ public partial class UcDebug : UserControl
 	/// An empty or null log produces a failure message and no file. A cancelled save dialog
 	/// produces neither.
 	/// </summary>
-	private async void ExportLog()
+	private async Task ExportLog()
 	{
 		if(ViewModel.Logs != null && ViewModel.Logs.Count > 0)
 		{

@@ -13,12 +13,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 
 namespace Ava6627DFU
 {
     public partial class UcDebug : UserControl
     {
-        private async void ReadFilesEx(FileDetailType type, uint address, int length)
+        private async Task ReadFilesEx(FileDetailType type, uint address, int length)
         {
             Board.ResetSetp(0);
             string msg = string.Empty;
@@ -33,7 +34,7 @@ namespace Ava6627DFU
             // is touched. readType stays empty when the type is out of range.
             if ((int)type < minValue || (int)type > maxValue)
             {
-                msg += WorkOnBoards.isChinese ? $"读取类型不在枚举范围之内：[minValue, maxValue], type:{type}\r\n" : $"The read type is not within the enumeration range: [minValue, maxValue], type:{type}\r\n";
+                msg += WorkOnBoards.isChinese ? $"读取类型不在枚举范围之内：[{minValue}, {maxValue}], type:{type}\r\n" : $"The read type is not within the enumeration range: [{minValue}, {maxValue}], type:{type}\r\n";
             }
             else
             {
@@ -75,6 +76,9 @@ namespace Ava6627DFU
             this.Board_OnFlashProc(OPSTA.OK, msg, 1, 1);
             Log(msg);
 
+            // The save picker and the write run on the UI thread; the caller runs this on a worker.
+            await Dispatcher.UIThread.InvokeAsync(async () =>
+            {
             var topLevel = TopLevel.GetTopLevel(this);
             if (topLevel == null)
                 return;
@@ -107,9 +111,10 @@ namespace Ava6627DFU
                         await stream.DisposeAsync();
                 }
             }
+            });
         }
 
-        private async void ReadFiles(bool isInFlash = true)
+        private async Task ReadFiles(bool isInFlash = true)
         {
             Board.ResetSetp(0);
             string msg = string.Empty;
@@ -174,6 +179,9 @@ namespace Ava6627DFU
             msg = WorkOnBoards.isChinese ? $"读取{(isInFlash ? "内部" : "外部")}Flash成功！Address：0x{address:X8}，Length：{length}" : "Read " + (isInFlash ? "internal" : "external") + " Flash successfully!";
             this.Board_OnFlashProc(OPSTA.OK, msg, 1, 1);
             Log(msg);
+            // The save picker and the write run on the UI thread; the caller runs this on a worker.
+            await Dispatcher.UIThread.InvokeAsync(async () =>
+            {
             try
             {
                 var topLevel = TopLevel.GetTopLevel(this);
@@ -205,6 +213,7 @@ namespace Ava6627DFU
             {
                 Log(WorkOnBoards.isChinese ? "文件保存失败！err: " + ex.Message : "File save failed! err: " + ex.Message);
             }
+            });
         }
 
         private bool CheckDownloadFiles(out string msg)
@@ -241,9 +250,9 @@ namespace Ava6627DFU
                     // part. Otherwise its entry is unselected and its size and length are cleared.
                     if (bytes != null && bytes.Length > 1 && !string.IsNullOrEmpty(ViewModel.DownloadFiles[i].Name) && ViewModel.DownloadFiles[i].Address != 0)
                     {
-                        // Each image occupies the range from its set address up to the address
-                        // plus its file length.
-                        intervals.Add(new Interval(ViewModel.DownloadFiles[i].Address, (uint)(ViewModel.DownloadFiles[i].Address + bytes.Length), ViewModel.DownloadFiles[i].Name));
+                        // Each image occupies the range from its set address up to its last byte,
+                        // both ends inclusive as OverlapsWith takes them.
+                        intervals.Add(new Interval(ViewModel.DownloadFiles[i].Address, (uint)(ViewModel.DownloadFiles[i].Address + bytes.Length - 1), ViewModel.DownloadFiles[i].Name));
 
                         // When several files share a type, Count keeps the index of the last one.
                         switch (ViewModel.DownloadFiles[i].Type)

@@ -60,7 +60,7 @@ public partial class UcDebug : UserControl
             ViewModel.LockUI = true;
             // The board calls run on a worker thread. LockUI and the button are restored only
             // after the whole loop ends.
-            await Task.Run(() =>
+            await Task.Run(async () =>
             {
                 for (int n = 0; n < this.ViewModel.DownloadFiles.Count; n++)
                 {
@@ -119,7 +119,7 @@ public partial class UcDebug : UserControl
                                 }
                             }
                             // Other row types reach this read without a prior init.
-                            ReadFilesEx(this.ViewModel.DownloadFiles[n].Type, this.ViewModel.DownloadFiles[n].Address,
+                            await ReadFilesEx(this.ViewModel.DownloadFiles[n].Type, this.ViewModel.DownloadFiles[n].Address,
                             (int)this.ViewModel.DownloadFiles[n].Length);
                             break;
                         case "CFG":
@@ -129,7 +129,7 @@ public partial class UcDebug : UserControl
                             // RAM rows get no such default.
                             len = this.ViewModel.DownloadFiles[n].Length == 0 ? 12 * 1024
                                 : (int)this.ViewModel.DownloadFiles[n].Length;
-                            ReadFilesEx(this.ViewModel.DownloadFiles[n].Type, this.ViewModel.DownloadFiles[n].Address, len);
+                            await ReadFilesEx(this.ViewModel.DownloadFiles[n].Type, this.ViewModel.DownloadFiles[n].Address, len);
                             break;
                         case "EFUSE":
                             if (this.ViewModel.DownloadFiles[n].Address == 0)
@@ -137,7 +137,7 @@ public partial class UcDebug : UserControl
                             // EFUSE reads 64 bytes when no length is given.
                             len = this.ViewModel.DownloadFiles[n].Length == 0 ? 64
                                 : (int)this.ViewModel.DownloadFiles[n].Length;
-                            ReadFilesEx(this.ViewModel.DownloadFiles[n].Type, this.ViewModel.DownloadFiles[n].Address, len);
+                            await ReadFilesEx(this.ViewModel.DownloadFiles[n].Type, this.ViewModel.DownloadFiles[n].Address, len);
                             break;
                         default: break;
                     }

@@ -7,6 +7,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -26,6 +27,8 @@ namespace Ava6627DFU
         public UcDebug()
         {
             InitializeComponent(true); 
+            // Each region row gets its own Select and Read buttons, in the grid's last column.
+            ((DataGridTemplateColumn)DgFiles.Columns.Last()).CellTemplate = new FuncDataTemplate<object>((_, _) => CreateActionCell());
             Board.OnLog += Log;
             Board.OnFlashProc += Board_OnFlashProc;
             
@@ -80,6 +83,9 @@ namespace Ava6627DFU
 
         private bool ReadKeyFile(string path)
         {
+            // A stored path without a root is relative to the application folder, as it was saved.
+            if (!string.IsNullOrEmpty(path) && string.IsNullOrEmpty(Path.GetPathRoot(path)))
+                path = App.BaseDirectory + path;
             if (!string.IsNullOrEmpty(path))
             {
                 var fileInfo = new FileInfo(path);
@@ -264,7 +270,7 @@ namespace Ava6627DFU
             // LockUI stays set for the whole background read and is cleared only after it ends.
             ViewModel.LockUI = true;
             
-            await Task.Run(() => { ReadFiles(true); });
+            await Task.Run(() => ReadFiles(true));
 
             ViewModel.LockUI = false;
             btn.IsEnabled = true;
@@ -275,7 +281,7 @@ namespace Ava6627DFU
             btn.IsEnabled = false;
             ViewModel.LockUI = true;
 
-            await Task.Run(() => { ReadFiles(false); });
+            await Task.Run(() => ReadFiles(false));
 
             ViewModel.LockUI = false;
             btn.IsEnabled = true;
@@ -361,10 +367,8 @@ namespace Ava6627DFU
         {
             if (sender is not Button btn) return;
             btn.IsEnabled = false;
-            await Task.Run(() =>
-            {
-                ExportLog();
-            });
+            // Runs on the UI thread, where its save picker must run.
+            await ExportLog();
             btn.IsEnabled = true;
         }
         private void ButtonClear_Click(object? sender, RoutedEventArgs e)

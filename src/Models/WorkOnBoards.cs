@@ -1081,6 +1081,7 @@ namespace Ava6627DFU.Models
 
             if (isEnable) data[3] = BinaryInfo.SetBit(data[3], 5, 1);
             else data[3] = BinaryInfo.SetBit(data[3], 5, 0);
+            if (!Write(0x400E0024, 4, data)) return false;
 
             // A permanent disable also sets bit 1 of the byte at 0x4000203E.
             if(!isEnable && !isTemp)

@@ -116,4 +116,25 @@ namespace Ava6627DFU.ViewModels
             return tmp.Take(6).ToArray();
         }
     }
+
+    /// <summary>
+    /// Shows a number in the format given as the parameter, e.g. '0x{0:X8}', and reads a hex text
+    /// ("0x402000" or "402000") back into a uint, as the address column is edited.
+    /// </summary>
+    public class NumToHexConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return value == null ? string.Empty : string.Format(parameter?.ToString() ?? "{0}", value);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            var hex = (value as string)?.Trim();
+            if (hex != null && hex.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) hex = hex.Substring(2);
+            if (uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var num))
+                return num;
+            return Avalonia.Data.BindingOperations.DoNothing;
+        }
+    }
 }
