@@ -103,6 +103,7 @@ public class DebugViewTests
         public void Dispose()
         {
             View.Board.Close();
+            Win.Close();
             Chip?.Dispose();
         }
     }
@@ -374,7 +375,7 @@ public class DebugViewTests
         await h.ReadConfig();
         h.Get<TextBox>("TxbUserData").Text = "12zz";
         h.Click("BtnWriteConfig");
-        await Until(() => h.Logged("Failed to write configuration!"));
+        await Until(() => h.Logged("Failed to write configuration!") && h.Get<Button>("BtnWriteConfig").IsEnabled);
         Assert.True(h.Logged("Invalid UserData!"));
         h.Get<TextBox>("TxbUserData").Text = " ";
         h.Click("BtnWriteConfig");
