@@ -176,7 +176,8 @@ namespace Ava6627DFU.Views
         /// <param name="sports">串口列表</param>
         private void UsbMon_OnSPortChanged(object sender, List<string> sports)
         {
-            RefreshPorts();
+            // Raised on the detector's thread; the port lists are shown by the views.
+            Dispatcher.UIThread.Post(RefreshPorts);
         }
 
         /// <summary>

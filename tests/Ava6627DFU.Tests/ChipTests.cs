@@ -10,10 +10,6 @@ namespace Ava6627DFU.Tests;
 /// </summary>
 public class ChipTests
 {
-    // WorkOnBoards blocks its thread while the port's DataReceived runs on the thread pool; with
-    // the tests running side by side on few cores the pool would otherwise grow too slowly.
-    static ChipTests() => ThreadPool.SetMinThreads(16, 16);
-
     // A reply as the chip sends it: 0x10 0x02 cmd status len(2) crc(2) payload, 0x10 doubled.
     static byte[] Reply(FRAME_CMD cmd, ERROR status, byte[] payload, bool badCrc = false)
     {

@@ -32,9 +32,6 @@ public class DebugViewTests
 {
     static int next = 60;
 
-    // As in ChipTests: the board blocks a pool thread while the port's DataReceived needs another.
-    static DebugViewTests() => ThreadPool.SetMinThreads(16, 16);
-
     /// <summary>A window holding the view, joined to its view model as MainWindow joins them.</summary>
     sealed class Host : IDisposable
     {

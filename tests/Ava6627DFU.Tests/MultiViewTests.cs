@@ -19,9 +19,6 @@ namespace Ava6627DFU.Tests;
 
 public class MultiViewTests
 {
-    // downloads block their threads while the ports' DataReceived runs on the pool
-    static MultiViewTests() => ThreadPool.SetMinThreads(16, 16);
-
     static string Link(int n) => $"/tmp/ttyUSB-multi{n}-{Environment.ProcessId}";
     static UcMultiViewModel VM => UcMultiDFU.ViewModel;
 

@@ -13,5 +13,10 @@ namespace Ava6627DFU.Tests;
 /// </summary>
 public static class TestApp
 {
+    // WorkOnBoards blocks its thread while the port's DataReceived runs on the thread pool; with the
+    // tests on few cores the pool would otherwise grow too slowly.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void GrowThreadPool() => ThreadPool.SetMinThreads(16, 16);
+
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
