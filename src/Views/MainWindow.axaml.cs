@@ -137,15 +137,15 @@ namespace Ava6627DFU.Views
             //启动设备变化监测
             UsbMon.Start();
 
+            // 根据设置的语言初始化界面
+            SwitchLanguage(ViewModel.IsChinese);
+
             // Each view gets its view model before its init call runs.
             UiDebug.ViewModel = ViewModel.DebugConfig;
             UiDebug.Init();
 
             UcMultiDFU.ViewModel = ViewModel.MultiDFU;
             UiMultiDFU.InitDUT();
-
-            // 根据设置的语言初始化界面
-            SwitchLanguage(ViewModel.IsChinese);
         }
 
         /// <summary>
