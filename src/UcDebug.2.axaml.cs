@@ -525,7 +525,7 @@ public partial class UcDebug : UserControl
 										WorkOnBoards.isChinese ? "文件保存失败！读取数据为空。" : "File save failed! The read data is empty.",
 										ButtonEnum.Ok,
 										MsBox.Avalonia.Enums.Icon.None,
-										WindowStartupLocation.CenterScreen);
+										windowStartupLocation: WindowStartupLocation.CenterScreen);
 
 			var result = await box.ShowWindowDialogAsync(MainWindow.window);
 		}

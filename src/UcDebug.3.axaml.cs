@@ -352,7 +352,7 @@ public partial class UcDebug : UserControl
                             var confirmationBox = MessageBoxManager.GetMessageBoxStandard(
                                 WorkOnBoards.isChinese ? "确认操作" : "Confirm operation ",
                                 WorkOnBoards.isChinese ? "执行解锁操作，将会擦除Flash，是否继续?" : "Executing the unlock operation will erase Flash. Do you want to continue?",
-                                ButtonEnum.YesNo, Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen
+                                ButtonEnum.YesNo, Icon.None, windowStartupLocation: Avalonia.Controls.WindowStartupLocation.CenterScreen
                                 );
                             
                             ButtonResult res = await confirmationBox.ShowWindowDialogAsync(Views.MainWindow.window);
@@ -469,7 +469,7 @@ public partial class UcDebug : UserControl
                             var confirmationBox = MessageBoxManager.GetMessageBoxStandard(
                                 WorkOnBoards.isChinese ? "确认操作" : "Confirm operation ",
                                 WorkOnBoards.isChinese ? "执行解锁操作，将会擦除Flash，是否继续?" : "Executing the unlock operation will erase Flash. Do you want to continue?",
-                                ButtonEnum.YesNo, Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen
+                                ButtonEnum.YesNo, Icon.None, windowStartupLocation: Avalonia.Controls.WindowStartupLocation.CenterScreen
                                 );
 
                             ButtonResult res = await confirmationBox.ShowWindowDialogAsync(Views.MainWindow.window);

@@ -894,7 +894,7 @@ public partial class UcMultiDFU : UserControl
         if (result != string.Empty & isShowMsg)
             MessageBoxManager.GetMessageBoxStandard(
                 UcDUT.isChinese ? "操作提示" : "Operation prompt", result,
-                ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+                ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
 
         return result;
     }

@@ -326,6 +326,14 @@ namespace Ava6627DFU.Views
                 UiDebug.ViewModel.UiOperEnable = UiDebug.Board.sPort.IsOpen;
                 UiDebug.Log(WorkOnBoards.isChinese ? "串口关闭成功!" : "Serial port closed successfully!");
             }
+            ShowOpenCaption();
+        }
+
+        /// <summary>
+        /// The debug view's Open button names what it does next, in the current language: Close while the port is open.
+        /// </summary>
+        private void ShowOpenCaption()
+        {
             UiDebug.BtnOpen.Content = WorkOnBoards.isChinese ? (UiDebug.Board.sPort.IsOpen ? "关闭" : "打开") : (UiDebug.Board.sPort.IsOpen ? "Close" : "Open");
         }
 
@@ -387,6 +395,7 @@ namespace Ava6627DFU.Views
 
             // 更新语言资源字典
             Avalonia.Application.Current.Resources.MergedDictionaries[0] = resourceInclude;
+            ShowOpenCaption();
 
             // 获取当前程序集的版本信息
             string? version = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "Unknown";
