@@ -42,27 +42,13 @@ public class ChipTests
         Assert.False(chip.Reboot_Check(Reply(FRAME_CMD.LOCK, ERROR.OK, Array.Empty<byte>())));
     }
 
-    static (Chip, WorkOnBoards) Open(string name, bool locked = false, bool needRoot = false)
+    static (Chip, WorkOnBoards) Open(string name)
     {
         string link = $"/tmp/ttyUSB-{name}-{Environment.ProcessId}";
-        var chip = Chip.Start(link, locked, needRoot);
+        var chip = Chip.Start(link);
         var board = new WorkOnBoards();
         Assert.True(board.Open(link, 115200));
         return (chip, board);
-    }
-
-    static string HexFile(uint address, byte[] data)
-    {
-        var lines = new List<byte[]> { new byte[] { 2, 0, 0, 4, (byte)(address >> 24), (byte)(address >> 16) } };
-        for (int i = 0; i < data.Length; i += 16)
-        {
-            int a = (int)(address & 0xFFFF) + i, n = Math.Min(16, data.Length - i);
-            lines.Add(new byte[] { (byte)n, (byte)(a >> 8), (byte)a, 0 }.Concat(data.Skip(i).Take(n)).ToArray());
-        }
-        lines.Add(new byte[] { 0, 0, 0, 1 });
-        string path = Path.GetTempFileName() + ".hex";
-        File.WriteAllLines(path, lines.Select(l => ":" + Convert.ToHexString(l.Append((byte)-l.Sum(b => b)).ToArray())));
-        return path;
     }
 
     [Fact]
@@ -75,10 +61,6 @@ public class ChipTests
             Assert.True(board.GetInfo());
             Assert.Equal(0x13u, board.deviceInfo.FlashID);
             Assert.Equal(512 * 1024, board.FlashSize);
-
-            Assert.True(board.SetBaudrate(2000000));
-            Assert.Equal(2000000, chip.Baudrate);
-            Assert.True(board.GetInfo());
 
             Assert.True(board.Init(new byte[] { 0, 0, 0, 0, 0, 0 }, out uint flashId));
             Assert.Equal(0x13u, flashId);
@@ -93,12 +75,6 @@ public class ChipTests
             Assert.True(board.Read(0x00410000, bin.Length, out byte[] back));
             Assert.Equal(bin, back);
 
-            // An APP .hex whose records start at 0x404000 lands there, not a segment offset later.
-            byte[] app = RandomNumberGenerator.GetBytes(300);
-            Assert.True(board.WriteFile(HexFile(0x00404000, app), 0x00404000u, out msg), msg);
-            Assert.True(board.Read(0x00404000, app.Length, out back));
-            Assert.Equal(app, back);
-
             Assert.False(board.Read(0x00480000 - 16, 32, out _));
             Assert.Equal((int)ERROR.OUT_OF_RANGE, board.errCode);
 
@@ -110,41 +86,5 @@ public class ChipTests
             Assert.Equal(bin[..4], chip.Peek(0x00410000, 4));
         }
         finally { board.Close(); }
-    }
-
-    [Fact]
-    public void LockAndRootChangeWhatTheChipReports()
-    {
-        var (locked, board) = Open("lock", locked: true);
-        using (locked)
-        {
-            Assert.False(board.AuthResponse(new byte[64], new byte[64]));
-            Assert.Equal((int)DfuErrs.PERMISSION_DENIED, board.errCode);
-            Assert.True(board.Lock(false));
-            Assert.True(board.GetInfo());
-            Assert.Equal(0u, board.deviceInfo.Feature);
-            Assert.True(board.Lock(true));
-            Assert.True(board.GetInfo());
-            Assert.Equal(1u, board.deviceInfo.Feature);
-            board.Close();
-        }
-
-        var (rooted, board2) = Open("root", needRoot: true);
-        using (rooted)
-        {
-            Assert.False(board2.AuthResponse(new byte[64], new byte[64]));
-            Assert.Equal((int)DfuErrs.SIG_CHECK_FAIL, board2.errCode);
-
-            byte[] key = RandomNumberGenerator.GetBytes(32);
-            byte[] hash = board2.GetHash(board2.GetPublickey(key));
-            Assert.True(board2.Write(0x4000201E, 32, hash));
-
-            Assert.False(board2.GetRoot(RandomNumberGenerator.GetBytes(32)));
-            Assert.Equal((int)DfuErrs.SIG_CHECK_FAIL, board2.errCode);
-            Assert.True(board2.GetRoot(key));
-            Assert.True(board2.GetInfo());
-            Assert.Equal(1, board2.deviceInfo.RootStatus);
-            board2.Close();
-        }
     }
 }

@@ -9,7 +9,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Ava6627DFU.Models;
@@ -39,7 +38,7 @@ public class DebugViewTests
         public readonly UcDebug View = new();
         public readonly UcDebugViewModel Vm = new();
         public readonly Chip Chip;
-        public readonly Picker Picker = (Picker)(object)DispatchProxy.Create<IStorageProvider, Picker>();
+        public readonly Picker Picker;
 
         public Host(bool locked = false, bool needRoot = false, bool chip = true)
         {
@@ -47,7 +46,7 @@ public class DebugViewTests
             string link = "/dev/ttyUSB" + Interlocked.Increment(ref next);
             if (chip) Chip = Chip.Start(link, locked, needRoot);
             Win = new Window { Content = View, Width = 1400, Height = 900 };
-            typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Win, Picker);
+            Picker = Picker.For(Win);
             MainWindow.window = Win;
             View.DataContext = Vm;
             Win.Show();
@@ -105,41 +104,6 @@ public class DebugViewTests
         }
     }
 
-    /// <summary>
-    /// Stands in for the user's choice in the open and save pickers: the file at Path. Avalonia's
-    /// storage interfaces are not implementable in code, so these are runtime proxies.
-    /// </summary>
-    public class Picker : DispatchProxy
-    {
-        public string Path;
-        protected override object Invoke(MethodInfo m, object[] a) => m.Name switch
-        {
-            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([Picked(Path)]),
-            "SaveFilePickerAsync" => Task.FromResult(Picked(Path)),
-            _ => throw new NotSupportedException(m.Name),
-        };
-    }
-
-    public class PickedFile : DispatchProxy
-    {
-        public string Path;
-        protected override object Invoke(MethodInfo m, object[] a) => m.Name switch
-        {
-            "get_Path" => new Uri(Path),
-            "get_Name" => System.IO.Path.GetFileName(Path),
-            "OpenWriteAsync" => Task.FromResult<Stream>(System.IO.File.Create(Path)),
-            "Dispose" => null,
-            _ => throw new NotSupportedException(m.Name),
-        };
-    }
-
-    static IStorageFile Picked(string path)
-    {
-        var f = DispatchProxy.Create<IStorageFile, PickedFile>();
-        ((PickedFile)(object)f).Path = path;
-        return f;
-    }
-
     static async Task Until(Func<bool> cond, int ms = 30000)
     {
         var sw = Stopwatch.StartNew();
@@ -184,12 +148,28 @@ public class DebugViewTests
         var view = w.FindControl<UcDebug>("UiDebug")!;
         var ports = view.FindControl<ComboBox>("CboPort")!;
         await Until(() => ports.Items.Contains("/dev/ttyUSB59"));
+        Assert.Contains("/dev/ttyUSB59", UcMultiDFU.ViewModel.DownLoadModels[0].Ports);
         ports.SelectedItem = "/dev/ttyUSB59";
         view.FindControl<ComboBox>("CboBaudrate")!.SelectedItem = 921600;
         view.FindControl<Button>("BtnOpen")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await Until(() => view.ViewModel.UiOperEnable);
         Assert.Equal(921600, chip.Baudrate);
         await Until(() => view.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "0x00000013"));
+        Assert.DoesNotContain(view.GetVisualDescendants().OfType<ProgressBar>(), p => p.IsIndeterminate && p.IsEffectivelyVisible);
+
+        // The Open button reads Close while the port is open, in either language.
+        foreach (var _ in new[] { 1, 2 })
+        {
+            w.FindControl<MenuItem>("MenuLanguage")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(MainWindow.ViewModel.IsChinese ? "关闭" : "Close", view.FindControl<Button>("BtnOpen")!.Content);
+        }
+        // The log scrolls inside its own area: the region rows keep their room.
+        var files = view.FindControl<DataGrid>("DgFiles")!;
+        double height = files.Bounds.Height;
+        for (int i = 0; i < 40; i++) view.Log("line " + i);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(height, files.Bounds.Height);
         view.Board.Close();
     }
 
@@ -408,6 +388,8 @@ public class DebugViewTests
         h.Click("BtnClearLog");
         Assert.Empty(h.Vm.Logs);
         h.Click("BtnExportLog");
+        await Until(() => h.Win.OwnedWindows.Count > 0);
+        Assert.DoesNotContain(h.Win.OwnedWindows[^1].GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "CenterScreen");
         await h.Answer("OK");
         Assert.True(h.Logged("File save failed! The read data is empty."));
     }

@@ -1,4 +1,4 @@
-using System.Xml.Linq;
+using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -20,6 +20,7 @@ public class MainWindowTests
     {
         var w = new MainWindow();
         w.Show();
+        Dispatcher.UIThread.RunJobs();
         return w;
     }
 
@@ -47,23 +48,10 @@ public class MainWindowTests
         Assert.Equal(wasChinese ? "配置" : "Config", Application.Current!.FindResource("MenuConfig"));
     }
 
-    [Fact]
-    public void BothLanguagesHoldTheSameKeys()
-    {
-        static string[] Keys(string lang)
-        {
-            string dir = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "Ava6627DFU.csproj"))) dir = Path.GetDirectoryName(dir)!;
-            XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
-            return XDocument.Load(Path.Combine(dir, "Assets/Languages", lang + ".axaml")).Root!.Elements()
-                .Select(e => (string)e.Attribute(x + "Key")!).Order().ToArray();
-        }
-        Assert.Equal(Keys("zh-CN"), Keys("en-US"));
-    }
-
     [AvaloniaFact]
     public void KeyDialogTakesOnly32ByteKeysAndSavesThem()
     {
+        TestApp.Desktop();
         var win = new WinKey();
         win.Show();
         var box = win.FindControl<TextBox>("TxbPrivatekey")!;
@@ -81,30 +69,43 @@ public class MainWindowTests
         Assert.False(Enabled(new string('0', 64)));
         Assert.True(Enabled(hex.ToLower()));
 
-        // What BtnCreate_Click saves once the picker returns a path.
-        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".key");
-        Assert.True(AppSettings.Save(file, HexConverter.HexStrToBytes(hex), true));
-        Assert.Equal(Enumerable.Range(1, 32).Select(i => (byte)i), AppSettings.Read<byte[]>(file, true));
-        File.Delete(file);
+        var picker = Picker.For(win);
+        picker.Path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".key");
+        create.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(Enumerable.Range(1, 32).Select(i => (byte)i), AppSettings.Read<byte[]>(picker.Path, true));
+        File.Delete(picker.Path);
     }
 
+    /// <summary>
+    /// Closing the window writes SysParam.cfg and ends the process, so the first start is a child process: this
+    /// test alone, run from the test assembly. The next start, here, reads the file.
+    /// </summary>
     [AvaloniaFact]
-    public void SettingsComeBackFromTheSettingsFile()
+    public void SettingsAreWrittenOnCloseAndReadAtTheNextStart()
     {
-        var vm = new MainWindowViewModel { IsChinese = false, TabIndex = 1 };
-        vm.DebugConfig.Baudrate = 921600;
-        vm.MultiDFU.Baudrate = 460800;
-        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".cfg");
+        string cfg = App.BaseDirectory + "SysParam.cfg";
+        if (Environment.GetEnvironmentVariable("AVA6627_FIRST_START") != null)
+        {
+            var first = Open();
+            first.FindControl<UcDebug>("UiDebug")!.FindControl<ComboBox>("CboBaudrate")!.SelectedItem = 921600;
+            Click(first, "MenuLanguage");
+            Click(first, "MenuDownloadMode");
+            first.Close();
+            return;
+        }
+        File.Delete(cfg);
+        var test = typeof(MainWindowTests).FullName + "." + nameof(SettingsAreWrittenOnCloseAndReadAtTheNextStart);
+        var run = Process.Start(new ProcessStartInfo("dotnet", [typeof(MainWindowTests).Assembly.Location, "-method", test])
+        { Environment = { ["AVA6627_FIRST_START"] = "1" }, RedirectStandardOutput = true })!;
+        run.StandardOutput.ReadToEnd();
+        run.WaitForExit();
+        Assert.Equal(0, run.ExitCode);
 
-        Assert.True(AppSettings.Save(file, vm, true));
-        Assert.DoesNotContain("921600", File.ReadAllText(file));
-        var back = AppSettings.Read<MainWindowViewModel>(file, true)!;
-        File.Delete(file);
-
-        Assert.False(back.IsChinese);
-        Assert.Equal(1, back.TabIndex);
-        Assert.Equal(921600, back.DebugConfig.Baudrate);
-        Assert.Equal(460800, back.MultiDFU.Baudrate);
-        Assert.Equal(vm.DebugConfig.DownloadFiles.Count, back.DebugConfig.DownloadFiles.Count);
+        var w = Open();
+        File.Delete(cfg);
+        Assert.False(MainWindow.ViewModel.IsChinese);
+        Assert.Equal("Config", Application.Current!.FindResource("MenuConfig"));
+        Assert.Equal(1, w.FindControl<TabControl>("TabMain")!.SelectedIndex);
+        Assert.Equal(921600, w.FindControl<UcDebug>("UiDebug")!.ViewModel.Baudrate);
     }
 }

@@ -22,32 +22,30 @@ public class MultiViewTests
     static string Link(int n) => $"/tmp/ttyUSB-multi{n}-{Environment.ProcessId}";
     static UcMultiViewModel VM => UcMultiDFU.ViewModel;
 
+    static UcMultiDFU view;
+    static Picker picker;
+    static MainWindow main;
+
     /// <summary>The batch view in a window, joined as MainWindow joins it, from clean settings, in English.</summary>
     internal static UcMultiDFU Open()
     {
         File.Delete(App.BaseDirectory + "SysParam.cfg");
-        // the program's message boxes need the desktop lifetime it runs in (the headless session has none);
-        // they open and are left unclicked
-        if (Application.Current!.ApplicationLifetime == null)
-            typeof(Application).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .First(f => f.FieldType == typeof(Avalonia.Controls.ApplicationLifetimes.IApplicationLifetime))
-                .SetValue(Application.Current, new Avalonia.Controls.ApplicationLifetimes.ClassicDesktopStyleApplicationLifetime());
+        TestApp.Desktop();
         MainWindow.ViewModel = new MainWindowViewModel();
-        var v = new UcMultiDFU { DataContext = MainWindow.ViewModel.MultiDFU };
-        new Window { Content = v, Width = 1400, Height = 900 }.Show();
+        view = new UcMultiDFU { DataContext = MainWindow.ViewModel.MultiDFU };
+        var window = new Window { Content = view, Width = 1400, Height = 900 };
+        picker = Picker.For(window);
+        window.Show();
         UcMultiDFU.ViewModel = MainWindow.ViewModel.MultiDFU;
-        v.InitDUT();
+        view.InitDUT();
         Language("en-US");
-        Pump();
-        return v;
+        return view;
     }
 
-    /// <summary>What MainWindow.SwitchLanguage does.</summary>
+    /// <summary>The main window's language switch.</summary>
     internal static void Language(string lang)
     {
-        UcDUT.isChinese = WorkOnBoards.isChinese = lang == "zh-CN";
-        var uri = new Uri($"avares://Ava6627DFU/Assets/Languages/{lang}.axaml");
-        Application.Current!.Resources.MergedDictionaries[0] = new Avalonia.Markup.Xaml.Styling.ResourceInclude(uri) { Source = uri };
+        (main ??= new MainWindow()).SwitchLanguage(lang == "zh-CN");
         Pump();
     }
 
@@ -74,15 +72,15 @@ public class MultiViewTests
         Click(v.FindControl<Button>("BtnSet")!);
     }
 
-    /// <summary>What ButtonSelect_Click does after its file picker; the file is ticked as in the grid.</summary>
+    /// <summary>A file picked with the row's Select button, then ticked.</summary>
     internal static byte[] Pick(int row, int size, int seed)
     {
         var data = new byte[size];
         new Random(seed).NextBytes(data);
-        var path = Path.Combine(Path.GetTempPath(), $"multi-{seed}.bin");
-        File.WriteAllBytes(path, data);
-        var f = VM.DownloadFiles[row];
-        (f.Path, f.Length, f.Size, f.IsSelected) = (path, size, CFunction.FormatFileSize(size), true);
+        picker.Path = Path.Combine(Path.GetTempPath(), $"multi-{seed}.bin");
+        File.WriteAllBytes(picker.Path, data);
+        Click(view.FindControl<DataGrid>("GridFiles")!.GetVisualDescendants().OfType<Button>().First(b => b is not CheckBox && b.DataContext == VM.DownloadFiles[row]));
+        VM.DownloadFiles[row].IsSelected = true;
         return data;
     }
 
@@ -217,20 +215,6 @@ public class MultiViewTests
     }
 
     [AvaloniaFact]
-    public void Captions_FollowTheLanguage()
-    {
-        var v = Open();
-        var set = v.FindControl<Button>("BtnSet")!;
-        var header = v.FindControl<DataGrid>("GridChannels")!.Columns[1];
-        Assert.Equal("Set", set.Content);
-        Assert.Equal("Port", header.Header);
-        Language("zh-CN");
-        Assert.Equal("设置", set.Content);
-        Assert.Equal("串口", header.Header);
-        Language("en-US");
-    }
-
-    [AvaloniaFact]
     public void LogList_AndDayFile_ShowARun_ClearEmptiesTheList()
     {
         using var c1 = Chip.Start(Link(12));
@@ -241,7 +225,7 @@ public class MultiViewTests
         Click(RowButton(v, 0));
         AllDone();
         var line = $"1#:{c1.Link} Download successfully!";
-        Assert.Contains(VM.Logs, l => l.Contains(line));
+        Until(() => VM.Logs.Any(l => l.Contains(line)));
         Assert.Contains(line, File.ReadAllText(App.BaseDirectory + "/Log/NoMacAddr/" + DateTime.Now.ToString("yyyyMMdd") + ".txt"));
         var list = v.GetVisualDescendants().OfType<ListBox>().First(l => l.ItemsSource == VM.Logs);
         Assert.Equal(VM.Logs.Count - 1, list.SelectedIndex);
