@@ -148,6 +148,8 @@ public class DebugViewTests
         var view = w.FindControl<UcDebug>("UiDebug")!;
         var ports = view.FindControl<ComboBox>("CboPort")!;
         await Until(() => ports.Items.Contains("/dev/ttyUSB59"));
+        // The refresh that listed the port may have queued closing the debug port; it runs before the click.
+        Dispatcher.UIThread.RunJobs();
         Assert.Contains("/dev/ttyUSB59", UcMultiDFU.ViewModel.DownLoadModels[0].Ports);
         ports.SelectedItem = "/dev/ttyUSB59";
         view.FindControl<ComboBox>("CboBaudrate")!.SelectedItem = 921600;

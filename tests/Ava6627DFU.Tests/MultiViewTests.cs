@@ -283,12 +283,14 @@ public class MultiViewTests
         Until(() => Frames(board).Contains("EE80000100006F"));
         // then the result: 0xFF, DOWNLOADINFO, length 2, channel 0, SUCCESS, sum
         Until(() => Frames(board).Contains("FF820200000184"));
+        // the channel is released only after its result is reported; the board's frames are sent from a queue
+        AllDone();
         Assert.Equal(mbr, c1.Peek(0x402000, mbr.Length));
         Assert.Contains("[CtrlBoard]", LastLogs());
         // a manual Download all reports BUSY per channel with a port
         Click(v.FindControl<Button>("BtnDownloadAll")!);
         AllDone();
-        Assert.Contains("FF820200000386", Frames(board));
+        Until(() => Frames(board).Contains("FF820200000386"));
         // the board's answer to a status report sets its status and starts nothing
         var report = new byte[65];
         byte[] answer = [0xEE, 0x82, 0x01, 0x01, 0x00, 0x00];
