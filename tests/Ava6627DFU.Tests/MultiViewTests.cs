@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -39,6 +40,9 @@ public class MultiViewTests
         UcMultiDFU.ViewModel = MainWindow.ViewModel.MultiDFU;
         view.InitDUT();
         Language("en-US");
+        // Main windows (earlier tests' and the one switching the language) share one port scan and would refill the batch view's ports from /dev.
+        var scan = typeof(MainWindow).GetField("UsbMon", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+        typeof(USB_Detector).GetField("OnSPortChanged", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(scan, null);
         return view;
     }
 
