@@ -6,12 +6,13 @@ public class CFunction
     {
         string[] sizes = ["B", "KB", "MB", "GB", "TB"];
         int order = 0;
-        // Stops at TB; e.g. 5242880 bytes gives "5 MB".
-        while (bytes >= 1024 && order < sizes.Length - 1)
+        double size = bytes;
+        // Stops at TB; e.g. 5242880 bytes gives "5 MB" and 1572864 bytes "1.5 MB".
+        while (size >= 1024 && order < sizes.Length - 1)
         {
             order++;
-            bytes /= 1024;
+            size /= 1024;
         }
-        return $"{bytes:0.##} {sizes[order]}";
+        return $"{size:0.##} {sizes[order]}";
     }
 }

@@ -38,9 +38,9 @@ namespace Ava6627DFU.Models
 			{
 				return crc;
 			}
-			// A size of zero or less means the whole buffer length.
+			// A size of zero or less means the rest of the buffer from offset.
 			if (size <= 0)
-				size = buff.Length;
+				size = buff.Length - offset;
 			for (int i = offset; i < offset + size; i++)
 			{
 				byte index = (byte)((crc ^ (buff[i])) & 0xff);

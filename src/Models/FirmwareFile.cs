@@ -13,7 +13,8 @@ namespace Ava6627DFU.Models
     {        
         /// <summary>
         /// Creates missing directories and an empty file; an existing file is left as is. Nothing
-        /// is created when GetDirectoryName yields null, as for a root path.
+        /// is created when GetDirectoryName yields null, as for a root path; a plain file name
+        /// (empty directory) is made in the working directory.
         /// </summary>
         public static void CreateFile(string filePath)
         {
@@ -21,7 +22,7 @@ namespace Ava6627DFU.Models
             if (dir == null)
                 return;
 
-            if (!Directory.Exists(dir))
+            if (dir != string.Empty && !Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);
             }

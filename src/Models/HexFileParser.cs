@@ -15,6 +15,7 @@ namespace Ava6627DFU.Models
         {
             var records = new List<HexRecord>();
             var lines = File.ReadAllLines(filePath);
+            initAddr = 0;
 
             foreach (var line in lines)
             {
@@ -145,8 +146,8 @@ namespace Ava6627DFU.Models
 
 
         /// <summary>
-        /// Shared by all Parse calls and never reset, so an extended address from one file applies
-        /// to the next until another type 4 record.
+        /// Reset at the start of each Parse call, so an extended address from one file does not
+        /// apply to the next.
         /// </summary>
         private static uint initAddr = 0;
     }

@@ -43,20 +43,21 @@ public static class RegConfig
     public static T? Read<T>(string key, string item, object? def)
     {
         // Reads item under subkey key and converts it to T. A missing value is first written as
-        // def and then read back, so the first read also seeds the registry. An empty key or item
-        // gives default(T).
+        // def (through Write, so collections are flattened and a null def writes nothing) and then
+        // read back, so the first read also seeds the registry. An empty key or item gives
+        // default(T).
         if (OperatingSystem.IsWindows())
         {
             if (hKey != null && !string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(item))
             {
                 // CreateSubKey rather than OpenSubKey, so reading from a key that does not exist
                 // yet creates it.
-                RegistryKey? subKey = hKey.CreateSubKey(key, true);
+                using RegistryKey? subKey = hKey.CreateSubKey(key, true);
                 if (subKey == null) return default(T);
                 var val = subKey.GetValue(item);
                 if (val == null)
                 {
-                    subKey.SetValue(item, def!);
+                    Write(key, item, def!);
                 }
                 // Reading again after seeding sends def through the same registry round trip as
                 // later reads. For example, def 5 is stored as a DWORD, read back as "5", and
@@ -87,13 +88,19 @@ public static class RegConfig
         {
             if (hKey != null && !string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(item) && value != null)
             {
-                RegistryKey? subKey = hKey.CreateSubKey(key, true);
+                using RegistryKey? subKey = hKey.CreateSubKey(key, true);
                 if (subKey == null) return false;
-                // Collections of int, double and string are flattened to one comma-separated
+                // Collections of int, uint, float, double and string are flattened to one comma-separated
                 // string, e.g. [1, 2, 3] is stored as "1,2,3". Items must not contain commas,
                 // since reading splits on every comma.
                 if (value is ICollection<int>)
                     value = string.Join(",", (ICollection<int>)value);
+
+                if (value is ICollection<uint>)
+                    value = string.Join(",", (ICollection<uint>)value);
+
+                if (value is ICollection<float>)
+                    value = string.Join(",", (ICollection<float>)value);
 
                 if (value is ICollection<double>)
                     value = string.Join(",", (ICollection<double>)value);
@@ -121,9 +128,9 @@ public static class RegConfig
         if (OperatingSystem.IsWindows())
         {
             if (hKey == null || string.IsNullOrEmpty(key)) return false;
-            RegistryKey? subKey = hKey.OpenSubKey(key, true);
+            using RegistryKey? subKey = hKey.OpenSubKey(key, true);
             if (subKey == null) return false;
-            var names = subKey.GetValueNames();
+            var names = hKey.GetSubKeyNames();
             if (names == null) return false;
             foreach (var item in names)
             {
@@ -144,15 +151,15 @@ public static class RegConfig
         if (OperatingSystem.IsWindows())
         {
             if (hKey == null || string.IsNullOrEmpty(key)) return false;
-            RegistryKey? subKey = hKey.OpenSubKey(key, true);
+            using RegistryKey? subKey = hKey.OpenSubKey(key, true);
             if (subKey == null) return false;
             var names = subKey.GetValueNames();
             if (names == null) return false;
             foreach (var item in names)
             {
-                if (item == key)
+                if (item == valueName)
                 {
-                    subKey.DeleteSubKeyTree(valueName);
+                    subKey.DeleteValue(valueName);
                     return true;
                 }
             }
@@ -173,7 +180,7 @@ public static class RegConfig
         {
             if (hKey == null || string.IsNullOrEmpty(key)) return null;
 
-            RegistryKey? subKey = hKey.OpenSubKey(key, true);
+            using RegistryKey? subKey = hKey.OpenSubKey(key, true);
             if (subKey == null) return null;
             var result = subKey.GetValueNames();
             return result;

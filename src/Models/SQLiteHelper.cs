@@ -78,7 +78,7 @@ namespace Ava6627DFU.Models
             // Single quotes are doubled for the quoted name. Column names come from the result
             // schema, so an empty table still lists them; a missing table gives null.
             cmd.CommandText = "SELECT * FROM '" + tbName.Replace("'", "''") + "' LIMIT 1";
-            SqliteDataReader reader = cmd.ExecuteReader();
+            using SqliteDataReader reader = cmd.ExecuteReader();
             if (reader.FieldCount > 0)
             {
                 fieldNames = new List<string>();

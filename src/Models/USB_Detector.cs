@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO.Ports;
 using System.Linq;
 using System.Management;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
@@ -186,7 +187,7 @@ public class USB_Detector
          """;
         try
         {
-            var p = Process.Start(new ProcessStartInfo("lsusb", "-tv")
+            using var p = Process.Start(new ProcessStartInfo("lsusb", "-tv")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
@@ -231,11 +232,12 @@ public class USB_Detector
                 else if (line.StartsWith("|__ Port "))
                 {
                     var vals = line.Split(",", StringSplitOptions.RemoveEmptyEntries);
-                    // Each number is one character at a fixed offset. A non-digit there keeps the
-                    // value from an earlier line.
-                    if (int.TryParse(line.Substring(9, 1), out v)) port = v;
-                    if (int.TryParse(line.Substring(16, 1), out v)) num = v;
-                    if (int.TryParse(line.Substring(23, 1), out v)) ifn = v;
+                    // "|__ Port 1: Dev 10, If 6" gives port 1, device 10 and interface 6, each of
+                    // any number of digits. A line not of that form keeps the earlier values.
+                    var m = Regex.Match(line, @"^\|__ Port (\d+): Dev (\d+), If (\d+)");
+                    if (int.TryParse(m.Groups[1].Value, out v)) port = v;
+                    if (int.TryParse(m.Groups[2].Value, out v)) num = v;
+                    if (int.TryParse(m.Groups[3].Value, out v)) ifn = v;
                     driver = "";
                     if (vals.Length > 3)
                     {
@@ -298,13 +300,13 @@ public class USB_Detector
     {
         if (OperatingSystem.IsWindows() == false) return new List<USB_DeviceInfo>();
         var deviceLst = new List<USB_DeviceInfo>();
-        RegistryKey root = Registry.LocalMachine.OpenSubKey("System\\CurrentControlSet\\Control\\DeviceClasses");
+        using RegistryKey root = Registry.LocalMachine.OpenSubKey("System\\CurrentControlSet\\Control\\DeviceClasses");
         if (root != null)
         {
             var d = root.GetSubKeyNames();
             foreach (string s in d)
             {
-                var classNode = root.OpenSubKey(s);
+                using var classNode = root.OpenSubKey(s);
                 if (classNode != null)
                 {
                     foreach (var item in classNode.GetSubKeyNames())
@@ -389,7 +391,7 @@ public class USB_Detector
         if (OperatingSystem.IsLinux() == false) return null;
         try
         {
-            var p = Process.Start(new ProcessStartInfo("ls", "/dev")
+            using var p = Process.Start(new ProcessStartInfo("ls", "/dev")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,

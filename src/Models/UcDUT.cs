@@ -573,10 +573,10 @@ namespace Ava6627DFU.Models
                     {
                         fileCount = fileCheck.CFG.Count;
                         name = Enum.GetName(typeof(FileDetailType), UcDUT.lsFileDetail[fileCount].Type);
-                        // CFG must start at or above uiflash, and its end is checked against
-                        // 4210688 + FlashSize.
+                        // CFG must start at or above uiflash, and end within the internal flash,
+                        // 0x400000 + FlashSize.
                         if (UcDUT.lsFileDetail[fileCount].Address < uiflash ||
-                            (UcDUT.lsFileDetail[fileCount].Address + UcDUT.lsFileDetail[fileCount].Length) > (4210688L + Board.FlashSize))
+                            (UcDUT.lsFileDetail[fileCount].Address + UcDUT.lsFileDetail[fileCount].Length) > (0x400000L + Board.FlashSize))
                         {
                             string str = isChinese ? "CFG文件起始地址错误！" : "The starting address of the CFG file is incorrect!";
                             Msg = str + $"cfgAddr:0x{UcDUT.lsFileDetail[fileCount].Address:X8}, fileLength:0x{UcDUT.lsFileDetail[fileCount].Length:X8}, FlashSize:0x{Board.FlashSize:X8}";

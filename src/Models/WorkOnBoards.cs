@@ -1527,13 +1527,13 @@ namespace Ava6627DFU.Models
                 }
             }
 
-            // The MAC is written at offset 8451 with its six bytes reversed. The buffer must be
-            // longer than 8457 bytes; a buffer of exactly 8457 is left unpatched.
+            // The MAC is written at offset 8451 with its six bytes reversed. The buffer must hold
+            // at least 8457 bytes.
             const int btftMacPos = 8440 + 11;
 
             if (bluetoothAddrInfo != null && bluetoothAddrInfo.Length == 6)
             {
-                if (buff.Length > btftMacPos + 6)
+                if (buff.Length >= btftMacPos + 6)
                 {
                     byte[] t_btAddr = new byte[6];
                     Array.Copy(bluetoothAddrInfo, 0, t_btAddr, 0, bluetoothAddrInfo.Length);

@@ -46,7 +46,7 @@ namespace Ava6627DFU.ViewModels
                 }
                 catch
                 {
-                    buffer[i] = 0;
+                    return null;
                 }
             }
             return buffer;
@@ -112,8 +112,7 @@ namespace Ava6627DFU.ViewModels
         public static byte[] To6Bytes(ulong value)
         {
             var tmp = BitConverter.GetBytes(value);
-            tmp.Reverse();
-            return tmp.Take(6).ToArray();
+            return tmp.Take(6).Reverse().ToArray();
         }
     }
 

@@ -262,7 +262,7 @@ namespace Ava6627DFU.Views
                 ViewModel.DebugConfig.Ports.Add(PortList[i]);
                 if (ViewModel.DebugConfig.CurrPort == PortList[i])
                     index = i;
-                if (index == -1)
+                if (index == -1 && !PortList.Contains(ViewModel.DebugConfig.CurrPort))
                 {
                     if (ViewModel.DebugConfig.PrePort == PortList[i])
                     {

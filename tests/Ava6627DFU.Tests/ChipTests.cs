@@ -75,6 +75,16 @@ public class ChipTests
             Assert.True(board.Read(0x00410000, bin.Length, out byte[] back));
             Assert.Equal(bin, back);
 
+            // A HEX file's data records are placed by its own extended address records only.
+            string hexA = Path.GetTempFileName(), hexB = Path.GetTempFileName();
+            File.WriteAllText(hexA, ":020000040042B8\n:0420000001020304D2\n:00000001FF\n");
+            File.WriteAllText(hexB, ":0420000005060708C2\n:00000001FF\n");
+            uint at = 0;
+            Assert.True(board.WriteHexFile(hexA, ref at, out msg), msg);
+            Assert.Equal(0x00420000u, at);
+            board.WriteHexFile(hexB, ref at, out _);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, chip.Peek(0x00422000, 4));
+
             Assert.False(board.Read(0x00480000 - 16, 32, out _));
             Assert.Equal((int)ERROR.OUT_OF_RANGE, board.errCode);
 
