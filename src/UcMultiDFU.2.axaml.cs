@@ -798,10 +798,8 @@ public partial class UcMultiDFU : UserControl
     {
         string result = string.Empty;
         // The list is cleared first, so afterwards it holds only the files loaded by this call.
+        // With no files configured it stays empty, which is reported below.
         UcDUT.lsFileDetail.Clear();
-
-        // With no files configured, an empty string is returned and the file list stays empty.
-        if (ViewModel.DownloadFiles.Count == 0) return string.Empty;
 
         GC.Collect();
         FileCheck fileCheck = new();

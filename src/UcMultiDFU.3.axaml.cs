@@ -117,7 +117,7 @@ public partial class UcMultiDFU : UserControl
         // reported.
         if (ViewModel.BUserData is { Length: not 8 })
         {
-            message += $"{(UcDUT.isChinese ? "UserData无效！" : "Invalid UserData!")}";
+            message += $"{step++}、{(UcDUT.isChinese ? "UserData无效！" : "Invalid UserData!")}\r\n";
         }
 
         // The key is re-read on every check, a relative path from the application folder. A
@@ -155,12 +155,12 @@ public partial class UcMultiDFU : UserControl
         {
             if (ViewModel.IsCloseSWD)
             {
-                message += UcDUT.isChinese ? "EFUSE区域的SWD关闭必须要与安全使能搭配使用！" : "The closure of the SWD in the EFUSE area must be used in conjunction with a safety enable!";
+                message += $"{step++}、{(UcDUT.isChinese ? "EFUSE区域的SWD关闭必须要与安全使能搭配使用！" : "The closure of the SWD in the EFUSE area must be used in conjunction with a safety enable!")}\r\n";
             }
 
             if (ViewModel.IsOpenSecureboot)
             {
-                message += UcDUT.isChinese ? "EFUSE区域的Secureboot开启必须要与安全使能搭配使用！" : "The activation of Secureboot in the EFUSE area must be used in conjunction with security enablement!";
+                message += $"{step++}、{(UcDUT.isChinese ? "EFUSE区域的Secureboot开启必须要与安全使能搭配使用！" : "The activation of Secureboot in the EFUSE area must be used in conjunction with security enablement!")}\r\n";
             }
         }
 

@@ -50,17 +50,17 @@ namespace Ava6627DFU
 
             public static Control BuildDlCell()
             {
-                return CreateBoundTextBlock("DL.Response");
+                return CreateBoundTextBlock("DL");
             }
 
             public static Control BuildSpModeCell()
             {
-                return CreateBoundTextBlock("DL.Response");
+                return CreateBoundTextBlock("SpMode");
             }
 
             public static Control BuildResultCell()
             {
-                return CreateBoundTextBlock("DL.Response");
+                return CreateBoundTextBlock("Result");
             }
 
             public static Control BuildSnCell()
@@ -70,17 +70,17 @@ namespace Ava6627DFU
 
             public static Control BuildMidCell()
             {
-                return CreateBoundTextBlock("DL.Response");
+                return CreateBoundTextBlock("MID");
             }
 
             public static Control BuildVidCell()
             {
-                return CreateBoundTextBlock("DL.Response");
+                return CreateBoundTextBlock("VID");
             }
 
             public static Control BuildSnResponseCell()
             {
-                return CreateBoundTextBlock("DL.Response");
+                return CreateBoundTextBlock("SnResponse");
             }
 
             public static Control BuildBidCell()

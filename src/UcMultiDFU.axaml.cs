@@ -527,8 +527,9 @@ public partial class UcMultiDFU : UserControl
         if (string.IsNullOrEmpty(info)) return;
 
         var startTime = Environment.TickCount64;
-        // Waits at most about 1 s for a previous write to drop the flag, then writes anyway.
-        while (isLogSave)
+        // Waits at most about 1 s for a previous write to drop the flag, then writes anyway. The
+        // flag is tested and taken in one step, so two channels never both pass at once.
+        while (Interlocked.Exchange(ref isLogSave, true))
         {
             Thread.Sleep(1);
             if (Environment.TickCount64 - startTime > 1000)
@@ -537,7 +538,6 @@ public partial class UcMultiDFU : UserControl
             }
         }
 
-        isLogSave = true;
         info += isFromCtrlBoard ? "[CtrlBoard]" : "[UI]";
         // One file per day, in separate folders for MAC and non-MAC runs. A write error goes only
         // to debug output and the flag is still released.

@@ -216,6 +216,11 @@ public class MultiViewTests
         Click(v.FindControl<Button>("BtnDownloadAll")!);
         Assert.Contains("Please select files to be downloaded!", LastLogs());
         Assert.False(VM.DownloadFiles[1].IsSelected);
+        // so is a file list with no rows at all
+        VM.DownloadFiles.Clear();
+        VM.Logs.Clear();
+        Click(v.FindControl<Button>("BtnDownloadAll")!);
+        Assert.Contains("Please select files to be downloaded!", LastLogs());
     }
 
     [AvaloniaFact]
