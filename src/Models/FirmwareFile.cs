@@ -130,7 +130,7 @@ namespace Ava6627DFU.Models
         public static byte[]? HexStrToBytes(string hex)
         {
             // Spaces, '-', ':' and line breaks are dropped; an odd last character is ignored and a
-            // non-hex pair becomes 0. "0A-1B" gives {0x0A, 0x1B}.
+            // non-hex pair gives null. "0A-1B" gives {0x0A, 0x1B}.
             if (string.IsNullOrEmpty(hex)) return null;
 
             // 清除可能存在的 "-", ":" 或空格
@@ -151,7 +151,7 @@ namespace Ava6627DFU.Models
                 }
                 catch
                 {
-                    bytes[i] = 0;
+                    return null;
                 }
             }
 
