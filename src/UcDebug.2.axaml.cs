@@ -208,7 +208,8 @@ public partial class UcDebug : UserControl
 
 		// A burned delay index can only move upward, and 1 to 2 is refused as well. For example,
 		// burned 2 with 1 selected is refused, burned 1 with 3 selected passes, and burned 0
-		// accepts any value. A refusal is shown as a dialog.
+		// accepts any value. A refusal is shown as a dialog and the box goes back to the burned
+		// index.
 		if (ViewModel.EFUSE.FlashDelayTimeIndex > comboBox.SelectedIndex) f = false;
 		else
 		{
@@ -231,6 +232,7 @@ public partial class UcDebug : UserControl
 			};
 			var box = MessageBoxManager.GetMessageBoxStandard(box1);
 			var result = await box.ShowWindowDialogAsync(MainWindow.window);
+			ViewModel.FlashDelayTimeIndex = ViewModel.EFUSE.FlashDelayTimeIndex;
 		}
 	}
 

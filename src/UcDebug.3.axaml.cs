@@ -334,6 +334,7 @@ public partial class UcDebug : UserControl
         bool ok = false;
         EFUSE efuse;
         ok = ReadConfig(out efuse);
+        if (!ok) return false;
         
         do
         {
@@ -586,6 +587,7 @@ public partial class UcDebug : UserControl
                 {
                     msg = WorkOnBoards.isChinese ? "publickey无效！" : "Invalid publickey!";
                     Log(msg);
+                    return false;
                 }
 
             }
@@ -612,6 +614,15 @@ public partial class UcDebug : UserControl
             if ((data[62] & 0x04) == 0)
             {
                 data[62] = (byte)(data[62] | (byte)((ViewModel.IsOpenSecureboot ? 1 : 0) << 2));
+            }
+            // The delay index is refused as in CheckEFUSE, so the OR below only sets the bits
+            // of the requested index.
+            if (ViewModel.EFUSE.FlashDelayTimeIndex > ViewModel.FlashDelayTimeIndex ||
+                (ViewModel.EFUSE.FlashDelayTimeIndex == 1 && ViewModel.FlashDelayTimeIndex == 2))
+            {
+                msg = WorkOnBoards.isChinese ? $"Efuse区域不支持将{ViewModel.EFUSE.FlashDelayTimeIndex}改写为{ViewModel.FlashDelayTimeIndex}!" : $"The Efuse area does not support rewriting {ViewModel.EFUSE.FlashDelayTimeIndex} to {ViewModel.FlashDelayTimeIndex}!";
+                Log(msg);
+                return false;
             }
             data[62] = (byte)(data[62] | (byte)(ViewModel.FlashDelayTimeIndex << 3));
 

@@ -66,7 +66,7 @@ public partial class UcDebug : UserControl
         }
         
         CurStep++;
-        if (baudrate != 115200)
+        if (baudrate != Board.sPort.BaudRate)
         {
             CurStep++;
             ok = Board.SetBaudrate(baudrate);

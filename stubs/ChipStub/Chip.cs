@@ -6,6 +6,7 @@
 // 0x00401000 is not 0xFF (GET_INFO's Feature bit 0); root is needed while EFUSE byte 62 bit 0
 // (safe enable) is set, and then AUTH_RESPONSE must carry the key whose SHA-256 is in EFUSE
 // bytes 30..61 and its signature of the last challenge. SwdStatus is bit 5 of 0x400E0027.
+// FailRead makes the next read at that address fail, as a chip that does not answer it.
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
@@ -34,6 +35,7 @@ public sealed class Chip : IDisposable
     public string Link { get; }
     public byte RootStatus { get; set; }
     public int Baudrate { get; private set; } = 115200;
+    public uint? FailRead { get; set; }
     public bool Locked
     {
         get => Peek(FlashBase + 0x1000, 1)[0] != 0xFF;
@@ -189,6 +191,7 @@ public sealed class Chip : IDisposable
             case Cmd.Read:
                 if (p.Length != 8 || U(4) > 0xFFFF) return Status.Parameter;
                 if (!In(U(0), U(4))) return Status.OutOfRange;
+                if (U(0) == FailRead) { FailRead = null; return Status.Fail; }
                 reply = Peek(U(0), (int)U(4));
                 return Status.Ok;
             case Cmd.Write:

@@ -258,10 +258,20 @@ public class DebugViewTests
     {
         using var h = new Host();
         h.Chip.Poke(0x40002008, [1, 2, 3, 4, 5, 6]);
+        h.Chip.Poke(0x40002000 + 62, [0x08]);
         await h.Open();
+        // Delay index 2 over a burned 1 is refused by the write that builds the block itself.
+        h.Vm.FlashDelayTimeIndex = 2;
+        var writeEx = typeof(UcDebug).GetMethod("WriteConfigAsyncEx", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.False(await (Task<bool>)writeEx.Invoke(h.View, [])!);
+        Assert.Equal(0x08, h.Chip.Peek(0x40002000 + 62, 1)[0]);
         await h.ReadConfig();
         Assert.True(h.Logged("Read Efuse successfully! UID: 06 05 04 03 02 01"));
         Assert.Equal("06:05:04:03:02:01", h.Get<MaskedTextBox>("TxbUID").Text);
+        // Picked in the box, it is refused and the box goes back to the burned index.
+        h.Get<ComboBox>("CboFlashDelay").SelectedIndex = 2;
+        await h.Answer("OK");
+        await Until(() => h.Get<ComboBox>("CboFlashDelay").SelectedIndex == 1, 3000);
 
         var key = RandomNumberGenerator.GetBytes(32);
         h.Get<TextBox>("TxbUserData").Text = "11 22 33 44 55 66 77 88";
@@ -282,6 +292,14 @@ public class DebugViewTests
         Assert.Equal("1122334455667788", h.Get<TextBox>("TxbUserData").Text);
         await Until(() => h.Get<CheckBox>("CkEnableSafe").IsChecked == true && h.Get<CheckBox>("CkCloseSWD").IsChecked == true
             && h.Get<CheckBox>("CkOpenSecureboot").IsChecked == true);
+
+        // When the chip's configuration can't be read, Write config fails and the burned user data stays.
+        h.Chip.FailRead = 0x00401000;
+        h.Get<TextBox>("TxbUserData").Text = "99 99 99 99 99 99 99 99";
+        h.Click("BtnWriteConfig");
+        await Until(() => h.Get<Button>("BtnWriteConfig").IsEnabled);
+        Assert.True(h.Logged("Failed to write configuration!"));
+        Assert.Equal(0x11, h.Chip.Peek(0x40002000, 1)[0]);
     }
 
     [AvaloniaFact]
