@@ -142,9 +142,13 @@ public class DebugViewTests
     [AvaloniaFact]
     public async Task PortIsListedAndOpenConnectsAtTheChosenBaudShowingTheFlashId()
     {
-        using var chip = Chip.Start("/dev/ttyUSB59");
         var w = new MainWindow();
         w.Show();
+        Dispatcher.UIThread.RunJobs();
+        // Earlier tests may leave the shared view model on the batch tab: the user picks the debug view,
+        // then plugs the chip in, so the port monitor that earlier windows started reports a change.
+        w.FindControl<MenuItem>("MenuDebugMode")!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        using var chip = Chip.Start("/dev/ttyUSB59");
         var view = w.FindControl<UcDebug>("UiDebug")!;
         var ports = view.FindControl<ComboBox>("CboPort")!;
         await Until(() => ports.Items.Contains("/dev/ttyUSB59"));
