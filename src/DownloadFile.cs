@@ -1,7 +1,5 @@
 using Ava6627DFU.Models;
-using Avalonia.Data.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
-using HidSharp.Reports;
 
 namespace Ava6627DFU
 {

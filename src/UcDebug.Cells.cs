@@ -2,19 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
-using Avalonia.Media;
-using Avalonia.Threading;
-using System;
-using System.Collections.Immutable;
-using Ava6627DFU.Models;
-using CommunityToolkit.Mvvm.Messaging;
-using Tmds.DBus.Protocol;
-using MsBox.Avalonia;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Controls.Primitives;
 
 namespace Ava6627DFU;
 

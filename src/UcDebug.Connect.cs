@@ -1,12 +1,9 @@
 using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using Ava6627DFU.Models;
 using Ava6627DFU.ViewModels;
 using System;
 using System.IO;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace Ava6627DFU;

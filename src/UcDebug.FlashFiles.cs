@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Interactivity;
-using Avalonia.Media;
 using Avalonia.Threading;
 using Ava6627DFU.Models;
 using Ava6627DFU.ViewModels;
@@ -8,11 +6,9 @@ using Ava6627DFU.Views;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
 using System;
-using System.Buffers;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
 namespace Ava6627DFU

@@ -1,13 +1,9 @@
 using System;
 using System.Threading.Tasks;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Threading;
 using Ava6627DFU.Models;
 using Ava6627DFU.ViewModels;
-using HidSharp.Reports;
-using MsBox.Avalonia;
 
 namespace Ava6627DFU;
 
