@@ -221,7 +221,7 @@ public partial class UcDebug : UserControl
                 goto L0;
             }
         }
-        ok = Board.Init(ModelFun.GetInitParam(false, ViewModel.FlashConfig), out UInt32 flashID);//初始化内部FLASH
+        ok = Board.Init(ModelFun.GetInitParam(false, ViewModel.FlashConfig), out _);//初始化内部FLASH
         if (ok)
         {
             msg = WorkOnBoards.isChinese ? "初始化内部Flash成功！" : "Initialize internal Flash successfully!";

@@ -52,7 +52,7 @@ namespace Ava6627DFU
                 await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
                     var confirmationBox = MessageBoxManager.GetMessageBoxStandard(WorkOnBoards.isChinese ? "提示" : "prompt", msg);
-                    var res = await confirmationBox.ShowWindowDialogAsync(MainWindow.window);
+                    await confirmationBox.ShowWindowDialogAsync(MainWindow.window);
                 });
                 return;
             }
@@ -354,7 +354,7 @@ namespace Ava6627DFU
                 await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
                     var confirmationBox = MessageBoxManager.GetMessageBoxStandard(WorkOnBoards.isChinese ? "操作提示" : "Operation prompt", msg);
-                    var res = await confirmationBox.ShowWindowDialogAsync(MainWindow.window);
+                    await confirmationBox.ShowWindowDialogAsync(MainWindow.window);
                     this.Board_OnFlashProc(OPSTA.FAIL, msg, 1, 1);
                 });
                 return;
@@ -395,7 +395,7 @@ namespace Ava6627DFU
             Board.ResetSetp(maxStep);
             if (isInitInnerFlash)
             {
-                if (Board.Init(ModelFun.GetInitParam(false, ViewModel.FlashConfig), out uint flashId))
+                if (Board.Init(ModelFun.GetInitParam(false, ViewModel.FlashConfig), out _))
                 {
                     msg = WorkOnBoards.isChinese ? "Init内部Flash成功！" : "Init internal Flash successful!";
                     Log(msg);
