@@ -12,7 +12,7 @@ public partial class UcDebug : UserControl
 {
     /// <summary>
     /// Connects at 115200, falls back to scanning baudrateArray, then switches to the requested
-    /// rate. Every failure sets msg and jumps to L0, and reaching L0 with an empty msg is the only
+    /// rate. Every failure sets msg and jumps to Finish, and reaching Finish with an empty msg is the only
     /// success path.
     /// </summary>
     public async Task ConnectInit(string portname, int baudrate)
@@ -30,7 +30,7 @@ public partial class UcDebug : UserControl
         if (!Board.sPort.IsOpen)
         {
             msg = WorkOnBoards.isChinese ? "串口打开失败！" : "Serial port opening failed!！";
-            goto L0;
+            goto Finish;
         }
 
         ok = Board.GetInfo();
@@ -44,7 +44,7 @@ public partial class UcDebug : UserControl
                 if (!Board.sPort.IsOpen)
                 {
                     msg = WorkOnBoards.isChinese ? "串口打开失败！" : "Serial port opening failed!";
-                    goto L0;
+                    goto Finish;
                 }
 
                 ok = Board.GetInfo();
@@ -59,7 +59,7 @@ public partial class UcDebug : UserControl
         if (!ok)
         {
             msg = WorkOnBoards.isChinese ? "串口打开失败！" : "Serial port opening failed!";
-            goto L0;
+            goto Finish;
         }
         
         CurStep++;
@@ -77,7 +77,7 @@ public partial class UcDebug : UserControl
             }
             Board_OnFlashProc(OPSTA.RUN, $"{msg} baud rate:{baudrate}", CurStep, MaxStep);
             Log($"{msg} baud rate:{baudrate}");
-            if (!ok) goto L0;
+            if (!ok) goto Finish;
         }
 
         // Info is read again after any rate change, and its FlashID and RootStatus drive the steps
@@ -95,13 +95,13 @@ public partial class UcDebug : UserControl
         }
         Board_OnFlashProc(OPSTA.RUN, msg, CurStep, MaxStep);
         Log(msg);
-        if (!ok) goto L0;
+        if (!ok) goto Finish;
 
         CurStep++;
         if (Board.deviceInfo.FlashID == 0)
         {
             msg = "FlashID = 0x" + Board.deviceInfo.FlashID.ToString("X8") + "!";
-            goto L0;
+            goto Finish;
         }
 
         //获取root权限
@@ -120,7 +120,7 @@ public partial class UcDebug : UserControl
                 {
                     ok = await Board.SwdClose();
                 });
-                if (!ok) goto L0;
+                if (!ok) goto Finish;
 
                 ok = Board.Lock(false);//芯片门禁开
                 if (ok)
@@ -132,7 +132,7 @@ public partial class UcDebug : UserControl
                 {
                     msg = WorkOnBoards.isChinese ? "解锁失败!" : "Unlock failed!";
                     Log(msg);
-                    goto L0;
+                    goto Finish;
                 }
             }
         }
@@ -146,7 +146,7 @@ public partial class UcDebug : UserControl
                 {
                     msg = WorkOnBoards.isChinese ? "密钥无效！" : "Invalid privateKey!";
                     Log(msg);
-                    goto L0;
+                    goto Finish;
                 }
                 ok = Board.GetRoot(ViewModel.BPrivateKey);
                 if (ok)
@@ -158,7 +158,7 @@ public partial class UcDebug : UserControl
                 {
                     msg = WorkOnBoards.isChinese ? "获取root权限失败！" : "Signature verification failed!";
                     Log(msg);
-                    goto L0;
+                    goto Finish;
                 }
                 // Info is re-read so RootStatus reflects the GetRoot result, and a RootStatus
                 // still at 0 aborts.
@@ -172,13 +172,13 @@ public partial class UcDebug : UserControl
                 {
                     msg = WorkOnBoards.isChinese ? "获取芯片信息失败！" : "Failed to obtain chip information!";
                     Log(msg);
-                    goto L0;
+                    goto Finish;
                 }
                 if (Board.deviceInfo.RootStatus == 0)
                 {
                     msg = $"RootStatus = 0x{Board.deviceInfo.RootStatus}!";
                     Log(msg);
-                    goto L0;
+                    goto Finish;
                 }
             }
         }
@@ -189,14 +189,14 @@ public partial class UcDebug : UserControl
         string[] hexFiles = Directory.GetFiles(App.BaseDirectory, "*.hex", SearchOption.AllDirectories);
         foreach (string file in hexFiles)
         {
-            string fileName = file;
-            string name = Path.GetFileName(fileName);
+            string filePath = file;
+            string name = Path.GetFileName(filePath);
             if (!name.ToUpper().StartsWith("HOOK"))
             {
                 continue;
             }
             UInt32 address=0;
-            ok = Board.WriteHexFile(fileName, ref address, out msg);
+            ok = Board.WriteHexFile(filePath, ref address, out msg);
             if (ok && address != 0x00)
             {
                 Log(WorkOnBoards.isChinese ? "烧录hook成功！" : "Successfully burned hook!");
@@ -211,14 +211,14 @@ public partial class UcDebug : UserControl
                 {
                     msg = WorkOnBoards.isChinese ? $"Reboot失败！Address:0x{address:X8}" : $"Reboot failed! Address:0x{address:X8}";
                     Log(msg);
-                    goto L0;
+                    goto Finish;
                 }
             }
             else
             {
                 msg = WorkOnBoards.isChinese ? "烧录hook失败！" : "Failed to download hook!";
                 Log(msg);
-                goto L0;
+                goto Finish;
             }
         }
         ok = Board.Init(ModelFun.GetInitParam(false, ViewModel.FlashConfig), out _);//初始化内部FLASH
@@ -229,15 +229,15 @@ public partial class UcDebug : UserControl
         else
         {
             msg = WorkOnBoards.isChinese ? $"初始化内部Flash失败！errCode:{Board.errCode}" : $"Failed to initialize internal Flash!errCode:{Board.errCode}";
-            goto L0;
+            goto Finish;
         }
         CurStep++;
-        // An empty msg tells L0 that every step succeeded.
+        // An empty msg tells Finish that every step succeeded.
         msg = string.Empty;
 
     // An empty msg reports OK and keeps the port open, while any other msg reports FAIL and closes
     // the port.
-    L0:
+    Finish:
         if (string.IsNullOrEmpty(msg))
         {
             ViewModel.FlashID = Board.deviceInfo.FlashID;
