@@ -343,7 +343,7 @@ namespace Ava6627DFU
             int count = 0;
             int maxStep = 0;
             string msg = string.Empty;
-            int iAppCount = -1, iMBRCount = -1;
+            int appIndex = -1, mbrIndex = -1;
 
             var isInitInnerFlash = false;
 
@@ -368,8 +368,8 @@ namespace Ava6627DFU
                 // Progress counts one step per started 4096-byte page. For example, 10000 bytes is
                 // two full pages plus 1808 bytes, giving 3 steps. The total goes to
                 // Board.ResetSetp before any write.
-                var lastbuffLength = file.Length % 4096;
-                var pages = file.Length / 4096 + (lastbuffLength > 0 ? 1 : 0);
+                var lastPageLength = file.Length % 4096;
+                var pages = file.Length / 4096 + (lastPageLength > 0 ? 1 : 0);
                 maxStep += (int)pages;
 
                 // MBR, APP, USER and CFG go to internal flash, so one internal init covers them
@@ -379,9 +379,9 @@ namespace Ava6627DFU
                 {
                     isInitInnerFlash = true;
                     if (file.Type == FileDetailType.APP)
-                        iAppCount = i;
+                        appIndex = i;
                     else if (file.Type == FileDetailType.MBR)
-                        iMBRCount = i;
+                        mbrIndex = i;
                 }
             }
 
@@ -452,7 +452,7 @@ namespace Ava6627DFU
             // The CRC32 is computed over 0xB8 bytes starting at 0x402100. A mismatch rewrites the
             // record from the .bin found by WriteMBR, and failing to find or write one ends the
             // method before success is reported.
-            if (iAppCount != -1 && iMBRCount == -1)
+            if (appIndex != -1 && mbrIndex == -1)
             {
                 //APP烧录才需要检查MBR
                 ok = Board.Verify(VERIFY_TYPE.CRC32, 0x400000 + 0x2100, 0xB8, out byte[]? dataVerify);
@@ -476,7 +476,7 @@ namespace Ava6627DFU
 
             // Reboot is offered only after an APP write, and starts from that APP's set address.
             // It runs inside the dialog callback on the UI thread.
-            if (iAppCount != -1)
+            if (appIndex != -1)
             {
                 await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
@@ -484,15 +484,15 @@ namespace Ava6627DFU
                     var res = await confirmationBox.ShowWindowDialogAsync(MainWindow.window);
                     if (res == ButtonResult.Yes)
                     {
-                        ok = Board.Reboot(ViewModel.DownloadFiles[iAppCount].Address);
+                        ok = Board.Reboot(ViewModel.DownloadFiles[appIndex].Address);
                         if (ok)
                         {
-                            msg = WorkOnBoards.isChinese ? $"Reboot成功！Address:0x{ViewModel.DownloadFiles[iAppCount].Address:X8}" : $"Reboot successful! Address:0x{ViewModel.DownloadFiles[iAppCount].Address:X8}";
+                            msg = WorkOnBoards.isChinese ? $"Reboot成功！Address:0x{ViewModel.DownloadFiles[appIndex].Address:X8}" : $"Reboot successful! Address:0x{ViewModel.DownloadFiles[appIndex].Address:X8}";
                             this.Board_OnFlashProc(OPSTA.OK, msg, 1, 1);
                         }
                         else
                         {
-                            msg = WorkOnBoards.isChinese ? $"Reboot失败！Address:0x{ViewModel.DownloadFiles[iAppCount].Address:X8}" : $"Reboot failed! Address:0x{ViewModel.DownloadFiles[iAppCount].Address:X8}";
+                            msg = WorkOnBoards.isChinese ? $"Reboot失败！Address:0x{ViewModel.DownloadFiles[appIndex].Address:X8}" : $"Reboot failed! Address:0x{ViewModel.DownloadFiles[appIndex].Address:X8}";
                             this.Board_OnFlashProc(OPSTA.FAIL, msg, 1, 1);
                         }
                         Log(msg);

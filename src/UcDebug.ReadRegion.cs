@@ -47,12 +47,12 @@ public partial class UcDebug : UserControl
     {
         string name;
         string msg;
-        if (sender is Button Command && Command != null
-            && ViewModel.UiOperEnable && Command != null)
+        if (sender is Button button && button != null
+            && ViewModel.UiOperEnable && button != null)
         {
-            name = Command.Tag?.ToString() ?? String.Empty;
+            name = button.Tag?.ToString() ?? String.Empty;
             msg = string.Empty;
-            Command.IsEnabled = false;
+            button.IsEnabled = false;
             ViewModel.LockUI = true;
             // The board calls run on a worker thread. LockUI and the button are restored only
             // after the whole loop ends.
@@ -73,16 +73,16 @@ public partial class UcDebug : UserControl
                         case "USER":
                         case "NOR Flash":
                         case "RAM":
-                            uint pChipid;
+                            uint flashID;
                             if(this.ViewModel.DownloadFiles[n].Type == FileDetailType.NOR)
                             {
                                 if (Board.Init(
                                     ModelFun.GetInitParam(true, this.ViewModel.FlashConfig),
-                                    out pChipid))
+                                    out flashID))
                                 {
                                     // Only the external init updates the shown Flash ID. The
                                     // internal branch leaves the previous value.
-                                    this.ViewModel.FlashIDEx = pChipid;
+                                    this.ViewModel.FlashIDEx = flashID;
                                     msg = WorkOnBoards.isChinese ? $"Init外部Flash成功！" : $"Init external Flash successful!";
                                     Log(msg);
                                 }
@@ -101,7 +101,7 @@ public partial class UcDebug : UserControl
                                 || this.ViewModel.DownloadFiles[n].Type == FileDetailType.USER)
                             {
                                 if (Board.Init(ModelFun.GetInitParam(false, this.ViewModel.FlashConfig),
-                                    out pChipid))
+                                    out flashID))
                                 {
                                     msg = WorkOnBoards.isChinese ? $"Init内部Flash成功！" : $"Init internal Flash successful!";
                                     Log(msg);
@@ -140,7 +140,7 @@ public partial class UcDebug : UserControl
                 }
             });
             ViewModel.LockUI = false;
-            Command.IsEnabled = true;
+            button.IsEnabled = true;
         }
     }
 }
