@@ -120,7 +120,7 @@ namespace Ava6627DFU
             if (isInFlash)
             {
                 // Internal flash is read in full from 0x400000 for Board.FlashSize bytes.
-                address = 0x400000;
+                address = (uint)GLOBAL_ADDR.INFLASH_BASE;
                 length = Board.FlashSize;
                 // Passing false selects internal flash and true external flash, which matches the
                 // messages logged for each branch.
@@ -155,7 +155,7 @@ namespace Ava6627DFU
                     this.Board_OnFlashProc(OPSTA.FAIL, msg, 1, 1);
                     return;
                 }
-                address = 0x8000000;
+                address = (uint)GLOBAL_ADDR.EXFLASH_BASE;
                 // The external flash size is 2 to the power of the low byte of the flash ID; for
                 // example, 0x18 gives 1 << 24 = 16 MiB. C# takes the shift count modulo 32, and a
                 // low byte of 31 gives int.MinValue, which is caught by the negative check.
@@ -455,13 +455,13 @@ namespace Ava6627DFU
             if (appIndex != -1 && mbrIndex == -1)
             {
                 //APP烧录才需要检查MBR
-                ok = Board.Verify(VERIFY_TYPE.CRC32, 0x400000 + 0x2100, 0xB8, out byte[]? dataVerify);
+                ok = Board.Verify(VERIFY_TYPE.CRC32, (uint)GLOBAL_ADDR.INFLASH_BASE + 0x2100, 0xB8, out byte[]? dataVerify);
                 if (ok == false || dataVerify == null)
                     return;
                 // The four bytes stored right after the checked range, at 0x4021B8, hold the
                 // expected CRC32. They are compared byte by byte with the computed value, so both
                 // must come back in the same byte order.
-                ok = Board.Read(0x400000 + 0x2100 + 0xB8, 4, out byte[] crc32);
+                ok = Board.Read((uint)GLOBAL_ADDR.INFLASH_BASE + 0x2100 + 0xB8, 4, out byte[] crc32);
                 if (ok == false || crc32 == null)
                     return;
                 if (!dataVerify.SequenceEqual(crc32))
@@ -515,7 +515,7 @@ namespace Ava6627DFU
 
                 // The record is written at 0x402000, so the range checked after an APP write
                 // starts 0x100 bytes into it.
-                uint address = 0x400000 + 0x2000;
+                uint address = (uint)GLOBAL_ADDR.INFLASH_BASE + 0x2000;
                 Log("开始烧录MBR0");
                 var ok = Board.WriteFile(file, address, out string msg, true);
                 Log("MBR0 " + msg);

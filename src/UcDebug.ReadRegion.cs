@@ -120,7 +120,7 @@ public partial class UcDebug : UserControl
                             break;
                         case "CFG":
                             if (this.ViewModel.DownloadFiles[n].Address == 0)
-                                this.ViewModel.DownloadFiles[n].Address = (uint)(0x400000 + Board.FlashSize - 16 * 1024);//CFG地址
+                                this.ViewModel.DownloadFiles[n].Address = (uint)((int)GLOBAL_ADDR.INFLASH_BASE + Board.FlashSize - 16 * 1024);//CFG地址
                             // A zero length means 12 KB for CFG. The MBR, APP, USER, NOR Flash and
                             // RAM rows get no such default.
                             len = this.ViewModel.DownloadFiles[n].Length == 0 ? 12 * 1024
@@ -129,7 +129,7 @@ public partial class UcDebug : UserControl
                             break;
                         case "EFUSE":
                             if (this.ViewModel.DownloadFiles[n].Address == 0)
-                                this.ViewModel.DownloadFiles[n].Address = 0x40002000;
+                                this.ViewModel.DownloadFiles[n].Address = (uint)GLOBAL_ADDR.EFUSE_RANGE;
                             // EFUSE reads 64 bytes when no length is given.
                             len = this.ViewModel.DownloadFiles[n].Length == 0 ? 64
                                 : (int)this.ViewModel.DownloadFiles[n].Length;

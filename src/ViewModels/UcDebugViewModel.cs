@@ -212,12 +212,12 @@ public partial class UcDebugViewModel : ObservableObject
         List<DownloadFile> files =
         [
             new(){ Name = "MBR", Address = 0x402000, Type = FileDetailType.MBR },
-            new(){ Name = "APP", Address = 0x404000, Type = FileDetailType.APP},
+            new(){ Name = "APP", Address = (uint)GLOBAL_ADDR.INFLASH_APP, Type = FileDetailType.APP},
             new(){ Name = "CFG", Type = FileDetailType.CFG },
             new(){ Name = "USER", Type = FileDetailType.USER },
-            new(){ Name = "NOR Flash", Address = 0x08000000, Type = FileDetailType.NOR },
-            new(){ Name = "EFUSE", Address = 0x40002000, Type = FileDetailType.EFUSE},
-            new(){ Name = "RAM", Address = 0x20000000, Type = FileDetailType.RAM},
+            new(){ Name = "NOR Flash", Address = (uint)GLOBAL_ADDR.EXFLASH_BASE, Type = FileDetailType.NOR },
+            new(){ Name = "EFUSE", Address = (uint)GLOBAL_ADDR.EFUSE_RANGE, Type = FileDetailType.EFUSE},
+            new(){ Name = "RAM", Address = (uint)GLOBAL_ADDR.RAM_BASE, Type = FileDetailType.RAM},
         ];
         // Replaces the empty collection set earlier, so bindings get a change notification with
         // the full region list.
