@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using static Ava6627DFU.Models.CtrlBoard;
 
 namespace Ava6627DFU.Models;
 
