@@ -76,7 +76,7 @@ public partial class UcMultiDFU : UserControl
 
     private async void BtnSelectPrivateKeyFile_Click(object? sender, RoutedEventArgs e)
     {
-        if (sender is not Button button) return;
+        if (sender is not Button) return;
 
         var topLevel = TopLevel.GetTopLevel(this);
         if (topLevel == null) return;
@@ -223,8 +223,6 @@ public partial class UcMultiDFU : UserControl
     {
         if (sender is not CheckBox checkBox) return;
 
-        var name = string.Empty;
-
         switch (checkBox.Name)
         {
             case "CkMacAddr":
@@ -248,7 +246,6 @@ public partial class UcMultiDFU : UserControl
     private void CheckBox_Unchecked(object? sender, RoutedEventArgs e)
     {
         if (sender is not CheckBox checkBox) return;
-        var name = string.Empty;
 
         switch (checkBox.Name)
         {
@@ -337,7 +334,7 @@ public partial class UcMultiDFU : UserControl
     private void BluetoothAddressMaskedTextBox_TextChanged(object? sender, TextChangedEventArgs e)
     {
         if (sender is not MaskedTextBox textBox) return;
-        if (textBox is not MaskedTextBox maskedTextBox) return;
+        if (textBox is not MaskedTextBox) return;
 
         string regexPattern = @"^([0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2})$";
         Regex regex = new Regex(regexPattern, RegexOptions.IgnoreCase);

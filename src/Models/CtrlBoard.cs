@@ -51,7 +51,7 @@ public class CtrlBoard : ViewModeBase
         List<byte> buff = new List<byte>();
         // Reply layout is 0xEE, type, status, length 1 little-endian, channel, checksum, 7 bytes
         // in all.
-        buff.Add((byte)0xEE);
+        buff.Add(0xEE);
         buff.Add((byte)type);
         buff.Add((byte)status);
         buff.AddRange([0x01, 0x00]); // len
@@ -75,7 +75,7 @@ public class CtrlBoard : ViewModeBase
         List<byte> buff = new List<byte>();
         // Layout is 0xFF, type, length 2 little-endian, channel, status, checksum, 7 bytes in all.
         // For example, START, channel 1, SUCCESS sums to 0x183, giving 0x83.
-        buff.Add((byte)0xFF);
+        buff.Add(0xFF);
         buff.Add((byte)type);
         buff.AddRange([0x02, 0x00]); // len
         buff.Add(chanel);

@@ -212,10 +212,9 @@ public class USBHID
         if (hidDevice == null || hidRecv == null) return;
 
         byte[] buff = new byte[hidDevice.GetMaxInputReportLength()];
-        HidSharp.Reports.Report? recv;
         // buff is sized to the maximum input report, so on a 65-byte device it holds the report ID
         // at index 0 and the frame from index 1.
-        if (hidRecv.TryRead(buff, 0, out recv))
+        if (hidRecv.TryRead(buff, 0, out _))
         {
             lock (queueRecv)
             {
