@@ -8,12 +8,12 @@ namespace Ava6627DFU.Models;
 /// </summary>
 public class CBFrameInfo : ViewModeBase
 {
-    static int gNumer = 0;
-    private int _Numer = 0;
-    public int Numer
+    static int lastNumber = 0;
+    private int _Number = 0;
+    public int Number
     {
-        get => _Numer;
-        set => SetValue(ref _Numer, value);
+        get => _Number;
+        set => SetValue(ref _Number, value);
     }
     private DateTime? _TimeSend = null;
     public DateTime? TimeSend
@@ -82,7 +82,7 @@ public class CBFrameInfo : ViewModeBase
 
         // The number comes from a shared counter on the first accepted frame and is kept for later
         // updates.
-        if (Numer == 0) Numer = ++gNumer;
+        if (Number == 0) Number = ++lastNumber;
         if (send)
         {
             Send = buff;
@@ -100,7 +100,7 @@ public class CBFrameInfo : ViewModeBase
         }
 
         StringBuilder info = new StringBuilder();
-        info.AppendLine($"[{Numer}] CH{Channel} Tx:{Send?.Length ?? 0}, Rx:{Recv?.Length ?? 0}");
+        info.AppendLine($"[{Number}] CH{Channel} Tx:{Send?.Length ?? 0}, Rx:{Recv?.Length ?? 0}");
         if(TimeSend != null)
             info.AppendLine($" {TimeSend?.ToString("HH:mm:ss.fff")} >> {LogSend}");
         if (TimeRecv != null)

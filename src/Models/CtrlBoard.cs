@@ -44,7 +44,7 @@ public class CtrlBoard : ViewModeBase
         BUSY = 0x03,
     }
 
-    public byte[] GenFrameReturnData(FRAME_TYPE type, FRAME_STATUS status, byte chanel)
+    public byte[] GenFrameReturnData(FRAME_TYPE type, FRAME_STATUS status, byte channel)
     {
         // 238 +  SerCode  +  status  +  len  +  channelNo
         // 1 byte  1 byte    1 byte    2 byte   1 byte
@@ -55,7 +55,7 @@ public class CtrlBoard : ViewModeBase
         buff.Add((byte)type);
         buff.Add((byte)status);
         buff.AddRange([0x01, 0x00]); // len
-        buff.Add(chanel);
+        buff.Add(channel);
 
         // The checksum is the low byte of the sum of the preceding bytes. For example, START,
         // SUCCESS, channel 1 sums to 0x170, giving 0x70.
@@ -68,7 +68,7 @@ public class CtrlBoard : ViewModeBase
         return buff.ToArray();
     }
 
-    public byte[] GenFrameSendData(FRAME_TYPE type, byte chanel, FRAME_DOWNLOAD_STATUS status)
+    public byte[] GenFrameSendData(FRAME_TYPE type, byte channel, FRAME_DOWNLOAD_STATUS status)
     {
         // 255 + SerCode + len + channelNo + status
         // 1 byte  1 byte    2 byte   1 byte    1 byte
@@ -78,7 +78,7 @@ public class CtrlBoard : ViewModeBase
         buff.Add(0xFF);
         buff.Add((byte)type);
         buff.AddRange([0x02, 0x00]); // len
-        buff.Add(chanel);
+        buff.Add(channel);
         buff.Add((byte)status);
 
         int sum = 0;
@@ -91,14 +91,14 @@ public class CtrlBoard : ViewModeBase
     }
 
     public int ChkFrame(byte[] buff, 
-        out FRAME_TYPE type, out byte chanel, out FRAME_STATUS status)
+        out FRAME_TYPE type, out byte channel, out FRAME_STATUS status)
     {
         // Return codes are 0 valid, 1 null or under 6 bytes, 2 checksum mismatch, 3 wrong length
         // for the marker, 4 length field not 1, and 0xFF unknown marker. On any error the outputs
         // keep their defaults.
         int retCode = 0;
         type = FRAME_TYPE.START;
-        chanel = 0;
+        channel = 0;
         status = FRAME_STATUS.SUCCESS;
 
         if (buff == null || buff.Length < 6)
@@ -138,7 +138,7 @@ public class CtrlBoard : ViewModeBase
                 retCode = 4;
                 return retCode;
             }
-            chanel = buff[4];
+            channel = buff[4];
         }
         else if (buff[0] == 0xEE)
         {
@@ -154,7 +154,7 @@ public class CtrlBoard : ViewModeBase
                 retCode = 4;
                 return retCode;
             }
-            chanel = buff[5];
+            channel = buff[5];
         }
         else
         {

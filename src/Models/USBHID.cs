@@ -73,7 +73,7 @@ public class USBHID
                 lock (queueRecv)
                 {
                     if (queueRecv.Count > 0)
-                        CheckRevData(queueRecv.Dequeue());
+                        CheckRecvData(queueRecv.Dequeue());
                 }
             }
         }
@@ -89,7 +89,7 @@ public class USBHID
             foreach (HidDevice device in devices)
             {
                 // Only a device with 65-byte reports in both directions is accepted, which matches
-                // the length CheckRevData requires.
+                // the length CheckRecvData requires.
                 if (device.GetMaxOutputReportLength() == 65 &&
                         device.GetMaxInputReportLength() == 65 &&
                         device.TryOpen(out hidStream))
@@ -223,7 +223,7 @@ public class USBHID
             Debug.WriteLine("<< " + BitConverter.ToString(buff).Replace('-', ' '));
         }
     }
-    private void CheckRevData(byte[] buff)
+    private void CheckRecvData(byte[] buff)
     {
         string info = string.Empty;
 
