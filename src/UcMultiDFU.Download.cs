@@ -23,7 +23,7 @@ public partial class UcMultiDFU : UserControl
     /// </summary>
     private void StartDownload(int tag = 255, bool isCtrlBoard = false)
     {
-        bool flag = false;
+        bool isStarted = false;
         string msg = string.Empty;
         isFromCtrlBoard = isCtrlBoard;
 
@@ -63,11 +63,11 @@ public partial class UcMultiDFU : UserControl
             if (UcDUTs[i].isSingleDownloading) isSingleDownloading = true;
         }
 
-        // A request for all channels is refused while any download runs; flag is still false, so
+        // A request for all channels is refused while any download runs; isStarted is still false, so
         // FAIL is reported.
         if (tag == 255 && (isSingleDownloading || isAllDownloading))
         {
-            ReportDownloadStatus(tag, isCtrlBoard, flag);
+            ReportDownloadStatus(tag, isCtrlBoard, isStarted);
             return;
         }
 
@@ -83,7 +83,7 @@ public partial class UcMultiDFU : UserControl
                 Uc_OnSaveLog(msg);
                 Uc_OnShowLog(msg);
 
-                ReportDownloadStatus(tag, isCtrlBoard, flag);
+                ReportDownloadStatus(tag, isCtrlBoard, isStarted);
                 return;
             }
         }
@@ -98,10 +98,10 @@ public partial class UcMultiDFU : UserControl
         else
         {
             AppSettings.Save(MainWindow.ViewModel.cfgfile, MainWindow.ViewModel, true);
-            // arr is shared by every channel; with MAC mode off it stays null, so each channel's
+            // mac is shared by every channel; with MAC mode off it stays null, so each channel's
             // address is cleared.
-            byte[]? arr = null;
-            int prePortCount = 0;
+            byte[]? mac = null;
+            int readyCount = 0;
 
             //==== 开始 ========
             if (tag != 255 && tag >= 0)
@@ -115,12 +115,12 @@ public partial class UcMultiDFU : UserControl
                     {
                         // Status 3 is the value WriteQty counts as failed; only then is the
                         // previous address offered for reuse.
-                        arr = GetNewMac(ViewModel.DownLoadModels[pos].Status == 3 ? ViewModel.DownLoadModels[pos].ArrBlueTooth : null);
-                        if (arr == null) msg = UcDUT.isChinese ? "无可用MAC！" : "No available MAC! ";
+                        mac = GetNewMac(ViewModel.DownLoadModels[pos].Status == 3 ? ViewModel.DownLoadModels[pos].ArrBlueTooth : null);
+                        if (mac == null) msg = UcDUT.isChinese ? "无可用MAC！" : "No available MAC! ";
                     }
 
-                    ViewModel.DownLoadModels[pos].ArrBlueTooth = arr;
-                    ViewModel.DownLoadModels[pos].SBlueTooth = HexConverter.BytesToHexStr(arr, ":", 16);
+                    ViewModel.DownLoadModels[pos].ArrBlueTooth = mac;
+                    ViewModel.DownLoadModels[pos].SBlueTooth = HexConverter.BytesToHexStr(mac, ":", 16);
                 }
                 else
                 {
@@ -134,7 +134,7 @@ public partial class UcMultiDFU : UserControl
                     msg = UcDUT.isChinese ? $"下载失败！#{pos + 1}、{msg}" : $"Download failed! #{pos + 1}.{msg}";
                     Uc_OnSaveLog(msg);
                     Uc_OnShowLog(msg);
-                    flag = false;
+                    isStarted = false;
                 }
                 else
                 {
@@ -147,7 +147,7 @@ public partial class UcMultiDFU : UserControl
 
                     UcDUTs[pos].StartDownload();
 
-                    flag = true;
+                    isStarted = true;
                 }
             }
             else //手动模式
@@ -162,12 +162,12 @@ public partial class UcMultiDFU : UserControl
                     {
                         if (ViewModel.IsMacAddr)
                         {
-                            arr = GetNewMac(ViewModel.DownLoadModels[i].Status == 3 ? ViewModel.DownLoadModels[i].ArrBlueTooth : null);
-                            if (arr == null) msg = UcDUT.isChinese ? "无可用MAC！" : "No available MAC! ";
+                            mac = GetNewMac(ViewModel.DownLoadModels[i].Status == 3 ? ViewModel.DownLoadModels[i].ArrBlueTooth : null);
+                            if (mac == null) msg = UcDUT.isChinese ? "无可用MAC！" : "No available MAC! ";
                         }
 
-                        ViewModel.DownLoadModels[i].ArrBlueTooth = arr;
-                        ViewModel.DownLoadModels[i].SBlueTooth = HexConverter.BytesToHexStr(arr, ":", 16);
+                        ViewModel.DownLoadModels[i].ArrBlueTooth = mac;
+                        ViewModel.DownLoadModels[i].SBlueTooth = HexConverter.BytesToHexStr(mac, ":", 16);
                     }
                     else
                     {
@@ -187,13 +187,13 @@ public partial class UcMultiDFU : UserControl
                     }
                     else
                     {
-                        prePortCount++;
+                        readyCount++;
                     }
                 }
 
 
                 // When no channel passed, neither the timer nor any download is started.
-                if (prePortCount != 0)
+                if (readyCount != 0)
                 {
                     isAllDownloading = true;
 
@@ -232,9 +232,9 @@ public partial class UcMultiDFU : UserControl
             //==== 结束 ========
         }
 
-        // Reached for a single-channel start or after a configuration error; flag is true only
+        // Reached for a single-channel start or after a configuration error; isStarted is true only
         // when that channel started.
-        ReportDownloadStatus(tag, isCtrlBoard, flag);
+        ReportDownloadStatus(tag, isCtrlBoard, isStarted);
     }
 
     /// <summary>
@@ -242,16 +242,16 @@ public partial class UcMultiDFU : UserControl
     /// </summary>
     /// <param name="tag"></param>
     /// <param name="isCtrlBoard"></param>
-    /// <param name="flag"></param>
-    private void ReportDownloadStatus(int tag, bool isCtrlBoard, bool flag)
+    /// <param name="isStarted"></param>
+    private void ReportDownloadStatus(int tag, bool isCtrlBoard, bool isStarted)
     {
         // A single tag reports only that channel; tag 255 reports every channel that has a port.
         if (tag != 255)
         {
             if (!isCtrlBoard)
-                UsbHidSendData(tag, flag ? CtrlBoard.FRAME_DOWNLOAD_STATUS.BUSY : CtrlBoard.FRAME_DOWNLOAD_STATUS.FAIL);
+                UsbHidSendData(tag, isStarted ? CtrlBoard.FRAME_DOWNLOAD_STATUS.BUSY : CtrlBoard.FRAME_DOWNLOAD_STATUS.FAIL);
             else
-                UsbHidReturnData((CtrlBoard.FRAME_TYPE)CtrlBoard.FRAME_RETURN_MASK.DATA, tag, flag ? CtrlBoard.FRAME_STATUS.SUCCESS : CtrlBoard.FRAME_STATUS.FAIL);
+                UsbHidReturnData((CtrlBoard.FRAME_TYPE)CtrlBoard.FRAME_RETURN_MASK.DATA, tag, isStarted ? CtrlBoard.FRAME_STATUS.SUCCESS : CtrlBoard.FRAME_STATUS.FAIL);
 
         }
         else
@@ -265,9 +265,9 @@ public partial class UcMultiDFU : UserControl
                 }
 
                 if (!isCtrlBoard)
-                    UsbHidSendData(i, flag ? CtrlBoard.FRAME_DOWNLOAD_STATUS.BUSY : CtrlBoard.FRAME_DOWNLOAD_STATUS.FAIL);
+                    UsbHidSendData(i, isStarted ? CtrlBoard.FRAME_DOWNLOAD_STATUS.BUSY : CtrlBoard.FRAME_DOWNLOAD_STATUS.FAIL);
                 else
-                    UsbHidReturnData((CtrlBoard.FRAME_TYPE)CtrlBoard.FRAME_RETURN_MASK.DATA, i, flag ? CtrlBoard.FRAME_STATUS.SUCCESS : CtrlBoard.FRAME_STATUS.FAIL);
+                    UsbHidReturnData((CtrlBoard.FRAME_TYPE)CtrlBoard.FRAME_RETURN_MASK.DATA, i, isStarted ? CtrlBoard.FRAME_STATUS.SUCCESS : CtrlBoard.FRAME_STATUS.FAIL);
             }
         }
     }
@@ -309,19 +309,19 @@ public partial class UcMultiDFU : UserControl
     {
         // Gathers every port held by any channel, current or remembered, so each port is offered
         // to only one channel.
-        HashSet<string> hashSet = new HashSet<string>();
+        HashSet<string> claimedPortSet = new HashSet<string>();
 
         foreach (var m in ViewModel.DownLoadModels)
         {
-            if(!string.IsNullOrEmpty(m.CurrPort)&& m.CurrPort.Trim().Length > 0) hashSet.Add(m.CurrPort);
-            if(!string.IsNullOrEmpty(m.PrePort)&& m.PrePort.Trim().Length > 0) hashSet.Add(m.PrePort);
+            if(!string.IsNullOrEmpty(m.CurrPort)&& m.CurrPort.Trim().Length > 0) claimedPortSet.Add(m.CurrPort);
+            if(!string.IsNullOrEmpty(m.PrePort)&& m.PrePort.Trim().Length > 0) claimedPortSet.Add(m.PrePort);
         }
 
-        string[] arrRepeatPort = hashSet.ToArray();
+        string[] claimedPorts = claimedPortSet.ToArray();
 
         foreach (var m in ViewModel.DownLoadModels)
         {
-            List<string> newPort = new(ports);
+            List<string> channelPorts = new(ports);
             string sel = string.Empty;
 
             // An empty selection is refilled from the remembered port, so a device that reappears
@@ -348,15 +348,15 @@ public partial class UcMultiDFU : UserControl
             // Ports claimed by other channels are removed from this channel's list, and its own
             // current port is kept. With a scan of COM3, COM4, COM5, where this channel holds COM3
             // and another holds COM4, this list becomes COM3, COM5.
-            for (int i = 0; i < arrRepeatPort.Length; i++)
+            for (int i = 0; i < claimedPorts.Length; i++)
             {
-                if (m.CurrPort != arrRepeatPort[i])
+                if (m.CurrPort != claimedPorts[i])
                 {
-                    if (ports.Contains(arrRepeatPort[i])) newPort.Remove(arrRepeatPort[i]);
+                    if (ports.Contains(claimedPorts[i])) channelPorts.Remove(claimedPorts[i]);
                 }
             }
 
-            m.Ports = new ObservableCollection<string>(newPort.ToArray());
+            m.Ports = new ObservableCollection<string>(channelPorts.ToArray());
             // The selection is set again after the list is replaced, since swapping the bound item
             // list can clear it.
             m.CurrPort = sel;
@@ -416,10 +416,10 @@ public partial class UcMultiDFU : UserControl
         }
         else
         {
-            ulong temp_succeed, temp_failed;
+            ulong savedSucceed, savedFailed;
             // The counts are read back, and a mismatch is reported as a failure.
-            flag = ReadQty(out temp_succeed, out temp_failed);
-            if (!flag || temp_succeed != succeed || temp_failed != failed)
+            flag = ReadQty(out savedSucceed, out savedFailed);
+            if (!flag || savedSucceed != succeed || savedFailed != failed)
             {
                 Uc_OnShowLog("Error: " + sql);
                 Uc_OnSaveLog("Error: " + sql);
@@ -496,13 +496,13 @@ public partial class UcMultiDFU : UserControl
         string? val = RegConfig.Read<string>(regConfigKey, dlInfo.FileName ?? string.Empty, "0,0,0");
         if (val != null)
         {
-            List<string> datas = val.Split(',').ToList();
-            if (datas.Count == 3)
+            List<string> fields = val.Split(',').ToList();
+            if (fields.Count == 3)
             {
-                int rst;
-                if (int.TryParse(datas[0], out rst)) dlInfo.TotalQty = rst;
-                if (int.TryParse(datas[1], out rst)) dlInfo.FailedQty = rst;
-                if (int.TryParse(datas[2], out rst)) dlInfo.SuccessedQty = rst;
+                int value;
+                if (int.TryParse(fields[0], out value)) dlInfo.TotalQty = value;
+                if (int.TryParse(fields[1], out value)) dlInfo.FailedQty = value;
+                if (int.TryParse(fields[2], out value)) dlInfo.SuccessedQty = value;
             }
         }
     }
@@ -569,7 +569,7 @@ public partial class UcMultiDFU : UserControl
     public byte[]? GetNewMac(byte[]? oldArr = null)
     {
         //使用config中的值作为起点
-        bool flag = false;
+        bool isInDB = false;
         string errorInfo = string.Empty;
         ulong startAddr = ViewModel.UBluetoothAddressStart;
         ulong curAddr = ViewModel.UBluetoothAddressCurrent;
@@ -588,14 +588,14 @@ public partial class UcMultiDFU : UserControl
 
             if (oldAddr >= startAddr && oldAddr <= endAddr)
             {
-                flag = IsMacInDB(oldAddr, out errorInfo);
+                isInDB = IsMacInDB(oldAddr, out errorInfo);
                 // Any database error aborts the search with null, which StartDownload reports as
                 // no available MAC.
                 if (!string.IsNullOrEmpty(errorInfo)) return null;
 
-                if (!flag && !lsAddr.Contains(oldAddr))
+                if (!isInDB && !reservedMacs.Contains(oldAddr))
                 {
-                    lsAddr.Add(oldAddr);
+                    reservedMacs.Add(oldAddr);
                     return oldArr;
                 }
             }
@@ -612,21 +612,21 @@ public partial class UcMultiDFU : UserControl
             byte[] bytes = BitConverter.GetBytes(i);
             byte[] arr = bytes.Take(sizeof(byte) * 6).Reverse().ToArray();
 
-            flag = IsMacInDB(i, out errorInfo);
+            isInDB = IsMacInDB(i, out errorInfo);
             if (!string.IsNullOrEmpty(errorInfo)) return null;
 
-            // An address already stored in MacAddrTable or reserved in lsAddr is skipped, but the
+            // An address already stored in MacAddrTable or reserved in reservedMacs is skipped, but the
             // pointer still moves past it.
-            if (flag || lsAddr.Contains(i))
+            if (isInDB || reservedMacs.Contains(i))
             {
                 ViewModel.UBluetoothAddressCurrent = i;
                 ViewModel.BluetoothAddressCurrent = FirmwareFile.BytesToHexStr(arr, ":", 16);
             }
             else
             {
-                lsAddr.Add(i);
+                reservedMacs.Add(i);
                 // The pointer is left on the address handed out, so the next call checks it again
-                // and skips it through lsAddr.
+                // and skips it through reservedMacs.
                 ViewModel.UBluetoothAddressCurrent = i;
                 ViewModel.BluetoothAddressCurrent = FirmwareFile.BytesToHexStr(arr, ":", 16);
                 return arr;
@@ -664,18 +664,18 @@ public partial class UcMultiDFU : UserControl
 
         sql = $"select Addr from MacAddrTable where Addr = {curAddr} ;";
 
-        long count = 0;
+        long foundAddr = 0;
         SqliteDataReader reader = sqliteHelper.ExecuteReader(sql);
         while (reader.Read())
         {
             // The value read is the address itself, not a row count, so address 0 is never
             // reported as present.
-            count = reader.GetInt64(0);
+            foundAddr = reader.GetInt64(0);
         }
 
         reader.Close();
 
-        return count != 0;
+        return foundAddr != 0;
 
     }
 
@@ -695,7 +695,7 @@ public partial class UcMultiDFU : UserControl
 
         // The reservation is released before the zero check, so it is dropped even when nothing is
         // written.
-        if (lsAddr.Contains(newAddr)) lsAddr.Remove(newAddr);
+        if (reservedMacs.Contains(newAddr)) reservedMacs.Remove(newAddr);
 
         if (newAddr == 0) return false;
 
@@ -752,11 +752,11 @@ public partial class UcMultiDFU : UserControl
                 FileInfo fileInfo = new(path);
                 if (fileInfo.Exists)
                 {
-                    byte[] privat = AppSettings.Read<byte[]>(path, true);
+                    byte[] key = AppSettings.Read<byte[]>(path, true);
                     // Only a key of exactly 32 bytes is accepted.
-                    if (privat != null && privat.Length == 32)
+                    if (key != null && key.Length == 32)
                     {
-                        ViewModel.BPrivateKey = privat;
+                        ViewModel.BPrivateKey = key;
                         // The stored path is made relative again by removing the application
                         // directory.
                         ViewModel.PrivateKeyPath = path.Replace(App.BaseDirectory, "");

@@ -45,7 +45,7 @@ public partial class UcMultiDFU : UserControl
     public USBHID UsbHID = new();
     public string[] ports = new string[0];
     
-    private HashSet<ulong> lsAddr = new HashSet<ulong>();
+    private HashSet<ulong> reservedMacs = new HashSet<ulong>();
 
     public UcMultiDFU()
     {
@@ -361,24 +361,24 @@ public partial class UcMultiDFU : UserControl
             ulong current = HexConverter.ToValue(HexConverter.HexStrToBytes(ViewModel.BluetoothAddressCurrent));
             // The range must be non-empty, start must be non-zero and end must not be FF:FF:FF:FF:FF:FF.
             if (start >= end || start == 0 || end == 0xFFFFFFFFFFFF) isValid = false;
-            bool isReset_0 = false;
-            bool isReset_1 = false;
+            bool isStartChanged = false;
+            bool isEndChanged = false;
             
             if (start != ViewModel.UBluetoothAddressStart)
             {
                 ViewModel.UBluetoothAddressStart = start;
-                isReset_0 = true;
+                isStartChanged = true;
             }
 
             if (end != ViewModel.UBluetoothAddressEnd)
             {
                 ViewModel.UBluetoothAddressEnd = end;
-                isReset_1 = true;
+                isEndChanged = true;
             }
 
             // Changing either bound restarts allocation at start. It also puts every DUT back to
             // INIT with an all-zero address, so no device keeps an address from the old range.
-            if (isReset_0 || isReset_1)
+            if (isStartChanged || isEndChanged)
             {
                 ViewModel.UBluetoothAddressCurrent = start;
                 ViewModel.BluetoothAddressCurrent = ViewModel.BluetoothAddressStart;
@@ -414,16 +414,16 @@ public partial class UcMultiDFU : UserControl
             }
             else
             {
-                int num = 0;
-                foreach (var info in UcDUTs)
+                int unlockedCount = 0;
+                foreach (var dut in UcDUTs)
                 {
-                    if (info.ViewModel.LockUI == false)
+                    if (dut.ViewModel.LockUI == false)
                     {
-                        num++;
+                        unlockedCount++;
                     }
                 }
 
-                if (num == UcDUTs.Count)
+                if (unlockedCount == UcDUTs.Count)
                 {
                     ViewModel.LockUI = false;
                     timer?.Stop();
@@ -442,16 +442,16 @@ public partial class UcMultiDFU : UserControl
     }
 
     /// <summary>
-    /// Num is the 1-based channel. Status 2 is success and 3 is failure here.
+    /// channelNo is the 1-based channel. Status 2 is success and 3 is failure here.
     /// </summary>
-    private void Uc_OnDownLoadEnd(int Num, DownLoadViewModel info)
+    private void Uc_OnDownLoadEnd(int channelNo, DownLoadViewModel info)
     {
         // Download threads hand their results to the UI thread, so channels that end together
         // do not use the database at once.
-        if (!Dispatcher.UIThread.CheckAccess()) { Dispatcher.UIThread.Invoke(() => Uc_OnDownLoadEnd(Num, info)); return; }
+        if (!Dispatcher.UIThread.CheckAccess()) { Dispatcher.UIThread.Invoke(() => Uc_OnDownLoadEnd(channelNo, info)); return; }
         bool isSuc = false;
 
-        if (Num > UcDUTs.Count) return;
+        if (channelNo > UcDUTs.Count) return;
 
         if (info.Status == 2)
         {
@@ -462,7 +462,7 @@ public partial class UcMultiDFU : UserControl
                 isSuc = SaveMacToDB(info.ArrBlueTooth);
                 if (!isSuc)
                 {
-                    UcDUTs[Num - 1].Board_OnFlashProc(OPSTA.FAIL,
+                    UcDUTs[channelNo - 1].Board_OnFlashProc(OPSTA.FAIL,
                         UcDUT.isChinese ? "保存maC地址失败!" : "Failed to save MAC address!");
                     info.Status = 3;
                     info.PrgText = null;
@@ -473,8 +473,8 @@ public partial class UcMultiDFU : UserControl
         if (ViewModel.IsMacAddr)
         {
             // The address is released from the in-use set whatever the outcome.
-            ulong arrAddr = HexConverter.ToValue(info.ArrBlueTooth);
-            if (lsAddr.Contains(arrAddr)) lsAddr.Remove(arrAddr);
+            ulong macAddr = HexConverter.ToValue(info.ArrBlueTooth);
+            if (reservedMacs.Contains(macAddr)) reservedMacs.Remove(macAddr);
         }
         
         // Statistics are written before the control board is told the result. A failed write
@@ -482,18 +482,18 @@ public partial class UcMultiDFU : UserControl
         isSuc = WriteQty(info); //记录统计信息
         if (isSuc)
         {
-            if(!string.IsNullOrEmpty(info.PrgText)) UcDUTs[Num - 1].Board_OnFlashProc((OPSTA)info.Status, info.PrgText);
-            UsbHidSendData((byte)(Num - 1), info.Status == 2 ? CtrlBoard.FRAME_DOWNLOAD_STATUS.SUCCESS : CtrlBoard.FRAME_DOWNLOAD_STATUS.FAIL);
+            if(!string.IsNullOrEmpty(info.PrgText)) UcDUTs[channelNo - 1].Board_OnFlashProc((OPSTA)info.Status, info.PrgText);
+            UsbHidSendData((byte)(channelNo - 1), info.Status == 2 ? CtrlBoard.FRAME_DOWNLOAD_STATUS.SUCCESS : CtrlBoard.FRAME_DOWNLOAD_STATUS.FAIL);
         }
         else
         {
-            UcDUTs[Num - 1].Board_OnFlashProc(OPSTA.FAIL, UcDUT.isChinese ? "写统计数据失败!" : "Failed to write statistical data!");
-            UsbHidSendData((byte)(Num - 1), CtrlBoard.FRAME_DOWNLOAD_STATUS.FAIL);
+            UcDUTs[channelNo - 1].Board_OnFlashProc(OPSTA.FAIL, UcDUT.isChinese ? "写统计数据失败!" : "Failed to write statistical data!");
+            UsbHidSendData((byte)(channelNo - 1), CtrlBoard.FRAME_DOWNLOAD_STATUS.FAIL);
         }
 
         // Released last, so the polling timer sees the channel as done only after the result is
         // recorded and reported.
-        UcDUTs[Num - 1].ViewModel.LockUI = false;
+        UcDUTs[channelNo - 1].ViewModel.LockUI = false;
     }
 
     private void Uc_OnShowLog(string info)
