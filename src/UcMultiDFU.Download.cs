@@ -115,7 +115,7 @@ public partial class UcMultiDFU : UserControl
                     {
                         // Status 3 is the value WriteQty counts as failed; only then is the
                         // previous address offered for reuse.
-                        mac = GetNewMac(ViewModel.DownLoadModels[pos].Status == 3 ? ViewModel.DownLoadModels[pos].ArrBlueTooth : null);
+                        mac = GetNewMac(ViewModel.DownLoadModels[pos].Status == (int)OPSTA.FAIL ? ViewModel.DownLoadModels[pos].ArrBlueTooth : null);
                         if (mac == null) msg = UcDUT.isChinese ? "无可用MAC！" : "No available MAC! ";
                     }
 
@@ -162,7 +162,7 @@ public partial class UcMultiDFU : UserControl
                     {
                         if (ViewModel.IsMacAddr)
                         {
-                            mac = GetNewMac(ViewModel.DownLoadModels[i].Status == 3 ? ViewModel.DownLoadModels[i].ArrBlueTooth : null);
+                            mac = GetNewMac(ViewModel.DownLoadModels[i].Status == (int)OPSTA.FAIL ? ViewModel.DownLoadModels[i].ArrBlueTooth : null);
                             if (mac == null) msg = UcDUT.isChinese ? "无可用MAC！" : "No available MAC! ";
                         }
 
@@ -400,8 +400,8 @@ public partial class UcMultiDFU : UserControl
 
         // Status 3 counts as failed and 2 as succeeded; any other status rewrites the same counts
         // and only refreshes Time.
-        if (info.Status == 3) failed++;
-        else if (info.Status == 2) succeed++;
+        if (info.Status == (int)OPSTA.FAIL) failed++;
+        else if (info.Status == (int)OPSTA.OK) succeed++;
 
         //更新
         sql = $"replace into {dbTableName} (Name, Succeed, Failed, Time) VALUES ('{name}', {succeed}, {failed}, '{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}');";

@@ -453,7 +453,7 @@ public partial class UcMultiDFU : UserControl
 
         if (channelNo > UcDUTs.Count) return;
 
-        if (info.Status == 2)
+        if (info.Status == (int)OPSTA.OK)
         {
             // The MAC is stored only after a successful flash. If the save fails, the result is
             // downgraded to 3 so it is counted and reported as a failure.
@@ -464,7 +464,7 @@ public partial class UcMultiDFU : UserControl
                 {
                     UcDUTs[channelNo - 1].Board_OnFlashProc(OPSTA.FAIL,
                         UcDUT.isChinese ? "保存maC地址失败!" : "Failed to save MAC address!");
-                    info.Status = 3;
+                    info.Status = (int)OPSTA.FAIL;
                     info.PrgText = null;
                 }
             }
@@ -483,7 +483,7 @@ public partial class UcMultiDFU : UserControl
         if (isSuc)
         {
             if(!string.IsNullOrEmpty(info.PrgText)) UcDUTs[channelNo - 1].Board_OnFlashProc((OPSTA)info.Status, info.PrgText);
-            UsbHidSendData((byte)(channelNo - 1), info.Status == 2 ? CtrlBoard.FRAME_DOWNLOAD_STATUS.SUCCESS : CtrlBoard.FRAME_DOWNLOAD_STATUS.FAIL);
+            UsbHidSendData((byte)(channelNo - 1), info.Status == (int)OPSTA.OK ? CtrlBoard.FRAME_DOWNLOAD_STATUS.SUCCESS : CtrlBoard.FRAME_DOWNLOAD_STATUS.FAIL);
         }
         else
         {
