@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -74,7 +73,7 @@ public class USBHID
                 lock (queueRecv)
                 {
                     if (queueRecv.Count > 0)
-                        CheckRevData(queueRecv.Dequeue());
+                        CheckRecvData(queueRecv.Dequeue());
                 }
             }
         }
@@ -90,7 +89,7 @@ public class USBHID
             foreach (HidDevice device in devices)
             {
                 // Only a device with 65-byte reports in both directions is accepted, which matches
-                // the length CheckRevData requires.
+                // the length CheckRecvData requires.
                 if (device.GetMaxOutputReportLength() == 65 &&
                         device.GetMaxInputReportLength() == 65 &&
                         device.TryOpen(out hidStream))
@@ -213,10 +212,9 @@ public class USBHID
         if (hidDevice == null || hidRecv == null) return;
 
         byte[] buff = new byte[hidDevice.GetMaxInputReportLength()];
-        HidSharp.Reports.Report? recv;
         // buff is sized to the maximum input report, so on a 65-byte device it holds the report ID
         // at index 0 and the frame from index 1.
-        if (hidRecv.TryRead(buff, 0, out recv))
+        if (hidRecv.TryRead(buff, 0, out _))
         {
             lock (queueRecv)
             {
@@ -225,7 +223,7 @@ public class USBHID
             Debug.WriteLine("<< " + BitConverter.ToString(buff).Replace('-', ' '));
         }
     }
-    private void CheckRevData(byte[] buff)
+    private void CheckRecvData(byte[] buff)
     {
         string info = string.Empty;
 
