@@ -1,11 +1,8 @@
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Ava6627DFU.Models;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
