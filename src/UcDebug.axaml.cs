@@ -63,7 +63,7 @@ namespace Ava6627DFU
                 if (file != null)
                 {
                   var path = file.Path.LocalPath.Replace("\\", "/");
-                  bool ok= ReadKeyFile(path);
+                  ReadKeyFile(path);
                   return;
                 }
             }
@@ -130,7 +130,6 @@ namespace Ava6627DFU
         {
             if (sender is not RadioButton btn) return;
 
-            string msg = string.Empty;
             switch(btn.Name)
             {
                 case "CkPrivateKey":
@@ -181,14 +180,13 @@ namespace Ava6627DFU
             if (sender is not Button btn) return;
             btn.IsEnabled = false;
             string msg = "";
-            byte[] data= null;
             bool ok = false;
             await Task.Run(() =>
             {
                 // This is replaced before every read, so the check after the task never sees
                 // fields left over from an earlier read.
                 ViewModel.EFUSE = new EFUSE();
-                ok = ReadConfig(out data);
+                ok = ReadConfig(out byte[] _);
                 if (ok)
                 {
                     // The UID bytes are reversed before printing, so the last byte comes first.
@@ -333,7 +331,7 @@ namespace Ava6627DFU
             {
                 var msg = string.Empty;
                 // This is the same sequence as the internal erase, but with the external init
-                // parameters and a sector mask built from the flash ID.
+                // parameters and an erase size built from the flash ID.
                 var ok = Board.Init(ModelFun.GetInitParam(true, ViewModel.FlashConfig), out var flashID);
                 if (ok)
                 {
@@ -353,8 +351,8 @@ namespace Ava6627DFU
                 // The low byte of flashID is used as a shift count, so a low byte of 0x15 gives 1
                 // << 21 = 0x200000. C# takes an int shift count modulo 32, so 0x20 gives 1, and 31
                 // gives a negative int that becomes 0x80000000 as uint.
-                int id = 1 << ((int)flashID &0xFF);
-                ok = Board.OuterErase((uint)id, out msg);
+                int size = 1 << ((int)flashID &0xFF);
+                ok = Board.OuterErase((uint)size, out msg);
                 Board_OnFlashProc(ok ? OPSTA.OK : OPSTA.FAIL, msg, 1, 1);
                 Log(msg);
             });
