@@ -30,8 +30,6 @@ public partial class UcDebug : UserControl
 		if (sender is not CheckBox checkBox)
 			return;
 
-		string msg = string.Empty;
-
 		switch (checkBox.Name)
 		{
 			case "CkEnableSafe":
@@ -60,7 +58,7 @@ public partial class UcDebug : UserControl
 						ShowInCenter = true,
 						Topmost = false
 					};
-					var result = await MessageBoxManager.GetMessageBoxStandard(box).ShowWindowDialogAsync(MainWindow.window);
+					await MessageBoxManager.GetMessageBoxStandard(box).ShowWindowDialogAsync(MainWindow.window);
 					ViewModel.IsEnableSafe = false;
 					return;
 				}
@@ -84,7 +82,7 @@ public partial class UcDebug : UserControl
 						ShowInCenter = true,
 						Topmost = false
 					};
-					var result = await MessageBoxManager.GetMessageBoxStandard(box).ShowWindowDialogAsync(MainWindow.window);
+					await MessageBoxManager.GetMessageBoxStandard(box).ShowWindowDialogAsync(MainWindow.window);
 					ViewModel.IsOpenSecureboot = false;
 					return;
 				}
@@ -105,7 +103,7 @@ public partial class UcDebug : UserControl
 						ShowInCenter = true,
 						Topmost = false
 					};
-					var result = await MessageBoxManager.GetMessageBoxStandard(box).ShowWindowDialogAsync(MainWindow.window);
+					await MessageBoxManager.GetMessageBoxStandard(box).ShowWindowDialogAsync(MainWindow.window);
 					ViewModel.IsEncryptFlash = false;
 					return;
 				}
@@ -148,7 +146,7 @@ public partial class UcDebug : UserControl
 				// state.
 				if (ViewModel.EFUSE.IsCloseSWD == true)
 				{
-					MessageBoxStandardParams box1 = new()
+					MessageBoxStandardParams boxParams = new()
 					{
 						ButtonDefinitions = MsBox.Avalonia.Enums.ButtonEnum.OkCancel,
 						ContentTitle = WorkOnBoards.isChinese ? "提示" : "Prompt",
@@ -160,7 +158,7 @@ public partial class UcDebug : UserControl
 						ShowInCenter = true,
 						Topmost = false
 					};
-					var box = MessageBoxManager.GetMessageBoxStandard(box1);
+					var box = MessageBoxManager.GetMessageBoxStandard(boxParams);
 					var result = await box.ShowWindowDialogAsync(MainWindow.window);
 					if (result == MsBox.Avalonia.Enums.ButtonResult.Ok)
 					{
@@ -200,22 +198,21 @@ public partial class UcDebug : UserControl
 			return;
 
 		//一旦设置了Efuse区域不能被改写为0，0为手动模式
-		bool f = true;
-		string msg = string.Empty;
+		bool allowed = true;
 
 		// A burned delay index can only move upward, and 1 to 2 is refused as well. For example,
 		// burned 2 with 1 selected is refused, burned 1 with 3 selected passes, and burned 0
 		// accepts any value. A refusal is shown as a dialog and the box goes back to the burned
 		// index.
-		if (ViewModel.EFUSE.FlashDelayTimeIndex > comboBox.SelectedIndex) f = false;
+		if (ViewModel.EFUSE.FlashDelayTimeIndex > comboBox.SelectedIndex) allowed = false;
 		else
 		{
-			if (ViewModel.EFUSE.FlashDelayTimeIndex == 1 && comboBox.SelectedIndex == 2) f=false;
+			if (ViewModel.EFUSE.FlashDelayTimeIndex == 1 && comboBox.SelectedIndex == 2) allowed=false;
 		}
 
-		if (!f)
+		if (!allowed)
 		{
-			MessageBoxStandardParams box1 = new()
+			MessageBoxStandardParams boxParams = new()
 			{
 				ButtonDefinitions = MsBox.Avalonia.Enums.ButtonEnum.Ok,
 				ContentTitle = WorkOnBoards.isChinese ? "提示" : "Prompt",
@@ -227,20 +224,20 @@ public partial class UcDebug : UserControl
 				ShowInCenter = true,
 				Topmost = false
 			};
-			var box = MessageBoxManager.GetMessageBoxStandard(box1);
-			var result = await box.ShowWindowDialogAsync(MainWindow.window);
+			var box = MessageBoxManager.GetMessageBoxStandard(boxParams);
+			await box.ShowWindowDialogAsync(MainWindow.window);
 			ViewModel.FlashDelayTimeIndex = ViewModel.EFUSE.FlashDelayTimeIndex;
 		}
 	}
 
 	private void TextBox_TextChanged(object? sender, TextChangedEventArgs e)
 	{
-		if (sender is not TextBox s)
+		if (sender is not TextBox textBox)
 			return;
 
-		byte[] tmp = null;
+		byte[] bytes = null;
 
-		switch (s.Name)
+		switch (textBox.Name)
 		{
 			case ("TxbPrivateKey"):
 				// Spaces are removed only to test for empty input. The parser and regex receive
@@ -251,8 +248,8 @@ public partial class UcDebug : UserControl
 				//输入框为空
 				if (!string.IsNullOrEmpty(trimmedKey))
 				{
-					tmp = HexConverter.HexStrToBytes(ViewModel.PrivateKey);
-					if (ViewModel.PrivateKey == null || !Regex.IsMatch(ViewModel.PrivateKey, @"^[a-fA-F0-9\s]+$") || tmp == null || tmp.Length != 32 || tmp.SequenceEqual(new byte[32]))
+					bytes = HexConverter.HexStrToBytes(ViewModel.PrivateKey);
+					if (ViewModel.PrivateKey == null || !Regex.IsMatch(ViewModel.PrivateKey, @"^[a-fA-F0-9\s]+$") || bytes == null || bytes.Length != 32 || bytes.SequenceEqual(new byte[32]))
 					{
 						ViewModel.PrivateKeyColor = new SolidColorBrush(Colors.Red, 1);
 						if (!ViewModel.IsUsePrivateKeyPath)
@@ -267,7 +264,7 @@ public partial class UcDebug : UserControl
 						if (!ViewModel.IsUsePrivateKeyPath)
 						{
 							Log(WorkOnBoards.isChinese ? $"密钥加载成功！" : $"Key loaded successfully!");
-							ViewModel.BPrivateKey = tmp;
+							ViewModel.BPrivateKey = bytes;
 						}
 					}
 				}
@@ -283,10 +280,10 @@ public partial class UcDebug : UserControl
 				//输入框为空
 				if (!string.IsNullOrEmpty(trimmedUserData))
 				{
-					tmp = HexConverter.HexStrToBytes(ViewModel.UserData);
+					bytes = HexConverter.HexStrToBytes(ViewModel.UserData);
 					// User data must be exactly 8 bytes. Unlike the key, all zero is accepted
 					// here.
-					if (ViewModel.UserData == null || !Regex.IsMatch(ViewModel.UserData, @"^[a-fA-F0-9\s]+$") || tmp == null || tmp.Length != 8)
+					if (ViewModel.UserData == null || !Regex.IsMatch(ViewModel.UserData, @"^[a-fA-F0-9\s]+$") || bytes == null || bytes.Length != 8)
 					{
 						ViewModel.UserDataColor = new SolidColorBrush(Colors.Red, 1);
 						ViewModel.BUserData = new byte[0];
@@ -294,7 +291,7 @@ public partial class UcDebug : UserControl
 					else
 					{
 						ViewModel.UserDataColor = new SolidColorBrush(Colors.Green, 1);
-						ViewModel.BUserData = tmp;
+						ViewModel.BUserData = bytes;
 					}
 				}
 				else
@@ -308,27 +305,27 @@ public partial class UcDebug : UserControl
 
 	private void MaskedTextBox_TextChanged(object? sender, TextChangedEventArgs e)
 	{
-		if (sender is not MaskedTextBox s)
+		if (sender is not MaskedTextBox maskedTextBox)
 			return;
 		// The UID must be six colon-separated hex pairs after spaces are removed. Writing the
 		// configuration stays disabled until it matches.
 		string macPattern = @"^([0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2}:[0-9A-Fa-f]{2})$";
 		Regex regex = new Regex(macPattern, RegexOptions.IgnoreCase);
-		bool tmp = false;
+		bool isValid = false;
 
 		if (ViewModel.UID == null || !regex.IsMatch(ViewModel.UID.Replace(" ", "")))
 		{
 			ViewModel.UIDColor = new SolidColorBrush(Colors.Red, 1);
-			tmp = false;
+			isValid = false;
 		}
 		else
 		{
 			ulong uuid = HexConverter.ToValue(HexConverter.HexStrToBytes(ViewModel.UID.Replace(":", "")));
 			ViewModel.UIDColor = new SolidColorBrush(Colors.Green, 1);
 			ViewModel.UUID = uuid;
-			tmp = true;
+			isValid = true;
 		}
-		BtnWriteConfig.IsEnabled = tmp;
+		BtnWriteConfig.IsEnabled = isValid;
 	}
 
 	private async void ButtonOther_Click(object? sender, RoutedEventArgs e)
@@ -417,7 +414,7 @@ public partial class UcDebug : UserControl
 					async () =>
 					{
 						//提示是否确认解锁
-						MessageBoxStandardParams box1 = new()
+						MessageBoxStandardParams boxParams = new()
 						{
 							ButtonDefinitions = MsBox.Avalonia.Enums.ButtonEnum.OkCancel,
 							ContentTitle = WorkOnBoards.isChinese ? "操作提示" : "Operation tips",
@@ -429,7 +426,7 @@ public partial class UcDebug : UserControl
 							ShowInCenter = true,
 							Topmost = false
 						};
-						var box = MessageBoxManager.GetMessageBoxStandard(box1);
+						var box = MessageBoxManager.GetMessageBoxStandard(boxParams);
 						var result = await box.ShowWindowDialogAsync(MainWindow.window);
 						ok = result == MsBox.Avalonia.Enums.ButtonResult.Ok;
 					});
@@ -526,25 +523,25 @@ public partial class UcDebug : UserControl
 										MsBox.Avalonia.Enums.Icon.None,
 										windowStartupLocation: WindowStartupLocation.CenterScreen);
 
-			var result = await box.ShowWindowDialogAsync(MainWindow.window);
+			await box.ShowWindowDialogAsync(MainWindow.window);
 		}
 	}
 
 	private bool ReadOption()
 	{
 		bool result = false;
-		byte[] bOpt;
+		byte[] optionBytes;
 
 		// A read that fails, or that returns anything other than 2 bytes, leaves the EFUSE flags
 		// unchanged. A byte other than 0xFF counts as set: byte 0 is the chip lock and byte 1 is
 		// flash encryption.
-		result = Board.Read(0x404000, 2, out bOpt);
-		if (!result || bOpt == null || bOpt.Length != 2)
+		result = Board.Read(0x404000, 2, out optionBytes);
+		if (!result || optionBytes == null || optionBytes.Length != 2)
 			return false;
 		else
 		{
-			ViewModel.EFUSE.IsChipLock = (bOpt[0] != 0xFF);
-			ViewModel.EFUSE.IsEncryptFlash = (bOpt[1] != 0xFF);
+			ViewModel.EFUSE.IsChipLock = (optionBytes[0] != 0xFF);
+			ViewModel.EFUSE.IsEncryptFlash = (optionBytes[1] != 0xFF);
 			return true;
 		}
 	}
