@@ -23,12 +23,12 @@ public partial class UcDebug : UserControl
         ok = Board.FlashEncrypt(false, true);
         if (!ok) return false;
 
-        ok = Board.Read(0x00401000, 2, out byte[] flashEncryData);
-        if (!ok || flashEncryData == null || flashEncryData.Length != 2) return false;
+        ok = Board.Read(0x00401000, 2, out byte[] flashEncryptData);
+        if (!ok || flashEncryptData == null || flashEncryptData.Length != 2) return false;
 
         // In each of these bytes 0xFF reads as "not set" and any other value reads as "set".
-        ViewModel.EFUSE.IsChipLock = (flashEncryData[0] == 0xFF) ? false : true;
-        ViewModel.EFUSE.IsEncryptFlash = (flashEncryData[1] == 0xFF) ? false : true;
+        ViewModel.EFUSE.IsChipLock = (flashEncryptData[0] == 0xFF) ? false : true;
+        ViewModel.EFUSE.IsEncryptFlash = (flashEncryptData[1] == 0xFF) ? false : true;
         // When the chip reports encryption on, FlashEncrypt(true, false) is called before the fuse
         // block is read. If that call fails, nothing else is decoded.
         if (ViewModel.EFUSE.IsEncryptFlash)
@@ -40,7 +40,7 @@ public partial class UcDebug : UserControl
         // Layout of the 64-byte block: UserData, UID and Analog fill bytes 0-29, PublicHash fills
         // 30-61, byte 62 holds option bits and byte 63 holds enable bits. The hash offset 30 used
         // when writing depends on this order.
-        ok = Board.Read(0x40002000, 64, out data);
+        ok = Board.Read((uint)GLOBAL_ADDR.EFUSE_RANGE, 64, out data);
         if (!ok || data == null || data.Length != 64) return false;
 
         int index = 0;
@@ -103,7 +103,7 @@ public partial class UcDebug : UserControl
 
         // Edits a fresh copy of the block, so bytes that are not touched are written back exactly
         // as the chip holds them.
-        ok = Board.Read(0x40002000, 64, out data);
+        ok = Board.Read((uint)GLOBAL_ADDR.EFUSE_RANGE, 64, out data);
         if (!ok || data == null || data.Length != 64) return false;
 
         if (ViewModel.BUserData != null)
@@ -250,7 +250,7 @@ public partial class UcDebug : UserControl
         // When nothing needs writing, this returns true with an empty msg.
         if (isNeedWrite)
         {
-            ok = Board.Write(0x40002000, 64, data, "");
+            ok = Board.Write((uint)GLOBAL_ADDR.EFUSE_RANGE, 64, data, "");
             if (ok)
             {
                 msg = WorkOnBoards.isChinese ? "EFUSE区域设置成功！" : "EFUSE area setting successful!";
@@ -278,18 +278,18 @@ public partial class UcDebug : UserControl
         ok = Board.FlashEncrypt(false, true);
         if (!ok) return false;
 
-        ok = Board.Read(0x00401000, 2, out byte[] flashEncryData);
-        if (!ok || flashEncryData == null || flashEncryData.Length != 2) return false;
+        ok = Board.Read(0x00401000, 2, out byte[] flashEncryptData);
+        if (!ok || flashEncryptData == null || flashEncryptData.Length != 2) return false;
                                                                                     
-        efuse.IsChipLock = (flashEncryData[0] == 0xFF) ? false : true;
-        efuse.IsEncryptFlash = (flashEncryData[1] == 0xFF) ? false : true;
+        efuse.IsChipLock = (flashEncryptData[0] == 0xFF) ? false : true;
+        efuse.IsEncryptFlash = (flashEncryptData[1] == 0xFF) ? false : true;
         if(efuse.IsEncryptFlash) 
         {
             ok = Board.FlashEncrypt(true, false);
             if (!ok) return false;
         }
 
-        ok = Board.Read(0x40002000, 64, out data);
+        ok = Board.Read((uint)GLOBAL_ADDR.EFUSE_RANGE, 64, out data);
         if (!ok || data == null || data.Length != 64) return false;
         int index = 0;
         Array.Copy(data, index, efuse.UserData, 0, efuse.UserData.Length);
@@ -327,7 +327,6 @@ public partial class UcDebug : UserControl
     {
         
         string msg = "";
-        byte[] data = null;
         bool ok = false;
         EFUSE efuse;
         ok = ReadConfig(out efuse);
@@ -412,7 +411,7 @@ public partial class UcDebug : UserControl
             
             // If the fuse check fails, the lock step below is skipped, so a rejected fuse change
             // never leaves the chip newly locked.
-            ok = CheckEFUSE(efuse, out msg, out data);
+            ok = CheckEFUSE(efuse, out msg, out _);
             if (!ok)
             {
                 Board_OnFlashProc(ok ? OPSTA.OK : OPSTA.FAIL, msg, 1.0, 1.0);
@@ -624,7 +623,7 @@ public partial class UcDebug : UserControl
             data[62] = (byte)(data[62] | (byte)(ViewModel.FlashDelayTimeIndex << 3));
 
             // Written even when no byte differs from what was read.
-            ok = Board.Write(0x40002000, 64, data, "");
+            ok = Board.Write((uint)GLOBAL_ADDR.EFUSE_RANGE, 64, data, "");
             if (!ok) return false;
 
             if (!ViewModel.IsEnableSafe && ViewModel.IsChipLock)
