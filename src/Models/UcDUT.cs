@@ -2,7 +2,6 @@ using Avalonia.Media;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 
 namespace Ava6627DFU.Models
 {
@@ -205,7 +204,6 @@ namespace Ava6627DFU.Models
                 // A non-zero board error code is appended in hex.
                 Msg += Board.errCode != 0 ? $"Code :0x{Board.errCode:X2}" : "";
                 modelinfo.PrgText = msg ?? "";
-                string mac = FirmwareFile.BytesToHexStr(bluetoothAddress, ":");
                 downLoadSta = OPSTA.FAIL;
                 modelinfo.Status = (int)downLoadSta;
                 OnDownLoadEnd?.Invoke(ViewModel.Id, modelinfo);
@@ -538,7 +536,6 @@ namespace Ava6627DFU.Models
                     // must end at or below it, and CFG must start at or above it.
                     uint uiflash = (uint)(0x400000 + (Board.FlashSize - 16384));
                     int fileCount = 0;
-                    string name = string.Empty;
 
                     // Bulk erase runs only when at least one internal image is selected. NOR alone
                     // never erases internal flash.
@@ -552,7 +549,6 @@ namespace Ava6627DFU.Models
                     if (fileCheck.APP.Flag)
                     {
                         fileCount = fileCheck.APP.Count;
-                        name = Enum.GetName(typeof(FileDetailType), UcDUT.lsFileDetail[fileCount].Type);
                         // APP must start at or above 4210688 (0x404000) and end at or below
                         // uiflash. Otherwise it is refused before anything is written.
                         if (UcDUT.lsFileDetail[fileCount].Address < 4210688 ||
@@ -572,7 +568,6 @@ namespace Ava6627DFU.Models
                     if (fileCheck.CFG.Flag)
                     {
                         fileCount = fileCheck.CFG.Count;
-                        name = Enum.GetName(typeof(FileDetailType), UcDUT.lsFileDetail[fileCount].Type);
                         // CFG must start at or above uiflash, and end within the internal flash,
                         // 0x400000 + FlashSize.
                         if (UcDUT.lsFileDetail[fileCount].Address < uiflash ||
@@ -610,7 +605,6 @@ namespace Ava6627DFU.Models
                     if (fileCheck.USER.Flag)
                     {
                         fileCount = fileCheck.USER.Count;
-                        name = Enum.GetName(typeof(FileDetailType), UcDUT.lsFileDetail[fileCount].Type);
                         if (UcDUT.lsFileDetail[fileCount].Address < 4210688 ||
                             (UcDUT.lsFileDetail[fileCount].Address + UcDUT.lsFileDetail[fileCount].Length) > uiflash)
                         {
@@ -628,7 +622,6 @@ namespace Ava6627DFU.Models
                     if (fileCheck.MBR.Flag)
                     {
                         fileCount = fileCheck.MBR.Count;
-                        name = Enum.GetName(typeof(FileDetailType), UcDUT.lsFileDetail[fileCount].Type);
                         ret = Board.WriteFile(UcDUT.lsFileDetail[fileCount].Path, UcDUT.lsFileDetail[fileCount].Address, out Msg, !UcMultiDFU.ViewModel.IsEraseInnerFlash);
                         Board_OnFlashProc(OPSTA.RUN, Msg, Board.CurStep, Board.MaxStep);
                         if (!ret) return Msg;
@@ -663,7 +656,6 @@ namespace Ava6627DFU.Models
                         }
 
                         fileCount = fileCheck.NOR.Count;
-                        name = Enum.GetName(typeof(FileDetailType), UcDUT.lsFileDetail[fileCount].Type);
                         // NOR must fit in the window from 134217728 (0x8000000) to 0x8000000 plus
                         // the outer flash size.
                         if (UcDUT.lsFileDetail[fileCount].Address < 134217728 ||
@@ -698,7 +690,7 @@ namespace Ava6627DFU.Models
 
                     // The fuse step runs after every image and the lock, using the efuse values
                     // read before any write.
-                    ret = CheckEFUSE(efuse, out Msg, out byte[] newdata);
+                    ret = CheckEFUSE(efuse, out Msg, out _);
                     Board_OnFlashProc(OPSTA.RUN, Msg, Board.CurStep, Board.MaxStep);
                     if (!ret) return Msg;
 
