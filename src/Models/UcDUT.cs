@@ -352,7 +352,7 @@ namespace Ava6627DFU.Models
                 // errCode, not from the return value. With 10 and RootStatus 0 the chip is
                 // unlocked. With 11 and RootStatus 0 root access is requested with the key. Any
                 // other code goes straight on.
-                if (Board.errCode == 10)
+                if (Board.errCode == (int)DfuErrs.PERMISSION_DENIED)
                 {
                     if (Board.deviceInfo.RootStatus == 0)
                     {
@@ -371,7 +371,7 @@ namespace Ava6627DFU.Models
                         }
                     }
                 }
-                else if (Board.errCode == 11)
+                else if (Board.errCode == (int)DfuErrs.SIG_CHECK_FAIL)
                 {
                     if (Board.deviceInfo.RootStatus == 0)
                     {
@@ -534,7 +534,7 @@ namespace Ava6627DFU.Models
                     // This is the start of the last 16 KB of internal flash. For example,
                     // FlashSize 0x80000 gives 0x400000 + 0x80000 − 0x4000 = 0x47C000. APP and USER
                     // must end at or below it, and CFG must start at or above it.
-                    uint uiflash = (uint)(0x400000 + (Board.FlashSize - 16384));
+                    uint uiflash = (uint)((int)GLOBAL_ADDR.INFLASH_BASE + (Board.FlashSize - 16384));
                     int fileCount = 0;
 
                     // Bulk erase runs only when at least one internal image is selected. NOR alone
@@ -551,7 +551,7 @@ namespace Ava6627DFU.Models
                         fileCount = fileCheck.APP.Count;
                         // APP must start at or above 4210688 (0x404000) and end at or below
                         // uiflash. Otherwise it is refused before anything is written.
-                        if (UcDUT.lsFileDetail[fileCount].Address < 4210688 ||
+                        if (UcDUT.lsFileDetail[fileCount].Address < (uint)GLOBAL_ADDR.INFLASH_APP ||
                             (UcDUT.lsFileDetail[fileCount].Address + UcDUT.lsFileDetail[fileCount].Length) > uiflash)
                         {
                             string str = isChinese ? "APP文件起始地址错误！" : "The starting address of the APP file is incorrect!";
@@ -571,7 +571,7 @@ namespace Ava6627DFU.Models
                         // CFG must start at or above uiflash, and end within the internal flash,
                         // 0x400000 + FlashSize.
                         if (UcDUT.lsFileDetail[fileCount].Address < uiflash ||
-                            (UcDUT.lsFileDetail[fileCount].Address + UcDUT.lsFileDetail[fileCount].Length) > (0x400000L + Board.FlashSize))
+                            (UcDUT.lsFileDetail[fileCount].Address + UcDUT.lsFileDetail[fileCount].Length) > ((long)GLOBAL_ADDR.INFLASH_BASE + Board.FlashSize))
                         {
                             string str = isChinese ? "CFG文件起始地址错误！" : "The starting address of the CFG file is incorrect!";
                             Msg = str + $"cfgAddr:0x{UcDUT.lsFileDetail[fileCount].Address:X8}, fileLength:0x{UcDUT.lsFileDetail[fileCount].Length:X8}, FlashSize:0x{Board.FlashSize:X8}";
@@ -605,7 +605,7 @@ namespace Ava6627DFU.Models
                     if (fileCheck.USER.Flag)
                     {
                         fileCount = fileCheck.USER.Count;
-                        if (UcDUT.lsFileDetail[fileCount].Address < 4210688 ||
+                        if (UcDUT.lsFileDetail[fileCount].Address < (uint)GLOBAL_ADDR.INFLASH_APP ||
                             (UcDUT.lsFileDetail[fileCount].Address + UcDUT.lsFileDetail[fileCount].Length) > uiflash)
                         {
                             string str = isChinese ? "USER文件起始地址错误！" : "The starting address of the USER file is incorrect!";
@@ -658,8 +658,8 @@ namespace Ava6627DFU.Models
                         fileCount = fileCheck.NOR.Count;
                         // NOR must fit in the window from 134217728 (0x8000000) to 0x8000000 plus
                         // the outer flash size.
-                        if (UcDUT.lsFileDetail[fileCount].Address < 134217728 ||
-                            (UcDUT.lsFileDetail[fileCount].Address + UcDUT.lsFileDetail[fileCount].Length) > (134217728u + uiOuterFlash))
+                        if (UcDUT.lsFileDetail[fileCount].Address < (uint)GLOBAL_ADDR.EXFLASH_BASE ||
+                            (UcDUT.lsFileDetail[fileCount].Address + UcDUT.lsFileDetail[fileCount].Length) > ((uint)GLOBAL_ADDR.EXFLASH_BASE + uiOuterFlash))
                         {
                             string str = isChinese ? "NOR文件起始地址错误！" : "The starting address of the NOR file is incorrect!";
                             Msg = str + $"norAddr:0x{UcDUT.lsFileDetail[fileCount].Address:X8}, fileLength:0x{UcDUT.lsFileDetail[fileCount].Length:X8}, FlashSize:0x{uiOuterFlash:X8}";
@@ -749,7 +749,7 @@ namespace Ava6627DFU.Models
                 if (!ret) return false;
             }
 
-            ret = Board.Read(0x40002000, 64, out bytes);
+            ret = Board.Read((uint)GLOBAL_ADDR.EFUSE_RANGE, 64, out bytes);
             if (!ret || bytes == null || bytes.Length != 64) return false;
 
             int offset = 0;
@@ -882,7 +882,7 @@ namespace Ava6627DFU.Models
             // The live 64-byte block is re-read here, not rebuilt from efuse, so bits not managed
             // here are written back unchanged. The efuse argument reflects the chip before this
             // run's writes.
-            ret = Board.Read(0x40002000, 64, out data);
+            ret = Board.Read((uint)GLOBAL_ADDR.EFUSE_RANGE, 64, out data);
             if (!ret || data == null || data.Length != 64)
                 return false;
 
@@ -1031,7 +1031,7 @@ namespace Ava6627DFU.Models
             // no EFUSE write.
             if (isChanged)
             {
-                ret = Board.Write(0x40002000, 64, data, "");
+                ret = Board.Write((uint)GLOBAL_ADDR.EFUSE_RANGE, 64, data, "");
                 if (ret)
                 {
                     msg = isChinese ? "EFUSE区域设置成功！" : "EFUSE area setting successful!";
