@@ -167,12 +167,12 @@ namespace Ava6627DFU.Models
         private void ThreadDownload(object? obj)
         {
             string port = obj as string;
-            string Msg = string.Empty,msg= string.Empty;
-            System.Diagnostics.Stopwatch swt = System.Diagnostics.Stopwatch.StartNew();
+            string Msg = string.Empty,runError= string.Empty;
+            System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
             downLoadSta = OPSTA.RUN;
             // The stopwatch covers the rate scan, authentication and every write.
-            msg = Run();
-            swt.Stop();
+            runError = Run();
+            stopwatch.Stop();
             Board.Close();
             
             isSingleDownloading = false;
@@ -181,10 +181,10 @@ namespace Ava6627DFU.Models
             {
                 ArrBlueTooth = bluetoothAddress,
             };
-            if (msg == string.Empty)
+            if (runError == string.Empty)
             {
-                string s = isChinese ? "下载成功！" : "Download successfully! ";
-                Msg = $"{ViewModel.Id}#:{port} " + (UcMultiDFU.ViewModel.IsMacAddr ? "MAC:" + FirmwareFile.BytesToHexStr(bluetoothAddress, ":") : "") + s;
+                string okText = isChinese ? "下载成功！" : "Download successfully! ";
+                Msg = $"{ViewModel.Id}#:{port} " + (UcMultiDFU.ViewModel.IsMacAddr ? "MAC:" + FirmwareFile.BytesToHexStr(bluetoothAddress, ":") : "") + okText;
                 // The result is flagged as a set MAC only when the written address text equals
                 // SBlueTooth.
                 if (FirmwareFile.BytesToHexStr(bluetoothAddress, ":") == ViewModel.SBlueTooth)
@@ -193,17 +193,17 @@ namespace Ava6627DFU.Models
                 }
                 downLoadSta = OPSTA.OK;
                 modelinfo.Status = (int)downLoadSta;
-                modelinfo.PrgText = s + $"{(swt.ElapsedMilliseconds) / 1000.0:f1}sec";
+                modelinfo.PrgText = okText + $"{(stopwatch.ElapsedMilliseconds) / 1000.0:f1}sec";
                 OnDownLoadEnd?.Invoke(ViewModel.Id, modelinfo);
                 OnSaveLog?.Invoke(Msg);
             }
             else
             {
-                string strok = isChinese ? "下载失败！" : "Download failed!";
-                Msg = $"{ViewModel.Id}#:{port} " + (UcMultiDFU.ViewModel.IsMacAddr ? "MAC:" + FirmwareFile.BytesToHexStr(bluetoothAddress, ":") : "") + strok + msg;
+                string failText = isChinese ? "下载失败！" : "Download failed!";
+                Msg = $"{ViewModel.Id}#:{port} " + (UcMultiDFU.ViewModel.IsMacAddr ? "MAC:" + FirmwareFile.BytesToHexStr(bluetoothAddress, ":") : "") + failText + runError;
                 // A non-zero board error code is appended in hex.
                 Msg += Board.errCode != 0 ? $"Code :0x{Board.errCode:X2}" : "";
-                modelinfo.PrgText = msg ?? "";
+                modelinfo.PrgText = runError ?? "";
                 downLoadSta = OPSTA.FAIL;
                 modelinfo.Status = (int)downLoadSta;
                 OnDownLoadEnd?.Invoke(ViewModel.Id, modelinfo);
@@ -219,15 +219,15 @@ namespace Ava6627DFU.Models
         private int CalcPages()
         {
             int pages = 0;
-            int nowPages = 0;
+            int filePages = 0;
             int PageSize = 4096;
 
             for (int i = 0; i < UcDUT.lsFileDetail.Count; i++)
             {
                 if (!UcDUT.lsFileDetail[i].IsSelected) continue;
                 if (UcDUT.lsFileDetail[i].Length == 0) continue;
-                nowPages = (int)(UcDUT.lsFileDetail[i].Length / PageSize) + ((UcDUT.lsFileDetail[i].Length % PageSize) > 0 ? 1 : 0);
-                pages += nowPages;
+                filePages = (int)(UcDUT.lsFileDetail[i].Length / PageSize) + ((UcDUT.lsFileDetail[i].Length % PageSize) > 0 ? 1 : 0);
+                pages += filePages;
                 if (UcDUT.lsFileDetail[i].Type == FileDetailType.MBR)
                 {
                     pages++;
@@ -253,7 +253,7 @@ namespace Ava6627DFU.Models
             string Msg = string.Empty;
             // These fallback rates are tried in this order only after GetInfo fails at the 115200
             // that StartDownload opened with.
-            int[] arrData = new int[] { 921600, 2000000, 9600, 38400, 57600, 128000, 256000, 460800, 1000000, 1500000, 3000000, 4000000 };
+            int[] fallbackBaudrates = new int[] { 921600, 2000000, 9600, 38400, 57600, 128000, 256000, 460800, 1000000, 1500000, 3000000, 4000000 };
 
             // There are 20 fixed steps on top of the flash pages. Progress is shown against this
             // total.
@@ -313,7 +313,7 @@ namespace Ava6627DFU.Models
             {
                 // Each rate needs a fresh open. If any reopen fails, the scan stops at once rather
                 // than trying the next rate.
-                foreach (int rate in arrData)
+                foreach (int rate in fallbackBaudrates)
                 {
                     Board.Close();
                     ret = Board.Open(Board.sPort.PortName, rate);
@@ -534,8 +534,8 @@ namespace Ava6627DFU.Models
                     // This is the start of the last 16 KB of internal flash. For example,
                     // FlashSize 0x80000 gives 0x400000 + 0x80000 − 0x4000 = 0x47C000. APP and USER
                     // must end at or below it, and CFG must start at or above it.
-                    uint uiflash = (uint)((int)GLOBAL_ADDR.INFLASH_BASE + (Board.FlashSize - 16384));
-                    int fileCount = 0;
+                    uint cfgAreaStart = (uint)((int)GLOBAL_ADDR.INFLASH_BASE + (Board.FlashSize - 16384));
+                    int fileIndex = 0;
 
                     // Bulk erase runs only when at least one internal image is selected. NOR alone
                     // never erases internal flash.
@@ -548,18 +548,18 @@ namespace Ava6627DFU.Models
 
                     if (fileCheck.APP.Flag)
                     {
-                        fileCount = fileCheck.APP.Count;
+                        fileIndex = fileCheck.APP.Count;
                         // APP must start at or above 4210688 (0x404000) and end at or below
-                        // uiflash. Otherwise it is refused before anything is written.
-                        if (UcDUT.lsFileDetail[fileCount].Address < (uint)GLOBAL_ADDR.INFLASH_APP ||
-                            (UcDUT.lsFileDetail[fileCount].Address + UcDUT.lsFileDetail[fileCount].Length) > uiflash)
+                        // cfgAreaStart. Otherwise it is refused before anything is written.
+                        if (UcDUT.lsFileDetail[fileIndex].Address < (uint)GLOBAL_ADDR.INFLASH_APP ||
+                            (UcDUT.lsFileDetail[fileIndex].Address + UcDUT.lsFileDetail[fileIndex].Length) > cfgAreaStart)
                         {
                             string str = isChinese ? "APP文件起始地址错误！" : "The starting address of the APP file is incorrect!";
-                            Msg = str + $"appAddr:0x{UcDUT.lsFileDetail[fileCount].Address:X8}, fileLength:0x{UcDUT.lsFileDetail[fileCount].Length:X8}, FlashSize:0x{Board.FlashSize:X8}";
+                            Msg = str + $"appAddr:0x{UcDUT.lsFileDetail[fileIndex].Address:X8}, fileLength:0x{UcDUT.lsFileDetail[fileIndex].Length:X8}, FlashSize:0x{Board.FlashSize:X8}";
                             Board_OnFlashProc(OPSTA.RUN, Msg, Board.CurStep, Board.MaxStep);
                             return Msg;
                         }
-                        ret = Board.WriteFile(UcDUT.lsFileDetail[fileCount].Path, UcDUT.lsFileDetail[fileCount].Address, out Msg, !UcMultiDFU.ViewModel.IsEraseInnerFlash);
+                        ret = Board.WriteFile(UcDUT.lsFileDetail[fileIndex].Path, UcDUT.lsFileDetail[fileIndex].Address, out Msg, !UcMultiDFU.ViewModel.IsEraseInnerFlash);
                         Board_OnFlashProc(OPSTA.RUN, Msg, Board.CurStep, Board.MaxStep);
                         if (!ret) return Msg;
                     }
@@ -567,14 +567,14 @@ namespace Ava6627DFU.Models
 
                     if (fileCheck.CFG.Flag)
                     {
-                        fileCount = fileCheck.CFG.Count;
-                        // CFG must start at or above uiflash, and end within the internal flash,
+                        fileIndex = fileCheck.CFG.Count;
+                        // CFG must start at or above cfgAreaStart, and end within the internal flash,
                         // 0x400000 + FlashSize.
-                        if (UcDUT.lsFileDetail[fileCount].Address < uiflash ||
-                            (UcDUT.lsFileDetail[fileCount].Address + UcDUT.lsFileDetail[fileCount].Length) > ((long)GLOBAL_ADDR.INFLASH_BASE + Board.FlashSize))
+                        if (UcDUT.lsFileDetail[fileIndex].Address < cfgAreaStart ||
+                            (UcDUT.lsFileDetail[fileIndex].Address + UcDUT.lsFileDetail[fileIndex].Length) > ((long)GLOBAL_ADDR.INFLASH_BASE + Board.FlashSize))
                         {
                             string str = isChinese ? "CFG文件起始地址错误！" : "The starting address of the CFG file is incorrect!";
-                            Msg = str + $"cfgAddr:0x{UcDUT.lsFileDetail[fileCount].Address:X8}, fileLength:0x{UcDUT.lsFileDetail[fileCount].Length:X8}, FlashSize:0x{Board.FlashSize:X8}";
+                            Msg = str + $"cfgAddr:0x{UcDUT.lsFileDetail[fileIndex].Address:X8}, fileLength:0x{UcDUT.lsFileDetail[fileIndex].Length:X8}, FlashSize:0x{Board.FlashSize:X8}";
                             Board_OnFlashProc(OPSTA.RUN, Msg, Board.CurStep, Board.MaxStep);
                             return Msg;
                         }
@@ -582,11 +582,11 @@ namespace Ava6627DFU.Models
                         // all-zero address always takes the plain write.
                         if (UcMultiDFU.ViewModel.IsMacAddr && bluetoothAddress.Length == 6 && !bluetoothAddress.SequenceEqual(new byte[6]))
                         {
-                            ret = Board.WriteConfigFile(UcDUT.lsFileDetail[fileCount].Path, UcDUT.lsFileDetail[fileCount].Address, bluetoothAddress, out Msg, !UcMultiDFU.ViewModel.IsEraseInnerFlash);
+                            ret = Board.WriteConfigFile(UcDUT.lsFileDetail[fileIndex].Path, UcDUT.lsFileDetail[fileIndex].Address, bluetoothAddress, out Msg, !UcMultiDFU.ViewModel.IsEraseInnerFlash);
                         }
                         else
                         {
-                            ret = Board.WriteFile(UcDUT.lsFileDetail[fileCount].Path, UcDUT.lsFileDetail[fileCount].Address, out Msg, !UcMultiDFU.ViewModel.IsEraseInnerFlash);
+                            ret = Board.WriteFile(UcDUT.lsFileDetail[fileIndex].Path, UcDUT.lsFileDetail[fileIndex].Address, out Msg, !UcMultiDFU.ViewModel.IsEraseInnerFlash);
                         }
                         Board_OnFlashProc(OPSTA.RUN, Msg, Board.CurStep, Board.MaxStep);
                         if (!ret) return Msg;
@@ -604,25 +604,25 @@ namespace Ava6627DFU.Models
 
                     if (fileCheck.USER.Flag)
                     {
-                        fileCount = fileCheck.USER.Count;
-                        if (UcDUT.lsFileDetail[fileCount].Address < (uint)GLOBAL_ADDR.INFLASH_APP ||
-                            (UcDUT.lsFileDetail[fileCount].Address + UcDUT.lsFileDetail[fileCount].Length) > uiflash)
+                        fileIndex = fileCheck.USER.Count;
+                        if (UcDUT.lsFileDetail[fileIndex].Address < (uint)GLOBAL_ADDR.INFLASH_APP ||
+                            (UcDUT.lsFileDetail[fileIndex].Address + UcDUT.lsFileDetail[fileIndex].Length) > cfgAreaStart)
                         {
                             string str = isChinese ? "USER文件起始地址错误！" : "The starting address of the USER file is incorrect!";
-                            Msg = str + $"userAddr:0x{UcDUT.lsFileDetail[fileCount].Address:X8}, fileLength:0x{UcDUT.lsFileDetail[fileCount].Length:X8}, FlashSize:0x{Board.FlashSize:X8}";
+                            Msg = str + $"userAddr:0x{UcDUT.lsFileDetail[fileIndex].Address:X8}, fileLength:0x{UcDUT.lsFileDetail[fileIndex].Length:X8}, FlashSize:0x{Board.FlashSize:X8}";
                             Board_OnFlashProc(OPSTA.RUN, Msg, Board.CurStep, Board.MaxStep);
                             return Msg;
                         }
 
-                        ret = Board.WriteFile(UcDUT.lsFileDetail[fileCount].Path, UcDUT.lsFileDetail[fileCount].Address, out Msg, !UcMultiDFU.ViewModel.IsEraseInnerFlash);
+                        ret = Board.WriteFile(UcDUT.lsFileDetail[fileIndex].Path, UcDUT.lsFileDetail[fileIndex].Address, out Msg, !UcMultiDFU.ViewModel.IsEraseInnerFlash);
                         Board_OnFlashProc(OPSTA.RUN, Msg, Board.CurStep, Board.MaxStep);
                         if (!ret) return Msg;
                     }
 
                     if (fileCheck.MBR.Flag)
                     {
-                        fileCount = fileCheck.MBR.Count;
-                        ret = Board.WriteFile(UcDUT.lsFileDetail[fileCount].Path, UcDUT.lsFileDetail[fileCount].Address, out Msg, !UcMultiDFU.ViewModel.IsEraseInnerFlash);
+                        fileIndex = fileCheck.MBR.Count;
+                        ret = Board.WriteFile(UcDUT.lsFileDetail[fileIndex].Path, UcDUT.lsFileDetail[fileIndex].Address, out Msg, !UcMultiDFU.ViewModel.IsEraseInnerFlash);
                         Board_OnFlashProc(OPSTA.RUN, Msg, Board.CurStep, Board.MaxStep);
                         if (!ret) return Msg;
                     }
@@ -633,7 +633,7 @@ namespace Ava6627DFU.Models
                     // every internal image has been written.
                     if (fileCheck.NOR.Flag)
                     {
-                        ret = Board.Init(ViewModels.ModelFun.GetInitParam(true, UcMultiDFU.ViewModel.FlashConfig), out uint uiInnerFlashType);
+                        ret = Board.Init(ViewModels.ModelFun.GetInitParam(true, UcMultiDFU.ViewModel.FlashConfig), out uint outerFlashType);
                         if (ret)
                         {
                             Msg = isChinese ? "初始化外部Flash成功！" : "Initialize internal Flash successfully!";
@@ -647,7 +647,7 @@ namespace Ava6627DFU.Models
                         // Outer flash size is 2 to the power of the low byte of the returned type.
                         // For example, 0x17 (23) gives 0x800000. C# takes uint shift counts mod
                         // 32.
-                        uint uiOuterFlash = 1u << ((int)uiInnerFlashType & 0xFF);
+                        uint uiOuterFlash = 1u << ((int)outerFlashType & 0xFF);
                         if (UcMultiDFU.ViewModel.IsEraseOuterFlash)
                         {
                             ret = Board.OuterErase(uiOuterFlash, out Msg);
@@ -655,18 +655,18 @@ namespace Ava6627DFU.Models
                             if (!ret) return Msg;
                         }
 
-                        fileCount = fileCheck.NOR.Count;
+                        fileIndex = fileCheck.NOR.Count;
                         // NOR must fit in the window from 134217728 (0x8000000) to 0x8000000 plus
                         // the outer flash size.
-                        if (UcDUT.lsFileDetail[fileCount].Address < (uint)GLOBAL_ADDR.EXFLASH_BASE ||
-                            (UcDUT.lsFileDetail[fileCount].Address + UcDUT.lsFileDetail[fileCount].Length) > ((uint)GLOBAL_ADDR.EXFLASH_BASE + uiOuterFlash))
+                        if (UcDUT.lsFileDetail[fileIndex].Address < (uint)GLOBAL_ADDR.EXFLASH_BASE ||
+                            (UcDUT.lsFileDetail[fileIndex].Address + UcDUT.lsFileDetail[fileIndex].Length) > ((uint)GLOBAL_ADDR.EXFLASH_BASE + uiOuterFlash))
                         {
                             string str = isChinese ? "NOR文件起始地址错误！" : "The starting address of the NOR file is incorrect!";
-                            Msg = str + $"norAddr:0x{UcDUT.lsFileDetail[fileCount].Address:X8}, fileLength:0x{UcDUT.lsFileDetail[fileCount].Length:X8}, FlashSize:0x{uiOuterFlash:X8}";
+                            Msg = str + $"norAddr:0x{UcDUT.lsFileDetail[fileIndex].Address:X8}, fileLength:0x{UcDUT.lsFileDetail[fileIndex].Length:X8}, FlashSize:0x{uiOuterFlash:X8}";
                             Board_OnFlashProc(OPSTA.RUN, Msg, Board.CurStep, Board.MaxStep);
                             return Msg;
                         }
-                        ret = Board.WriteFile(UcDUT.lsFileDetail[fileCount].Path, UcDUT.lsFileDetail[fileCount].Address, out Msg, !UcMultiDFU.ViewModel.IsEraseOuterFlash);
+                        ret = Board.WriteFile(UcDUT.lsFileDetail[fileIndex].Path, UcDUT.lsFileDetail[fileIndex].Address, out Msg, !UcMultiDFU.ViewModel.IsEraseOuterFlash);
                         Board_OnFlashProc(OPSTA.RUN, Msg, Board.CurStep, Board.MaxStep);
                         if (!ret) return Msg;
                     }
