@@ -1,25 +1,12 @@
-using System;
-using System.CodeDom.Compiler;
-using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using Ava6627DFU.Models;
 using Ava6627DFU.ViewModels;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Input;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
-using Avalonia.Threading;
-using CommunityToolkit.Mvvm.ComponentModel;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
-using Button = Avalonia.Controls.Button;
-using SelectionChangedEventArgs = Avalonia.Controls.SelectionChangedEventArgs;
 using SolidColorBrush = Avalonia.Media.SolidColorBrush;
-using ListBox = Avalonia.Controls.ListBox;
-using HidSharp;
 
 namespace Ava6627DFU;
 
