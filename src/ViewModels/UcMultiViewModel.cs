@@ -2,14 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Text.Json.Serialization;
-using Avalonia.Logging;
-using Avalonia;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Linq;
-using HidSharp.Reports;
-using MsBox.Avalonia;
-using MsBox.Avalonia.Enums;
 
 namespace Ava6627DFU.ViewModels
 {
