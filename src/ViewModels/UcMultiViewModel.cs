@@ -65,12 +65,12 @@ namespace Ava6627DFU.ViewModels
             var dlFiles = new List<DownloadFile>
             {
                 new DownloadFile { Name = "MBR" ,Address=0x402000u,Type=Models.FileDetailType.MBR},
-                new DownloadFile { Name = "APP" ,Address=0x404000u,Type=Models.FileDetailType.APP},
+                new DownloadFile { Name = "APP" ,Address=(uint)GLOBAL_ADDR.INFLASH_APP,Type=Models.FileDetailType.APP},
                 new DownloadFile { Name = "CFG" ,Type=Models.FileDetailType.CFG},
                 new DownloadFile { Name = "USER" ,Type=Models.FileDetailType.USER},
-                new DownloadFile { Name = "NOR Flash" ,Address = 0x08000000u,Type=Models.FileDetailType.NOR},
-                new DownloadFile { Name = "EFUSE" ,Address = 0x40002000u,Type=Models.FileDetailType.EFUSE},
-                new DownloadFile { Name = "RAM" ,Address = 536870912u,Type=Models.FileDetailType.RAM},
+                new DownloadFile { Name = "NOR Flash" ,Address = (uint)GLOBAL_ADDR.EXFLASH_BASE,Type=Models.FileDetailType.NOR},
+                new DownloadFile { Name = "EFUSE" ,Address = (uint)GLOBAL_ADDR.EFUSE_RANGE,Type=Models.FileDetailType.EFUSE},
+                new DownloadFile { Name = "RAM" ,Address = (uint)GLOBAL_ADDR.RAM_BASE,Type=Models.FileDetailType.RAM},
             };
 
             // Field initializers run before this body. This line replaces the empty collection,
