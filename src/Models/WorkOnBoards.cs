@@ -12,8 +12,6 @@ using System.IO.Ports;
 
 using System.Security.Cryptography;
 
-using CommunityToolkit.Mvvm.ComponentModel;
-
 /**********************************************************/
 
 #pragma warning disable IDE0060
