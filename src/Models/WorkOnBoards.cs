@@ -220,29 +220,28 @@ namespace Ava6627DFU.Models
 
             if (rxlen == 0) return false;
 
-            int delay = 100;
+            int gapTimeout = 100;
 
-            if (sPort.BaudRate <= 38400) delay = 150;
+            if (sPort.BaudRate <= 38400) gapTimeout = 150;
 
             try
             {
                 List<byte> lsbuff = new List<byte>();
 
-                Stopwatch swtm1 = Stopwatch.StartNew();
-                Stopwatch swtm0 = Stopwatch.StartNew();
+                Stopwatch swIdle = Stopwatch.StartNew();
 
                 // The caller's timeout only bounds the wait for the first bytes. After each
                 // arrival the stopwatch restarts and the limit drops to the gap value (100 ms, or
                 // 150 ms at 38400 baud or less). A reply that keeps arriving can therefore take
                 // longer than timeout in total.
-                while (swtm0.ElapsedMilliseconds < timeout)
+                while (swIdle.ElapsedMilliseconds < timeout)
                 {
                     if (eventRecv.WaitOne(5))
                     {
                         int bytesToRead = sPort.BytesToRead;
                         
-                        timeout = delay;
-                        swtm0.Restart();
+                        timeout = gapTimeout;
+                        swIdle.Restart();
 
                         if (bytesToRead > 0)
                         {
@@ -264,7 +263,7 @@ namespace Ava6627DFU.Models
                     }
                 }
 
-                swtm0.Stop();
+                swIdle.Stop();
 
                 swTime.Stop();
 
@@ -507,13 +506,13 @@ namespace Ava6627DFU.Models
         {
             errCode = 0;
 
-            uint EraseSize = 4096;
+            uint unitSize = 4096;
             switch (type)
             {
-                case ERASE_TYPE.SECTOR_4K:  EraseSize = 4 * 1024; break;
-                case ERASE_TYPE.BLOCK_32K:  EraseSize = 32 * 1024; break;
-                case ERASE_TYPE.BLOCK_64K:  EraseSize = 64 * 1024; break;
-                case ERASE_TYPE.CHIP:       EraseSize = (uint)FlashSize; break;
+                case ERASE_TYPE.SECTOR_4K:  unitSize = 4 * 1024; break;
+                case ERASE_TYPE.BLOCK_32K:  unitSize = 32 * 1024; break;
+                case ERASE_TYPE.BLOCK_64K:  unitSize = 64 * 1024; break;
+                case ERASE_TYPE.CHIP:       unitSize = (uint)FlashSize; break;
             }
 
             string promptMessage;
@@ -522,13 +521,13 @@ namespace Ava6627DFU.Models
             // bytes with SECTOR_4K becomes 2 sectors, so 8192 bytes are erased, and size 0 erases
             // nothing. For CHIP the unit is FlashSize, which GetInfo must set first; a zero
             // FlashSize makes this division throw.
-            uint yushu = size % EraseSize;
-            long eraseSize = size / EraseSize + (yushu > 0 ? 1 : 0);
-            size = (uint)eraseSize;
+            uint remainder = size % unitSize;
+            long unitCount = size / unitSize + (remainder > 0 ? 1 : 0);
+            size = (uint)unitCount;
 
             ShowProcInfo(isChinese ? "擦除Flash中..." : "Flash Erasing...");
 
-            if (SPort_TxRx(chip.EraseFlash(type, addr, size * EraseSize), out byte[] buf, 8, timeout))
+            if (SPort_TxRx(chip.EraseFlash(type, addr, size * unitSize), out byte[] buf, 8, timeout))
             {
                 bool sta = chip.EraseFlash_Check(buf);
                 errCode = chip.errCode;
@@ -557,14 +556,14 @@ namespace Ava6627DFU.Models
             string promptMessage = "";
 
             int blockSize = 4096;
-            int yushu = length % blockSize;
-            int readSize = length / blockSize + (yushu > 0 ? 1 : 0);
+            int remainder = length % blockSize;
+            int blockCount = length / blockSize + (remainder > 0 ? 1 : 0);
             uint readaddr = address;
 
             // MaxStep gets the block count only when ResetSetp left it at 0.
-            if (MaxStep == 0) MaxStep = readSize;
+            if (MaxStep == 0) MaxStep = blockCount;
 
-            for (int i = 0; i < readSize; i++)
+            for (int i = 0; i < blockCount; i++)
             {
                 CurStep++;
 
@@ -574,8 +573,8 @@ namespace Ava6627DFU.Models
                 // remainder is 0, so the next line restores a full block. Example: 10000 bytes
                 // reads 4096, 4096 and 1808. A length of 0 reads nothing and returns true with an
                 // empty array.
-                int rlen = i == readSize - 1 ? yushu : blockSize;
-                if (yushu == 0) rlen = blockSize;
+                int rlen = i == blockCount - 1 ? remainder : blockSize;
+                if (remainder == 0) rlen = blockSize;
 
                 readaddr = (uint)(address + i * blockSize);
 
@@ -618,13 +617,13 @@ namespace Ava6627DFU.Models
 
             // Chunking follows writeData.Length in 4096-byte blocks; length only appears in the
             // final progress message. Example: 10000 bytes gives blocks of 4096, 4096 and 1808.
-            int yushu = writeData.Length % 4096;
-            int writeSize = writeData.Length / 4096 + (yushu > 0 ? 1 : 0);
+            int remainder = writeData.Length % 4096;
+            int blockCount = writeData.Length / 4096 + (remainder > 0 ? 1 : 0);
             string promptMessage;
 
-            int block_err = 3;
+            int blockStatus = 3;
 
-            for (int i = 0; i < writeSize; i++)
+            for (int i = 0; i < blockCount; i++)
             {
                 CurStep++;
 
@@ -635,33 +634,33 @@ namespace Ava6627DFU.Models
 
                 errCode = 0;
 
-                byte[] buf = null;
-                byte[] buf2 = null;
+                byte[] block = null;
+                byte[] reply = null;
 
                 Log("正在写入Bin..." + i);
 
-                if (yushu > 0 && i == writeSize - 1)
+                if (remainder > 0 && i == blockCount - 1)
                 {
-                    wlen = yushu;
-                    buf = new byte[yushu];
-                    Array.Copy(writeData, i * 4096, buf, 0, yushu);
+                    wlen = remainder;
+                    block = new byte[remainder];
+                    Array.Copy(writeData, i * 4096, block, 0, remainder);
                 }
                 else
                 {
-                    buf = new byte[4096];
-                    Array.Copy(writeData, i * 4096, buf, 0, 4096);
+                    block = new byte[4096];
+                    Array.Copy(writeData, i * 4096, block, 0, 4096);
                 }
 
-                byte[] wbuf = chip.Write((uint)writeaddr, wlen, buf);
+                byte[] frame = chip.Write((uint)writeaddr, wlen, block);
 
                 // Each block is sent at most 3 times (j = 0..2). A third failure aborts the whole
                 // write and leaves the earlier blocks already written.
                 int try_cnt = 2;
                 for (int j = 0; j <= try_cnt; j++)
                 {
-                    if (SPort_TxRx(wbuf, out buf2, 8 + 4, 1000))
+                    if (SPort_TxRx(frame, out reply, 8 + 4, 1000))
                     {
-                        bool sta = chip.Write_Check(buf2, out block_err);
+                        bool sta = chip.Write_Check(reply, out blockStatus);
                         errCode = chip.errCode;
                         if (sta)
                         {
@@ -691,23 +690,23 @@ namespace Ava6627DFU.Models
                 // the flash window, an empty write (length 0, no data) to the last block address
                 // is repeated up to 11 times until the status reads 3. A 100 ms wait follows the
                 // success.
-                if (i == writeSize - 1)
+                if (i == blockCount - 1)
                 {
                     // The window is 0x00400000 to 0x20000000 with both ends excluded, and it is
                     // tested with the start address, not the block address. Register addresses
                     // such as 0x4000203E lie outside it, so register writes never get these
                     // follow-up writes.
-                    if (block_err != 3 && (address < 0x20000000 && address > 0x00400000))
+                    if (blockStatus != 3 && (address < 0x20000000 && address > 0x00400000))
                     {
                         try_cnt = 10;
                         for (int j = 0; j <= try_cnt; j++)
                         {
-                            if (SPort_TxRx(chip.Write((uint)writeaddr, 0, null), out buf2, 8 + 4, 1000))
+                            if (SPort_TxRx(chip.Write((uint)writeaddr, 0, null), out reply, 8 + 4, 1000))
                             {
-                                bool sta = chip.Write_Check(buf2, out block_err);
+                                bool sta = chip.Write_Check(reply, out blockStatus);
                                 errCode = chip.errCode;
-                                OnLog?.Invoke($"block:{block_err}");
-                                if (sta && block_err == 3)
+                                OnLog?.Invoke($"block:{blockStatus}");
+                                if (sta && blockStatus == 3)
                                 {
                                     Log(i + " 写" + fileType + " 空数据成功!");
 
@@ -735,16 +734,16 @@ namespace Ava6627DFU.Models
                 {
                     // Blocks before the last get the same empty writes, up to 6 tries, when the
                     // status is 1 or less, until it exceeds 1.
-                    if (block_err <= 1 && (address < 0x20000000 && address > 0x00400000))
+                    if (blockStatus <= 1 && (address < 0x20000000 && address > 0x00400000))
                     {
                         try_cnt = 5;
                         for (int j = 0; j <= try_cnt; j++)
                         {
-                            if (SPort_TxRx(chip.Write((uint)writeaddr, 0, null), out buf2, 8 + 4, 1000))
+                            if (SPort_TxRx(chip.Write((uint)writeaddr, 0, null), out reply, 8 + 4, 1000))
                             {
-                                bool sta = chip.Write_Check(buf2, out block_err);
+                                bool sta = chip.Write_Check(reply, out blockStatus);
                                 errCode = chip.errCode;
-                                if (sta && block_err > 1)
+                                if (sta && blockStatus > 1)
                                 {
                                     Log(i + " 写" + fileType + " 空数据成功!");
                                     promptMessage = isChinese ? $"{i} 写{fileType}空数据成功!" : $"{i} Writing {fileType} data succeeded!";
@@ -779,12 +778,12 @@ namespace Ava6627DFU.Models
             errCode = 0;
             // The digest is 4 bytes for CRC32 and 32 bytes otherwise (SHA-256); the reply is 8
             // bytes plus the digest.
-            int v_size = verify_type == VERIFY_TYPE.CRC32 ? 4 : 32;
-            if (SPort_TxRx(chip.Verify(verify_type, address, length), out byte[] buf, 8 + v_size, 15000))
+            int digestSize = verify_type == VERIFY_TYPE.CRC32 ? 4 : 32;
+            if (SPort_TxRx(chip.Verify(verify_type, address, length), out byte[] buf, 8 + digestSize, 15000))
             {
-                bool sta = chip.Verify_Check(buf, out byte[] verify); ;
+                bool sta = chip.Verify_Check(buf, out byte[] digest); ;
                 errCode = chip.errCode;
-                if (sta && verify != null && verify.Length == v_size && verifyData != null && verify.SequenceEqual(verifyData))
+                if (sta && digest != null && digest.Length == digestSize && verifyData != null && digest.SequenceEqual(verifyData))
                 {
                     Log("对指定地址范围内数据进行校验成功!");
                     return true;
@@ -803,12 +802,12 @@ namespace Ava6627DFU.Models
         {
             verifyData = null;
             errCode = 0;
-            int v_size = verify_type == VERIFY_TYPE.CRC32 ? 4 : 32;
-            if (SPort_TxRx(chip.Verify(verify_type, address, length), out byte[] buf, 8 + v_size, 15000))
+            int digestSize = verify_type == VERIFY_TYPE.CRC32 ? 4 : 32;
+            if (SPort_TxRx(chip.Verify(verify_type, address, length), out byte[] buf, 8 + digestSize, 15000))
             {
                 bool sta = chip.Verify_Check(buf, out verifyData); ;
                 errCode = chip.errCode;
-                if (sta && verifyData != null && verifyData.Length == v_size)
+                if (sta && verifyData != null && verifyData.Length == digestSize)
                 {
                     Log("对指定地址范围内数据读取校验成功!");
                     return true;
@@ -947,14 +946,14 @@ namespace Ava6627DFU.Models
         /// bytes reversed into little-endian order. Any other coordinate length gives an empty
         /// array, which GetRoot rejects.
         /// </summary>
-        public byte[] GetPublickey(byte[] mPrivatekey)
+        public byte[] GetPublickey(byte[] privateKey)
         {
             byte[] publickey = new byte[0];
 
             var ecDsa = ECDsa.Create(new ECParameters
             {
                 Curve = ECCurve.NamedCurves.nistP256,
-                D = mPrivatekey
+                D = privateKey
             });
 
             var publicKeyX = ecDsa.ExportParameters(true).Q.X;
@@ -984,12 +983,12 @@ namespace Ava6627DFU.Models
             return HashValue;
         }
 
-        private byte[] GetSignData(byte[] mPrivatekey, byte[] data)
+        private byte[] GetSignData(byte[] privateKey, byte[] data)
         {
             var ecDsa = ECDsa.Create(new ECParameters
             {
                 Curve = ECCurve.NamedCurves.nistP256,
-                D = mPrivatekey
+                D = privateKey
             });
 
             // SignData hashes data with SHA-256 and returns r followed by s, 32 bytes each. Each
@@ -1333,10 +1332,10 @@ namespace Ava6627DFU.Models
 
             byte[] buff = null;
             uint loadAddress = 0;
-            string fileType = string.Empty;
+            string loadedPath = string.Empty;
             bool sta = false;
 
-            buff = FirmwareFile.ReadFile(path, ref loadAddress, ref fileType);
+            buff = FirmwareFile.ReadFile(path, ref loadAddress, ref loadedPath);
             if (buff == null)
             {
                 msg = isChinese ? $"加载{filepath}文件失败。" : $"Failed to load {filepath} file.";
@@ -1422,10 +1421,10 @@ namespace Ava6627DFU.Models
 
             byte[] buff = null;
             uint loadAddress = 0;
-            string fileType = string.Empty;
+            string loadedPath = string.Empty;
             bool sta = false;
 
-            buff = FirmwareFile.ReadFile(path, ref loadAddress, ref fileType);
+            buff = FirmwareFile.ReadFile(path, ref loadAddress, ref loadedPath);
             if (buff == null)
             {
                 msg = isChinese ? $"加载{filepath}文件失败。" : $"Failed to load {filepath} file.";
@@ -1495,10 +1494,10 @@ namespace Ava6627DFU.Models
 
             byte[] buff = null;
             uint loadAddress = 0;
-            string fileType = string.Empty;
+            string loadedPath = string.Empty;
             bool sta = false;
 
-            buff = FirmwareFile.ReadFile(path, ref loadAddress, ref fileType);
+            buff = FirmwareFile.ReadFile(path, ref loadAddress, ref loadedPath);
             if (buff == null)
             {
                 msg = isChinese ? $"加载{filepath}文件失败。" : $"Failed to load {filepath} file.";
@@ -1527,16 +1526,16 @@ namespace Ava6627DFU.Models
 
             // The MAC is written at offset 8451 with its six bytes reversed. The buffer must hold
             // at least 8457 bytes.
-            const int btftMacPos = 8440 + 11;
+            const int btMacPos = 8440 + 11;
 
             if (bluetoothAddrInfo != null && bluetoothAddrInfo.Length == 6)
             {
-                if (buff.Length >= btftMacPos + 6)
+                if (buff.Length >= btMacPos + 6)
                 {
                     byte[] t_btAddr = new byte[6];
                     Array.Copy(bluetoothAddrInfo, 0, t_btAddr, 0, bluetoothAddrInfo.Length);
                     Array.Reverse(t_btAddr, 0, t_btAddr.Length);
-                    Array.Copy(t_btAddr, 0, buff, btftMacPos, t_btAddr.Length);
+                    Array.Copy(t_btAddr, 0, buff, btMacPos, t_btAddr.Length);
                 }
             }
 
@@ -1578,7 +1577,7 @@ namespace Ava6627DFU.Models
 
         public bool WriteConfigFile(byte[] bluetoothAddrInfo, out string msg, bool isErase = true)
         {
-            const int btftMacPos = 8440 + 11;
+            const int btMacPos = 8440 + 11;
             bool sta = false;
 
             msg = string.Empty;
@@ -1598,7 +1597,7 @@ namespace Ava6627DFU.Models
                 byte[] t_btAddr = new byte[6];
                 Array.Copy(bluetoothAddrInfo, 0, t_btAddr, 0, bluetoothAddrInfo.Length);
                 Array.Reverse(t_btAddr, 0, t_btAddr.Length);
-                Array.Copy(t_btAddr, 0, buff, btftMacPos, t_btAddr.Length);
+                Array.Copy(t_btAddr, 0, buff, btMacPos, t_btAddr.Length);
             }
 
             if ((address < 0x20000000 && address > 0x00400000) & isErase)
