@@ -696,7 +696,7 @@ namespace Ava6627DFU.Models
                     // tested with the start address, not the block address. Register addresses
                     // such as 0x4000203E lie outside it, so register writes never get these
                     // follow-up writes.
-                    if (blockStatus != 3 && (address < 0x20000000 && address > 0x00400000))
+                    if (blockStatus != 3 && (address < (uint)GLOBAL_ADDR.RAM_BASE && address > (uint)GLOBAL_ADDR.INFLASH_BASE))
                     {
                         try_cnt = 10;
                         for (int j = 0; j <= try_cnt; j++)
@@ -734,7 +734,7 @@ namespace Ava6627DFU.Models
                 {
                     // Blocks before the last get the same empty writes, up to 6 tries, when the
                     // status is 1 or less, until it exceeds 1.
-                    if (blockStatus <= 1 && (address < 0x20000000 && address > 0x00400000))
+                    if (blockStatus <= 1 && (address < (uint)GLOBAL_ADDR.RAM_BASE && address > (uint)GLOBAL_ADDR.INFLASH_BASE))
                     {
                         try_cnt = 5;
                         for (int j = 0; j <= try_cnt; j++)
@@ -1289,7 +1289,7 @@ namespace Ava6627DFU.Models
 
             ShowProcInfo(isChinese ? "擦除外部Flash中..." : "External Flash Erasing...");
             // size is rounded up to whole 4 KiB sectors starting at 0x08000000.
-            bool sta = EraseFlashEx(ERASE_TYPE.SECTOR_4K, 0x08000000, size, 15000);
+            bool sta = EraseFlashEx(ERASE_TYPE.SECTOR_4K, (uint)GLOBAL_ADDR.EXFLASH_BASE, size, 15000);
             if (sta)
             {
                 msg = isChinese ? "擦除外部Flash成功!" : "Erase external Flash successful!";
@@ -1351,7 +1351,7 @@ namespace Ava6627DFU.Models
 
             // Erase happens only inside the flash window and when isErase is set; other addresses
             // are written without erasing.
-            if ((address < 0x20000000 && address > 0x00400000) & isErase)
+            if ((address < (uint)GLOBAL_ADDR.RAM_BASE && address > (uint)GLOBAL_ADDR.INFLASH_BASE) & isErase)
             {
                 sta = EraseFlashEx(ERASE_TYPE.SECTOR_4K, address, (uint)buff.Length);
                 if (sta)
@@ -1436,7 +1436,7 @@ namespace Ava6627DFU.Models
             msg = isChinese? $"加载{filepath}文件成功。len:{buff.Length}":$"Successfully loaded {filepath} file.len:{buff.Length}";
             ShowProcInfo(msg);
 
-            if ((address < 0x20000000 && address > 0x00400000) & isErase)
+            if ((address < (uint)GLOBAL_ADDR.RAM_BASE && address > (uint)GLOBAL_ADDR.INFLASH_BASE) & isErase)
             {
                 sta = EraseFlashEx(ERASE_TYPE.SECTOR_4K, address, (uint)buff.Length);
                 if (sta)
@@ -1510,7 +1510,7 @@ namespace Ava6627DFU.Models
             msg = isChinese? $"加载{filepath}文件成功。len:{buff.Length}":$"Successfully loaded {filepath} file.len:{buff.Length}";
             ShowProcInfo(msg);
 
-            if ((address < 0x20000000 && address > 0x00400000) & isErase)
+            if ((address < (uint)GLOBAL_ADDR.RAM_BASE && address > (uint)GLOBAL_ADDR.INFLASH_BASE) & isErase)
             {
                 sta = EraseFlashEx(ERASE_TYPE.SECTOR_4K, address, (uint)buff.Length);
                 if (sta)
@@ -1588,7 +1588,7 @@ namespace Ava6627DFU.Models
             // This is the last 16 KiB of flash: FlashSize 0x80000 gives 0x0047C000. FlashSize must
             // already be known; at 0x4000 or less the address is at most 0x00400000 and the erase
             // is skipped.
-            uint address = (uint)(0x00400000 + (FlashSize - 0x00004000));
+            uint address = (uint)((int)GLOBAL_ADDR.INFLASH_BASE + (FlashSize - 0x00004000));
 
             // There is no length check here; cfg_data_buff must hold at least 8457 bytes or
             // Array.Copy throws.
@@ -1600,7 +1600,7 @@ namespace Ava6627DFU.Models
                 Array.Copy(t_btAddr, 0, buff, btMacPos, t_btAddr.Length);
             }
 
-            if ((address < 0x20000000 && address > 0x00400000) & isErase)
+            if ((address < (uint)GLOBAL_ADDR.RAM_BASE && address > (uint)GLOBAL_ADDR.INFLASH_BASE) & isErase)
             {
                 sta = EraseFlashEx(ERASE_TYPE.SECTOR_4K, address, (uint)buff.Length);
                 if (sta)
