@@ -101,9 +101,9 @@ namespace Ava6627DFU.Models
 			return (data & bits) == bits ? 1 : 0;
 		}
 
-		public static byte SetBit(byte testb, int index, int bitvalue)
+		public static byte SetBit(byte data, int index, int bitvalue)
 		{
-			byte bits = testb;
+			byte bits = data;
 			// Any bitvalue other than 1 clears the bit; an index outside 0..7 returns the byte
 			// unchanged.
 			if (bitvalue == 1)

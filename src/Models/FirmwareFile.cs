@@ -56,10 +56,10 @@ namespace Ava6627DFU.Models
             {
                 try
                 {
-                    string[] strs = File.ReadAllLines(file);
+                    string[] lines = File.ReadAllLines(file);
                     List<byte> result = new List<byte>();
                     int start = -1;
-                    foreach (string item in strs)
+                    foreach (string item in lines)
                     {
                         // Reading stops at the first line that is not a record, fails to decode or
                         // fails the checksum, returning the bytes gathered so far. An empty line
@@ -95,10 +95,10 @@ namespace Ava6627DFU.Models
                             // bytes held from 0x4000, a record at 0x4020 adds 16 pad bytes. A
                             // record below the current end is appended, not written at its address.
                             if (start < 0) start = addr;
-                            int n = addr - start - result.Count;
-                            if (n > 0)
+                            int padCount = addr - start - result.Count;
+                            if (padCount > 0)
                             {
-                                for (int i = 0; i < n; i++)
+                                for (int i = 0; i < padCount; i++)
                                     result.Add(0xFF);
                             }
                             for (int i = 0; i < len; i++)
@@ -168,7 +168,7 @@ namespace Ava6627DFU.Models
                 return null;
 			if(colsize <= 0)
 				colsize = 1;
-			List<string> strs = new List<string>();
+			List<string> rows = new List<string>();
 
 			// Each line holds colsize uppercase pairs joined by spc, lines split by CRLF; {0x01,
 			// 0xAB} gives "01 AB".
@@ -183,10 +183,10 @@ namespace Ava6627DFU.Models
 
 				string hex = BitConverter.ToString(subArray);
 				hex = hex.Replace("-", spc);
-				strs.Add(hex);
+				rows.Add(hex);
             }
            
-			return string.Join("\r\n", strs);
+			return string.Join("\r\n", rows);
 		}
     }
 }

@@ -15,7 +15,7 @@ namespace Ava6627DFU.Models
         {
             var records = new List<HexRecord>();
             var lines = File.ReadAllLines(filePath);
-            initAddr = 0;
+            extendedAddress = 0;
 
             foreach (var line in lines)
             {
@@ -55,9 +55,9 @@ namespace Ava6627DFU.Models
                 if (recordType == 4)
                 {
                     if (2 == data.Length)
-                        initAddr = (uint)data[0] << 24 | (uint)data[1] << 16;
+                        extendedAddress = (uint)data[0] << 24 | (uint)data[1] << 16;
                     // A type 4 record resolving to zero is dropped.
-                    if (0 == initAddr)
+                    if (0 == extendedAddress)
                     {
                         System.Diagnostics.Debug.WriteLine("Invalid HEX record: " + line);
                         return null;
@@ -66,7 +66,7 @@ namespace Ava6627DFU.Models
                 else if (recordType == 0)
                 {
                     // Only data records are offset; other types keep their 16-bit field.
-                    address = address + initAddr;
+                    address = address + extendedAddress;
                 }
                 // 解析校验和
                 uint checksum = Convert.ToUInt32(str.Substring(8 + (int)dataLength * 2, 2), 16);
@@ -149,7 +149,7 @@ namespace Ava6627DFU.Models
         /// Reset at the start of each Parse call, so an extended address from one file does not
         /// apply to the next.
         /// </summary>
-        private static uint initAddr = 0;
+        private static uint extendedAddress = 0;
     }
 
     public class HexRecord
