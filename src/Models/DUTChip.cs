@@ -86,12 +86,12 @@ public class DUTChip
 
     private static byte[] U32(uint v) => BitConverter.GetBytes(v);
 
-    public byte[] ReadID() => Frame(FRAME_CMD.GET_INFO);
+    public byte[] GetInfo() => Frame(FRAME_CMD.GET_INFO);
 
     /// <summary>
     /// info is an empty DeviceInfo when the reply fails.
     /// </summary>
-    public bool ReadID_Check(byte[] buf, out DeviceInfo info)
+    public bool GetInfo_Check(byte[] buf, out DeviceInfo info)
     {
         info = new DeviceInfo();
         if (!Check(buf, FRAME_CMD.GET_INFO, 16, out byte[] p)) return false;

@@ -378,12 +378,12 @@ namespace Ava6627DFU.Models
      
         public bool GetInfo()
         {
-            byte[] cmd = chip.ReadID();
+            byte[] cmd = chip.GetInfo();
 
             // A 24-byte reply is expected within 100 ms.
             if (SPort_TxRx(cmd, out byte[] buf, 8 + 16, 100))
             {
-                bool sta = chip.ReadID_Check(buf, out deviceInfo);
+                bool sta = chip.GetInfo_Check(buf, out deviceInfo);
 
                 if(sta)
                 {
