@@ -17,7 +17,7 @@ namespace Ava6627DFU
     {
         private async Task ReadFilesEx(FileDetailType type, uint address, int length)
         {
-            Board.ResetSetp(0);
+            Board.ResetStep(0);
             string msg = string.Empty;
             string readType = string.Empty;
             // Only the lowest and highest enum values are checked, so a number inside that range
@@ -112,7 +112,7 @@ namespace Ava6627DFU
 
         private async Task ReadFiles(bool isInFlash = true)
         {
-            Board.ResetSetp(0);
+            Board.ResetStep(0);
             string msg = string.Empty;
             bool ok = false;
             uint address = 0;
@@ -255,25 +255,25 @@ namespace Ava6627DFU
                         {
                             case FileDetailType.MBR:
                                 fc.MBR.Flag = true;
-                                fc.MBR.Count = i;
+                                fc.MBR.Index = i;
                                 break;
                             case FileDetailType.APP:
                                 fc.APP.Flag = true;
-                                fc.APP.Count = i;
+                                fc.APP.Index = i;
                                 break;
                             case FileDetailType.NOR:
                                 fc.NOR.Flag = true;
-                                fc.NOR.Count = i;
+                                fc.NOR.Index = i;
                                 fc.NOR.Address = ViewModel.DownloadFiles[i].Address;
                                 break;
                             case FileDetailType.CFG:
                                 fc.CFG.Flag = true;
-                                fc.CFG.Count = i;
+                                fc.CFG.Index = i;
                                 fc.CFG.Address = ViewModel.DownloadFiles[i].Address;
                                 break;
                             case FileDetailType.USER:
                                 fc.USER.Flag = true;
-                                fc.USER.Count = i;
+                                fc.USER.Index = i;
                                 fc.USER.Address = ViewModel.DownloadFiles[i].Address;
                                 break;
                         }
@@ -367,7 +367,7 @@ namespace Ava6627DFU
                     continue;
                 // Progress counts one step per started 4096-byte page. For example, 10000 bytes is
                 // two full pages plus 1808 bytes, giving 3 steps. The total goes to
-                // Board.ResetSetp before any write.
+                // Board.ResetStep before any write.
                 var lastPageLength = file.Length % 4096;
                 var pages = file.Length / 4096 + (lastPageLength > 0 ? 1 : 0);
                 maxStep += (int)pages;
@@ -392,7 +392,7 @@ namespace Ava6627DFU
                 Log(msg);
                 return;
             }
-            Board.ResetSetp(maxStep);
+            Board.ResetStep(maxStep);
             if (isInitInnerFlash)
             {
                 if (Board.Init(ModelFun.GetInitParam(false, ViewModel.FlashConfig), out _))

@@ -314,8 +314,8 @@ namespace Ava6627DFU
                     Board_OnFlashProc(OPSTA.FAIL, msg, 1, 1);
                     return;
                 }
-                // ResetSetp(0) is called only after a successful init and before the erase starts.
-                Board.ResetSetp(0);
+                // ResetStep(0) is called only after a successful init and before the erase starts.
+                Board.ResetStep(0);
                 Log(WorkOnBoards.isChinese ? $"开始擦除内部Flash..." : $"Start erasing internal Flash...");
                 ok = Board.InnerErase(out msg);
                 Board_OnFlashProc(ok ? OPSTA.OK : OPSTA.FAIL, msg, 1, 1);
@@ -346,7 +346,7 @@ namespace Ava6627DFU
                     Board_OnFlashProc(OPSTA.FAIL, msg, 1, 1);
                     return;
                 }
-                Board.ResetSetp(0);
+                Board.ResetStep(0);
                 Log(WorkOnBoards.isChinese ? $"开始擦除外部Flash..." : $"Start erasing external Flash...");
                 // The low byte of flashID is used as a shift count, so a low byte of 0x15 gives 1
                 // << 21 = 0x200000. C# takes an int shift count modulo 32, so 0x20 gives 1, and 31

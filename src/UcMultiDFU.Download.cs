@@ -834,11 +834,11 @@ public partial class UcMultiDFU : UserControl
                 switch (ViewModel.DownloadFiles[i].Type)
                 {
                     // Count holds the index of the last loaded file of each type.
-                    case FileDetailType.MBR: { fileCheck.MBR.Flag = true; fileCheck.MBR.Count = i; break; }
-                    case FileDetailType.APP: { fileCheck.APP.Flag = true; fileCheck.APP.Count = i; break; }
-                    case FileDetailType.NOR: { fileCheck.NOR.Flag = true; fileCheck.NOR.Count = i; fileCheck.NOR.Address = ViewModel.DownloadFiles[i].Address; break; }
-                    case FileDetailType.CFG: { fileCheck.CFG.Flag = true; fileCheck.CFG.Count = i; fileCheck.CFG.Address = ViewModel.DownloadFiles[i].Address; break; }
-                    case FileDetailType.USER: { fileCheck.USER.Flag = true; fileCheck.USER.Count = i; fileCheck.USER.Address = ViewModel.DownloadFiles[i].Address; break; }
+                    case FileDetailType.MBR: { fileCheck.MBR.Flag = true; fileCheck.MBR.Index = i; break; }
+                    case FileDetailType.APP: { fileCheck.APP.Flag = true; fileCheck.APP.Index = i; break; }
+                    case FileDetailType.NOR: { fileCheck.NOR.Flag = true; fileCheck.NOR.Index = i; fileCheck.NOR.Address = ViewModel.DownloadFiles[i].Address; break; }
+                    case FileDetailType.CFG: { fileCheck.CFG.Flag = true; fileCheck.CFG.Index = i; fileCheck.CFG.Address = ViewModel.DownloadFiles[i].Address; break; }
+                    case FileDetailType.USER: { fileCheck.USER.Flag = true; fileCheck.USER.Index = i; fileCheck.USER.Address = ViewModel.DownloadFiles[i].Address; break; }
                 }
             }
             else

@@ -177,7 +177,7 @@ public partial class UcMultiDFU : UserControl
             ucDUT.OnDownLoadEnd += Uc_OnDownLoadEnd;
             ucDUT.OnSaveLog += Uc_OnSaveLog;
             ucDUT.OnShowLog += Uc_OnShowLog;
-            ucDUT.OnSingleStautsChanged += Uc_OnSingleStautsChanged;
+            ucDUT.OnSingleStatusChanged += Uc_OnSingleStatusChanged;
             ucDUT.Board_OnFlashProc((OPSTA)ViewModel.DownLoadModels[i].Status,
                 ViewModel.DownLoadModels[i].PrgText ?? string.Empty, 100d, 100d);
             UcDUTs.Add(ucDUT);

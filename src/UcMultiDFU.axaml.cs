@@ -546,7 +546,7 @@ public partial class UcMultiDFU : UserControl
         isLogSave = false;
     }
 
-    public void Uc_OnSingleStautsChanged()
+    public void Uc_OnSingleStatusChanged()
     {
         bool isDownload = false;
         for (int i = 0; i < UcDUTs.Count; i++)

@@ -31,7 +31,7 @@ namespace Ava6627DFU.Models
             /// Starts at -1 while Flag is false, so an unset region never looks like index 0; check
             /// for a non-negative value before using it as an index.
             /// </summary>
-            public int Count { get; set; } = -1;
+            public int Index { get; set; } = -1;
 
             /// <summary>
             /// 文件地址

@@ -14,11 +14,11 @@ namespace Ava6627DFU.Models
         public delegate void DownLoadEnd(int Num, Ava6627DFU.ViewModels.DownLoadViewModel info);
         public delegate void SaveLog(string info);
         public delegate void ShowLog(string info);
-        public delegate void SingleStautsChanged();
+        public delegate void SingleStatusChanged();
         public event DownLoadEnd OnDownLoadEnd;
         public event SaveLog OnSaveLog;
         public event ShowLog OnShowLog;
-        public event SingleStautsChanged OnSingleStautsChanged;
+        public event SingleStatusChanged OnSingleStatusChanged;
 
         public ViewModels.DownLoadViewModel ViewModel { get; set; } = new ViewModels.DownLoadViewModel();
 
@@ -119,7 +119,7 @@ namespace Ava6627DFU.Models
             }
             // The slot counts as busy while the port is open or the UI is locked.
             isSingleDownloading = Board.sPort.IsOpen || ViewModel.LockUI;
-            OnSingleStautsChanged?.Invoke();
+            OnSingleStatusChanged?.Invoke();
 
             if (!Board.sPort.IsOpen) return;
             if (UcMultiDFU.ViewModel.IsMacAddr)
@@ -134,7 +134,7 @@ namespace Ava6627DFU.Models
                     if (Board.sPort.IsOpen) Board.Close();
                     ViewModel.LockUI = false;
                     isSingleDownloading = false;
-                    OnSingleStautsChanged?.Invoke();
+                    OnSingleStatusChanged?.Invoke();
 
                     Log($"{ViewModel.Id}#:{portname} MAC:{FirmwareFile.BytesToHexStr(bluetoothAddress, ":")} {Msg}");
                     OnSaveLog?.Invoke($"{ViewModel.Id}#:{portname} MAC:{FirmwareFile.BytesToHexStr(bluetoothAddress, ":")} 已无可用mac地址！");
@@ -161,7 +161,7 @@ namespace Ava6627DFU.Models
             threadDownload.Start(portname);
         }
         /// <summary>
-        /// Runs on the download thread. OnSingleStautsChanged, OnDownLoadEnd and OnSaveLog are
+        /// Runs on the download thread. OnSingleStatusChanged, OnDownLoadEnd and OnSaveLog are
         /// raised from here, not from the UI thread.
         /// </summary>
         private void ThreadDownload(object? obj)
@@ -176,7 +176,7 @@ namespace Ava6627DFU.Models
             Board.Close();
             
             isSingleDownloading = false;
-            OnSingleStautsChanged?.Invoke();
+            OnSingleStatusChanged?.Invoke();
             ViewModels.DownLoadViewModel modelinfo = new ViewModels.DownLoadViewModel
             {
                 ArrBlueTooth = bluetoothAddress,
@@ -279,31 +279,31 @@ namespace Ava6627DFU.Models
                     case FileDetailType.MBR:
                         {
                             fileCheck.MBR.Flag = true;
-                            fileCheck.MBR.Count = i;
+                            fileCheck.MBR.Index = i;
                             break;
                         }
                     case FileDetailType.APP:
                         {
                             fileCheck.APP.Flag = true;
-                            fileCheck.APP.Count = i;
+                            fileCheck.APP.Index = i;
                             break;
                         }
                     case FileDetailType.NOR:
                         {
                             fileCheck.NOR.Flag = true;
-                            fileCheck.NOR.Count = i;
+                            fileCheck.NOR.Index = i;
                             break;
                         }
                     case FileDetailType.CFG:
                         {
                             fileCheck.CFG.Flag = true;
-                            fileCheck.CFG.Count = i;
+                            fileCheck.CFG.Index = i;
                             break;
                         }
                     case FileDetailType.USER:
                         {
                             fileCheck.USER.Flag = true;
-                            fileCheck.USER.Count = i;
+                            fileCheck.USER.Index = i;
                             break;
                         }
                 }
@@ -548,7 +548,7 @@ namespace Ava6627DFU.Models
 
                     if (fileCheck.APP.Flag)
                     {
-                        fileIndex = fileCheck.APP.Count;
+                        fileIndex = fileCheck.APP.Index;
                         // APP must start at or above 4210688 (0x404000) and end at or below
                         // cfgAreaStart. Otherwise it is refused before anything is written.
                         if (UcDUT.lsFileDetail[fileIndex].Address < (uint)GLOBAL_ADDR.INFLASH_APP ||
@@ -567,7 +567,7 @@ namespace Ava6627DFU.Models
 
                     if (fileCheck.CFG.Flag)
                     {
-                        fileIndex = fileCheck.CFG.Count;
+                        fileIndex = fileCheck.CFG.Index;
                         // CFG must start at or above cfgAreaStart, and end within the internal flash,
                         // 0x400000 + FlashSize.
                         if (UcDUT.lsFileDetail[fileIndex].Address < cfgAreaStart ||
@@ -604,7 +604,7 @@ namespace Ava6627DFU.Models
 
                     if (fileCheck.USER.Flag)
                     {
-                        fileIndex = fileCheck.USER.Count;
+                        fileIndex = fileCheck.USER.Index;
                         if (UcDUT.lsFileDetail[fileIndex].Address < (uint)GLOBAL_ADDR.INFLASH_APP ||
                             (UcDUT.lsFileDetail[fileIndex].Address + UcDUT.lsFileDetail[fileIndex].Length) > cfgAreaStart)
                         {
@@ -621,7 +621,7 @@ namespace Ava6627DFU.Models
 
                     if (fileCheck.MBR.Flag)
                     {
-                        fileIndex = fileCheck.MBR.Count;
+                        fileIndex = fileCheck.MBR.Index;
                         ret = Board.WriteFile(UcDUT.lsFileDetail[fileIndex].Path, UcDUT.lsFileDetail[fileIndex].Address, out Msg, !UcMultiDFU.ViewModel.IsEraseInnerFlash);
                         Board_OnFlashProc(OPSTA.RUN, Msg, Board.CurStep, Board.MaxStep);
                         if (!ret) return Msg;
@@ -655,7 +655,7 @@ namespace Ava6627DFU.Models
                             if (!ret) return Msg;
                         }
 
-                        fileIndex = fileCheck.NOR.Count;
+                        fileIndex = fileCheck.NOR.Index;
                         // NOR must fit in the window from 134217728 (0x8000000) to 0x8000000 plus
                         // the outer flash size.
                         if (UcDUT.lsFileDetail[fileIndex].Address < (uint)GLOBAL_ADDR.EXFLASH_BASE ||

@@ -560,7 +560,7 @@ namespace Ava6627DFU.Models
             int blockCount = length / blockSize + (remainder > 0 ? 1 : 0);
             uint readaddr = address;
 
-            // MaxStep gets the block count only when ResetSetp left it at 0.
+            // MaxStep gets the block count only when ResetStep left it at 0.
             if (MaxStep == 0) MaxStep = blockCount;
 
             for (int i = 0; i < blockCount; i++)
@@ -925,7 +925,7 @@ namespace Ava6627DFU.Models
         /// <summary>
         /// A negative maxStep is treated as 0.
         /// </summary>
-        public void ResetSetp(int maxStep = 0)
+        public void ResetStep(int maxStep = 0)
         {
             MaxStep = maxStep > 0 ? maxStep : 0;
             CurStep = 0;
