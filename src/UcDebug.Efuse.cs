@@ -131,7 +131,7 @@ public partial class UcDebug : UserControl
 
         if (ViewModel.BPrivateKey != null && ViewModel.BPrivateKey.Length == 32)
         {
-            byte[] publickey = Board.GetPublickey(ViewModel.BPrivateKey);
+            byte[] publickey = Board.GetPublicKey(ViewModel.BPrivateKey);
             if (publickey.Length == 64)
             {
                 byte[] hash = Board.GetHash(publickey);
@@ -556,7 +556,7 @@ public partial class UcDebug : UserControl
 
             if (ViewModel.BPrivateKey != null && ViewModel.BPrivateKey.Length == 32)
             {
-                byte[] publickey = Board.GetPublickey(ViewModel.BPrivateKey);
+                byte[] publickey = Board.GetPublicKey(ViewModel.BPrivateKey);
                 if (publickey.Length == 64)
                 {
                     byte[] hash = Board.GetHash(publickey);

@@ -88,7 +88,7 @@ public partial class UcMultiDFU : UserControl
             }
         }
 
-        msg = SetConfigInfoAsync(isCtrlBoard);
+        msg = SetConfigInfo(isCtrlBoard);
         if (msg != string.Empty)
         {
             msg = (UcDUT.isChinese ? "下载失败！" : "Download failed! ") + msg;

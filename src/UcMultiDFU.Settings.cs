@@ -23,7 +23,7 @@ public partial class UcMultiDFU : UserControl
     /// means all checks passed. It also reloads the key file into ViewModel.BPrivateKey, so it runs
     /// before any flashing uses that key.
     /// </summary>
-    private string SetConfigInfoAsync(bool isCtrlBoard = false)
+    private string SetConfigInfo(bool isCtrlBoard = false)
     {
         string message = string.Empty;
         // Problems are numbered from 0 in the order they are found.

@@ -9,7 +9,7 @@ namespace Ava6627DFU.Models;
 ///   0x10 0x02 | cmd (FRAME_CMD) | status (ERROR, 0 in a command) | payload length (2 bytes)
 ///   | CRC16_CCITT (2 bytes) | payload
 /// Numbers are little-endian. The CRC covers the whole frame with its own two bytes taken as 0.
-/// The leading 0x10 marks a frame's start; every later 0x10 byte is sent twice (CheckRevData
+/// The leading 0x10 marks a frame's start; every later 0x10 byte is sent twice (CheckRecvData
 /// counts such a pair once). A reply carries its payload only with status OK.
 /// Command payloads: SET_BAUDRATE rate(4); INIT flag (0 internal, 1 external flash) and its
 /// settings; ERASE type(1) address(4) size(4); READ address(4) length(4); WRITE address(4)
@@ -47,7 +47,7 @@ public class DUTChip
     }
 
     /// <summary>
-    /// Collapses the doubled 0x10 bytes as CheckRevData counts them, then checks start, command,
+    /// Collapses the doubled 0x10 bytes as CheckRecvData counts them, then checks start, command,
     /// length and CRC. Returns the payload only when the status is OK and, for len 0 or more, the
     /// payload has that length.
     /// </summary>

@@ -797,7 +797,7 @@ namespace Ava6627DFU.Models
             // key is given.
             if (!efuse.PublicHash.SequenceEqual(new byte[32]) && UcMultiDFU.ViewModel.BPrivateKey != null && UcMultiDFU.ViewModel.BPrivateKey?.Length == 32)
             {
-                byte[] publickey = Board.GetPublickey(UcMultiDFU.ViewModel.BPrivateKey ?? new byte[32]);
+                byte[] publickey = Board.GetPublicKey(UcMultiDFU.ViewModel.BPrivateKey ?? new byte[32]);
                 if (publickey.Length == 64)
                 {
                     byte[] hash = Board.GetHash(publickey);
@@ -912,7 +912,7 @@ namespace Ava6627DFU.Models
             // offset 30 only while the chip's hash is blank, and a matching hash changes nothing.
             if (UcMultiDFU.ViewModel.BPrivateKey != null && UcMultiDFU.ViewModel.BPrivateKey.Length == 32)
             {
-                byte[] publickey = Board.GetPublickey(UcMultiDFU.ViewModel.BPrivateKey ?? new byte[32]);
+                byte[] publickey = Board.GetPublicKey(UcMultiDFU.ViewModel.BPrivateKey ?? new byte[32]);
                 if (publickey.Length == 64)
                 {
                     byte[] hash = Board.GetHash(publickey);

@@ -251,11 +251,11 @@ namespace Ava6627DFU.Models
 
                             lsbuff.AddRange(buff);
 
-                            // With rxlen -1 the first chunk ends the read, because CheckRevData
+                            // With rxlen -1 the first chunk ends the read, because CheckRecvData
                             // returns FAIL for negative lengths. A FAIL caused by surplus bytes
                             // also ends the read, and the gathered bytes are still returned as
                             // success; the chip's check methods then judge the content.
-                            if (CheckRevData(lsbuff.ToArray(), rxlen) != REVSTA.WAIT)
+                            if (CheckRecvData(lsbuff.ToArray(), rxlen) != REVSTA.WAIT)
                             {
                                 break;
                             }
@@ -330,7 +330,7 @@ namespace Ava6627DFU.Models
         /// byte and counts two. Returns OK when the collapsed count equals len, WAIT while it is
         /// shorter and FAIL once it is longer. Any negative len gives FAIL, never WAIT.
         /// </summary>
-        public static REVSTA CheckRevData(byte[] buff, int len)
+        public static REVSTA CheckRecvData(byte[] buff, int len)
         {
             // A raw buffer is never shorter than its collapsed form, so a raw length below len
             // already means WAIT.
@@ -946,7 +946,7 @@ namespace Ava6627DFU.Models
         /// bytes reversed into little-endian order. Any other coordinate length gives an empty
         /// array, which GetRoot rejects.
         /// </summary>
-        public byte[] GetPublickey(byte[] privateKey)
+        public byte[] GetPublicKey(byte[] privateKey)
         {
             byte[] publickey = new byte[0];
 
@@ -1128,7 +1128,7 @@ namespace Ava6627DFU.Models
             if (!(sta && data != null) || !(data.Length == 32)) return false;
 
             byte[] signature = GetSignData(privateKey, data);
-            byte[] publickey = GetPublickey(privateKey);
+            byte[] publickey = GetPublicKey(privateKey);
             if (signature.Length != 64 || publickey.Length != 64) return false;
 
             return AuthResponse(signature, publickey);

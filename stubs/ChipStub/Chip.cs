@@ -229,7 +229,7 @@ public sealed class Chip : IDisposable
         return Status.Unsupported;
     }
 
-    // Key and signature come as WorkOnBoards.GetPublickey/GetSignData send them: X, Y, r and s,
+    // Key and signature come as WorkOnBoards.GetPublicKey/GetSignData send them: X, Y, r and s,
     // each 32 bytes little-endian. The key's SHA-256 is taken over those 64 bytes as sent.
     bool CheckSignature(byte[] sig, byte[] pub)
     {

@@ -28,7 +28,7 @@ public class ChipTests
         byte[] cmd = chip.Write(0x00410010, 2, new byte[] { 0x10, 0x10 });
         Assert.Equal(new byte[] { 0x10, 0x02, (byte)FRAME_CMD.WRITE, 0 }, cmd[..4]);
         // Header 8 + address 4 + length 4 + data 2, with each 0x10 after the start sent twice.
-        Assert.Equal(WorkOnBoards.REVSTA.OK, WorkOnBoards.CheckRevData(cmd, 18));
+        Assert.Equal(WorkOnBoards.REVSTA.OK, WorkOnBoards.CheckRecvData(cmd, 18));
         Assert.True(cmd.Length >= 18 + 2);
 
         Assert.True(chip.Init_Check(Reply(FRAME_CMD.INIT, ERROR.OK, BitConverter.GetBytes(0x10101013u)), out uint id));

@@ -287,7 +287,7 @@ public class DebugViewTests
 
         var efuse = h.Chip.Peek(0x40002000, 64);
         Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77, 0x88 }, efuse[..8]);
-        Assert.Equal(SHA256.HashData(h.View.Board.GetPublickey(key)), efuse[30..62]);
+        Assert.Equal(SHA256.HashData(h.View.Board.GetPublicKey(key)), efuse[30..62]);
         Assert.Equal(7, efuse[62] & 7);
 
         h.Vm.IsEnableSafe = h.Vm.IsCloseSWD = h.Vm.IsOpenSecureboot = false;
@@ -311,7 +311,7 @@ public class DebugViewTests
     {
         using var h = new Host(needRoot: true);
         byte[] good = RandomNumberGenerator.GetBytes(32), bad = RandomNumberGenerator.GetBytes(32);
-        h.Chip.Poke(0x40002000 + 30, SHA256.HashData(h.View.Board.GetPublickey(good)));
+        h.Chip.Poke(0x40002000 + 30, SHA256.HashData(h.View.Board.GetPublicKey(good)));
         var d = Dir("keys");
         AppSettings.Save(Path.Combine(d, "good.key"), good, true);
         AppSettings.Save(Path.Combine(d, "bad.key"), bad, true);
