@@ -189,14 +189,13 @@ public partial class UcDebug : UserControl
         string[] hexFiles = Directory.GetFiles(App.BaseDirectory, "*.hex", SearchOption.AllDirectories);
         foreach (string file in hexFiles)
         {
-            string filePath = file;
-            string name = Path.GetFileName(filePath);
+            string name = Path.GetFileName(file);
             if (!name.ToUpper().StartsWith("HOOK"))
             {
                 continue;
             }
             UInt32 address=0;
-            ok = Board.WriteHexFile(filePath, ref address, out msg);
+            ok = Board.WriteHexFile(file, ref address, out msg);
             if (ok && address != 0x00)
             {
                 Log(WorkOnBoards.isChinese ? "烧录hook成功！" : "Successfully burned hook!");

@@ -113,7 +113,7 @@ public partial class UcMultiDFU : UserControl
                 {
                     if (ViewModel.IsMacAddr)
                     {
-                        // Status 3 is the value WriteQty counts as failed; only then is the
+                        // A FAIL status is the one WriteQty counts as failed; only then is the
                         // previous address offered for reuse.
                         mac = GetNewMac(ViewModel.DownLoadModels[pos].Status == (int)OPSTA.FAIL ? ViewModel.DownLoadModels[pos].ArrBlueTooth : null);
                         if (mac == null) msg = UcDUT.isChinese ? "无可用MAC！" : "No available MAC! ";
@@ -398,7 +398,7 @@ public partial class UcMultiDFU : UserControl
         // MAC mode and non-MAC mode keep separate counter rows.
         name = ViewModel.IsMacAddr ? "Mac" : "NoMac";
 
-        // Status 3 counts as failed and 2 as succeeded; any other status rewrites the same counts
+        // FAIL counts as failed and OK as succeeded; any other status rewrites the same counts
         // and only refreshes Time.
         if (info.Status == (int)OPSTA.FAIL) failed++;
         else if (info.Status == (int)OPSTA.OK) succeed++;

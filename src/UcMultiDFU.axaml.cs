@@ -442,7 +442,7 @@ public partial class UcMultiDFU : UserControl
     }
 
     /// <summary>
-    /// channelNo is the 1-based channel. Status 2 is success and 3 is failure here.
+    /// channelNo is the 1-based channel. Status OK is success and FAIL is failure here.
     /// </summary>
     private void Uc_OnDownLoadEnd(int channelNo, DownLoadViewModel info)
     {

@@ -549,7 +549,7 @@ namespace Ava6627DFU.Models
                     if (fileCheck.APP.Flag)
                     {
                         fileIndex = fileCheck.APP.Index;
-                        // APP must start at or above 4210688 (0x404000) and end at or below
+                        // APP must start at or above INFLASH_APP (0x404000) and end at or below
                         // cfgAreaStart. Otherwise it is refused before anything is written.
                         if (UcDUT.lsFileDetail[fileIndex].Address < (uint)GLOBAL_ADDR.INFLASH_APP ||
                             (UcDUT.lsFileDetail[fileIndex].Address + UcDUT.lsFileDetail[fileIndex].Length) > cfgAreaStart)
@@ -656,7 +656,7 @@ namespace Ava6627DFU.Models
                         }
 
                         fileIndex = fileCheck.NOR.Index;
-                        // NOR must fit in the window from 134217728 (0x8000000) to 0x8000000 plus
+                        // NOR must fit in the window from EXFLASH_BASE (0x8000000) to 0x8000000 plus
                         // the outer flash size.
                         if (UcDUT.lsFileDetail[fileIndex].Address < (uint)GLOBAL_ADDR.EXFLASH_BASE ||
                             (UcDUT.lsFileDetail[fileIndex].Address + UcDUT.lsFileDetail[fileIndex].Length) > ((uint)GLOBAL_ADDR.EXFLASH_BASE + uiOuterFlash))

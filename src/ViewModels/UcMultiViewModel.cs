@@ -58,7 +58,6 @@ namespace Ava6627DFU.ViewModels
 
         /// <summary>
         /// Seven fixed slots in this order. CFG and USER get no address here, so theirs stays 0.
-        /// 536870912 is 0x20000000.
         /// </summary>
         public UcMultiViewModel()
         {
