@@ -1,7 +1,3 @@
-using Avalonia.Controls;
-using MsBox.Avalonia;
-using System.Text.Json;
-
 namespace Ava6627DFU.ViewModels {
  public class MainWindowViewModel : ViewModelBase {
   public int TabIndex { get; set; } = 0;

@@ -1,37 +1,14 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml.Converters;
 using System;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using Ava6627DFU.Models;
 using System.IO;
-using System.Management;
-using static Ava6627DFU.Models.UcDUT;
 using Ava6627DFU.ViewModels;
 using System.Linq;
-using System.Text.Json;
-using Avalonia.Media;
 using Avalonia.Threading;
-using static Ava6627DFU.Models.WorkOnBoards;
-using HidSharp;
-using System.Timers;
-using Avalonia.Controls.Shapes;
-using Avalonia.Media.Immutable;
-using static Ava6627DFU.Models.AppSettings;
-using System.Text.Json.Nodes;
-using System.Buffers.Binary;
-using System.Security;
-using Microsoft.Data.Sqlite;
-using System.Data;
-using Avalonia.Controls.Primitives;
-using System.Runtime.Versioning;
-using System.Numerics;
-using Avalonia.Platform.Storage;
-using System.Security.Cryptography;
-using System.Diagnostics.CodeAnalysis;
-using Avalonia.Layout;
 
 namespace Ava6627DFU.Views
 {
