@@ -198,7 +198,7 @@ public class USB_Detector
             // Output is read to the end before waiting, so the child does not block on a full
             // pipe.
             dat = p.StandardOutput.ReadToEnd();
-            var err = p.StandardError.ReadToEnd();
+            p.StandardError.ReadToEnd();
             await p.WaitForExitAsync();
 
             // Empty output returns null, which leaves the last reported list unchanged.
@@ -400,7 +400,7 @@ public class USB_Detector
             });
             if (p == null) return null;
             var dat = p.StandardOutput.ReadToEnd();
-            var err = p.StandardError.ReadToEnd();
+            p.StandardError.ReadToEnd();
             await p.WaitForExitAsync();
             // The trailing empty entry after the last newline matches no pattern.
             var lines = dat.Split('\n');
