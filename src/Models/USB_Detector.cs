@@ -19,7 +19,7 @@ public class USB_Detector
 {
     public delegate void HidChanged(object sender, List<USB_DeviceInfo> hids);
 
-    public delegate void SPortChanged(object sender, List<string> sports);
+    public delegate void SPortChanged(object sender, List<string> ports);
 
     public HashSet<USB_DeviceInfo> HidDevs { get; set; } = new();
 
@@ -90,7 +90,7 @@ public class USB_Detector
         List<string> ports = null;
         if (OperatingSystem.IsWindows())
         {
-            hids = GetWindows_UsbDevsAsync();
+            hids = GetWindows_UsbDevs();
             ports = GetWindows_SerialPorts();
         }
         else if (OperatingSystem.IsLinux())
@@ -296,7 +296,7 @@ public class USB_Detector
     }
 
 
-    static List<USB_DeviceInfo> GetWindows_UsbDevsAsync()
+    static List<USB_DeviceInfo> GetWindows_UsbDevs()
     {
         if (OperatingSystem.IsWindows() == false) return new List<USB_DeviceInfo>();
         var deviceLst = new List<USB_DeviceInfo>();
