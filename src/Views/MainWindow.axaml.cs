@@ -150,8 +150,8 @@ namespace Ava6627DFU.Views
         /// 处理串口变化事件
         /// </summary>
         /// <param name="sender">事件源</param>
-        /// <param name="sports">串口列表</param>
-        private void UsbMon_OnSPortChanged(object sender, List<string> sports)
+        /// <param name="ports">串口列表</param>
+        private void UsbMon_OnSPortChanged(object sender, List<string> ports)
         {
             // Raised on the detector's thread; the port lists are shown by the views.
             Dispatcher.UIThread.Post(RefreshPorts);
@@ -168,7 +168,7 @@ namespace Ava6627DFU.Views
             // model. It reads UsbMon.lsHids when it runs and ignores the hids argument.
             Dispatcher.UIThread.InvokeAsync(() =>
             {
-                bool bFind = false;
+                bool boardFound = false;
 
                 if (UsbMon.lsHids != null)
                 {
@@ -178,7 +178,7 @@ namespace Ava6627DFU.Views
                         {
                             if (hid.Vid == "0483" && hid.Pid == "5750")
                             {
-                                bFind = true;
+                                boardFound = true;
                                 break;
                             }
                         }
@@ -187,13 +187,13 @@ namespace Ava6627DFU.Views
                 // Acts only when the state changes: disconnect when the board is gone but still
                 // marked connected, connect when it appears but is not yet connected. Repeated
                 // events with no change do nothing.
-                if (ViewModel.MultiDFU.IsConnectUSB == true && bFind == false)
+                if (ViewModel.MultiDFU.IsConnectUSB == true && boardFound == false)
                 {
                     // Both numbers are the VID/PID checked above written in decimal: 0x0483 = 1155
                     // and 0x5750 = 22352. If one side changes, the other must change with it.
                     UiMultiDFU.UsbHID.DisConnect(1155, 22352);
                 }
-                if (ViewModel.MultiDFU.IsConnectUSB == false && bFind == true)
+                if (ViewModel.MultiDFU.IsConnectUSB == false && boardFound == true)
                 {
                     UiMultiDFU.UsbHID.Connect(1155, 22352);
                 }
