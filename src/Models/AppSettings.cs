@@ -11,7 +11,7 @@ namespace Ava6627DFU.Models
 {
     public class AppSettings
     {
-        static JsonSerializerOptions jsopt = new JsonSerializerOptions()
+        static JsonSerializerOptions jsonOptions = new JsonSerializerOptions()
         { Encoder= JavaScriptEncoder.UnsafeRelaxedJsonEscaping, NumberHandling= JsonNumberHandling.AllowNamedFloatingPointLiterals, PropertyNameCaseInsensitive = true , AllowTrailingCommas=true, WriteIndented=true};
         public static string encryptKey = "CHANGEME";
 
@@ -31,12 +31,12 @@ namespace Ava6627DFU.Models
                 if (isDecryptDES)
                 {
                     // 解密字符串
-                    string str2 = DecryptDES(encryptKey, str);
-                    return JsonSerializer.Deserialize<T>(str2, jsopt);
+                    string decrypted = DecryptDES(encryptKey, str);
+                    return JsonSerializer.Deserialize<T>(decrypted, jsonOptions);
                 }
                 else
                 {
-                    return JsonSerializer.Deserialize<T>(str, jsopt);
+                    return JsonSerializer.Deserialize<T>(str, jsonOptions);
                 }
             }
             catch (Exception ex)
@@ -51,19 +51,19 @@ namespace Ava6627DFU.Models
         /// </summary>
         /// <param name="cfgFile"></param>
         /// <param name="obj"></param>
-        /// <param name="isDecryptDES"></param>
+        /// <param name="isEncryptDES"></param>
         /// <returns></returns>
-        public static bool Save(string cfgFile, Object obj, bool isDecryptDES = true)
+        public static bool Save(string cfgFile, Object obj, bool isEncryptDES = true)
         {
             try
             {
-                string str = JsonSerializer.Serialize(obj, jsopt);
+                string str = JsonSerializer.Serialize(obj, jsonOptions);
                 if (str != null)
                 {
-                    if (isDecryptDES)
+                    if (isEncryptDES)
                     {
-                        string a = EncryptDES(encryptKey, str);
-                        File.WriteAllText(cfgFile, a, Encoding.Default);
+                        string encrypted = EncryptDES(encryptKey, str);
+                        File.WriteAllText(cfgFile, encrypted, Encoding.Default);
                         return File.Exists(cfgFile);
                     }
                     else
@@ -94,9 +94,9 @@ namespace Ava6627DFU.Models
                 byte[] rgbKey = Encoding.UTF8.GetBytes(encryptKey.Substring(0, 8));
                 byte[] rgbIV = Keys;
                 byte[] inputByteArray = Encoding.UTF8.GetBytes(encryptString);
-                DES dCSP = DES.Create();
+                DES des = DES.Create();
                 MemoryStream mStream = new MemoryStream();
-                CryptoStream cStream = new CryptoStream(mStream, dCSP.CreateEncryptor(rgbKey, rgbIV), CryptoStreamMode.Write);
+                CryptoStream cStream = new CryptoStream(mStream, des.CreateEncryptor(rgbKey, rgbIV), CryptoStreamMode.Write);
                 cStream.Write(inputByteArray, 0, inputByteArray.Length);
                 cStream.FlushFinalBlock();
                 return Convert.ToBase64String(mStream.ToArray());
@@ -120,12 +120,12 @@ namespace Ava6627DFU.Models
                 byte[] rgbKey = Encoding.UTF8.GetBytes(decryptKey);
                 byte[] rgbIV = Keys;
                 byte[] inputByteArray = Convert.FromBase64String(decryptString);
-                DES DCSP = DES.Create();
-                MemoryStream mStrem = new MemoryStream();
-                CryptoStream cStream = new CryptoStream(mStrem, DCSP.CreateDecryptor(rgbKey, rgbIV), CryptoStreamMode.Write);
+                DES des = DES.Create();
+                MemoryStream mStream = new MemoryStream();
+                CryptoStream cStream = new CryptoStream(mStream, des.CreateDecryptor(rgbKey, rgbIV), CryptoStreamMode.Write);
                 cStream.Write(inputByteArray, 0, inputByteArray.Length);
                 cStream.FlushFinalBlock();
-                return Encoding.UTF8.GetString(mStrem.ToArray());
+                return Encoding.UTF8.GetString(mStream.ToArray());
             }
             catch
             {
