@@ -97,9 +97,9 @@ namespace Ava6627DFU.Models
         {
 			try
 			{
-				SqliteCommand commd = connection.CreateCommand();
-				commd.CommandText = sql;
-				commd.ExecuteNonQuery();
+				SqliteCommand command = connection.CreateCommand();
+				command.CommandText = sql;
+				command.ExecuteNonQuery();
 				return true;
 			}
 			catch(Exception ex) 
@@ -118,10 +118,10 @@ namespace Ava6627DFU.Models
 		{
             try
             {
-				SqliteCommand commd = connection.CreateCommand();
-				commd.CommandText = sql;
+				SqliteCommand command = connection.CreateCommand();
+				command.CommandText = sql;
 				// Any failure returns null, indistinguishable from a NULL result.
-				return commd.ExecuteScalar();
+				return command.ExecuteScalar();
 			}
             catch
             { return null; }
@@ -133,10 +133,10 @@ namespace Ava6627DFU.Models
 		/// <param name="sql"></param>
 		public SqliteDataReader ExecuteReader(string sql)
         {
-            SqliteCommand commd = connection.CreateCommand();
-            commd.CommandText = sql;
+            SqliteCommand command = connection.CreateCommand();
+            command.CommandText = sql;
             // The caller owns and must dispose the reader; errors propagate.
-            return commd.ExecuteReader();
+            return command.ExecuteReader();
         }
     }
 
