@@ -25,11 +25,11 @@ public class ViewModeBase : INotifyPropertyChanged
     /// Returns false and raises nothing when the value is unchanged under the default equality
     /// comparer.
     /// </summary>
-    protected virtual bool SetValue<T>(ref T properValue, T value, [CallerMemberName] string name = "")
+    protected virtual bool SetValue<T>(ref T storage, T value, [CallerMemberName] string name = "")
     {
-        if (EqualityComparer<T>.Default.Equals(properValue, value)) return false;
+        if (EqualityComparer<T>.Default.Equals(storage, value)) return false;
 
-        properValue = value;
+        storage = value;
         OnPropertyChanged(name);
         return true;
     }
