@@ -27,18 +27,18 @@ namespace Ava6627DFU
         private void TxbPrivatekey_TextChanged(object? sender, TextChangedEventArgs e)
         {
             if (sender is not TextBox textBox) return;
-            byte[] arrByte = null;
+            byte[] keyBytes = null;
             switch (textBox.Name)
             {
                 case nameof(TxbPrivatekey):
-                    arrByte = HexConverter.HexStrToBytes(textBox.Text);
+                    keyBytes = HexConverter.HexStrToBytes(textBox.Text);
                     // Accepted only when the text holds just hex digits and whitespace, and
                     // converts to exactly 32 bytes that are not all zero. Anything else turns the
                     // text red and clears the key.
-                    if (textBox.Text != null && Regex.IsMatch(textBox.Text, "^[a-fA-F0-9\\s]+$") && arrByte != null && arrByte.Length == 32 && !arrByte.SequenceEqual(new byte[32]))
+                    if (textBox.Text != null && Regex.IsMatch(textBox.Text, "^[a-fA-F0-9\\s]+$") && keyBytes != null && keyBytes.Length == 32 && !keyBytes.SequenceEqual(new byte[32]))
                     {
                         textBox.Foreground = new SolidColorBrush(Colors.Green);
-                        BPrivateKey = arrByte;
+                        BPrivateKey = keyBytes;
                         BtnCreate.IsEnabled = true;
                     }
                     else
