@@ -5,7 +5,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Ava6627DFU.Models;
-using Ava6627DFU.ViewModels;
 using Ava6627DFU.Views;
 using Xunit;
 

@@ -151,7 +151,7 @@ public class MultiViewTests
         var user = v.FindControl<TextBox>("TxbUserData")!;
         Type(user, "00 11 22 33 44 55 66 77");
         Assert.Equal(new byte[] { 0, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77 }, VM.BUserData);
-        Assert.Equal(Colors.Green, ((SolidColorBrush)VM.UserDataColor).Color);
+        Assert.Equal(Colors.Green, VM.UserDataColor.Color);
         Type(user, "0011");
         Assert.Empty(VM.BUserData);
         Assert.True(IsRed(VM.UserDataColor));
@@ -438,8 +438,7 @@ public class MultiViewTests
                 Assert.Equal(mac, VM.DownLoadModels[i].ArrBlueTooth);
                 uint cfg = (uint)(0x400000 + v.UcDUTs[i].Board.FlashSize - 0x4000) + 8451;
                 Assert.Equal(mac.Reverse(), chips[i].Peek(cfg, 6));
-                var error = "";
-                Assert.True(v.IsMacInDB(HexConverter.ToValue(mac), out error));
+                Assert.True(v.IsMacInDB(HexConverter.ToValue(mac), out _));
             }
         }
     }
