@@ -1,3 +1,4 @@
+using Ava6627DFU.Models;
 using Avalonia.Data.Converters;
 using System;
 using System.Collections.Generic;
@@ -24,59 +25,9 @@ namespace Ava6627DFU.ViewModels
             return Array.Empty<byte>();
         }
 
-        public static byte[] HexStrToBytes(string hex)
-        {
-            if (string.IsNullOrEmpty(hex))
-            {
-                return null;
-            }
-            hex = hex.Replace(" ", "");
-            hex = hex.Replace("-", "");
-            hex = hex.Replace(":", "");
-            hex = hex.Replace("\n", "");
-            hex = hex.Replace("\r", "");
-            int len = hex.Length / 2;
-            byte[] buffer = new byte[len];
-            for (int i = 0; i < len; i++)
-            {
-                string tmp = hex.Substring(i * 2, 2);
-                try
-                {
-                    buffer[i] = System.Convert.ToByte(tmp, 16);
-                }
-                catch
-                {
-                    return null;
-                }
-            }
-            return buffer;
-        }
+        public static byte[] HexStrToBytes(string hex) => FirmwareFile.HexStrToBytes(hex);
 
-        public static string BytesToHexStr(byte[] dat, string spc = " ", int colsize = 16)
-        {
-            if (dat == null || dat.Length == 0)
-            {
-                return null;
-            }
-            else
-            {
-                if (colsize <= 0)
-                    colsize = 1;
-                List<string> list = new List<string>();
-                for (int j = 0; j < dat.Length; j += colsize)
-                {
-                    int size = colsize;
-                    if (dat.Length - j < colsize)
-                        size = dat.Length - j;
-                    byte[] buffer = new byte[size];
-                    Array.Copy(dat, j, buffer, 0, size);
-                    string str = System.BitConverter.ToString(buffer);
-                    str = str.Replace("-", spc);
-                    list.Add(str);
-                }
-                return string.Join("\r\n", list);
-            }
-        }
+        public static string BytesToHexStr(byte[] dat, string spc = " ", int colsize = 16) => FirmwareFile.BytesToHexStr(dat, spc, colsize);
 
         public static ulong ToValue(byte[] addr)
         {
